@@ -37,7 +37,7 @@ public class MainLayout : LayoutComponentBase
             shellBuilder.AddComponentParameter(5, "Title", "BrinoRex Admin");
             shellBuilder.AddComponentParameter(6, "EnableSafeArea", true);
             shellBuilder.AddComponentParameter(7, "ShowCollapseToggle", false);
-            shellBuilder.AddComponentParameter(8, "InitialRoute", "/components");
+            shellBuilder.AddComponentParameter(8, "InitialRoute", "/admin");
             shellBuilder.AddComponentParameter(9, "RouteAppAssembly", typeof(AdminApp).Assembly);
             shellBuilder.AddComponentParameter(10, "BrinoRexAppAssembly", typeof(SettingsPage).Assembly);
             shellBuilder.AddComponentParameter(11, "RouteFound", RenderRouteContent);

@@ -5,5 +5,5 @@ namespace BrinoRex.Admin.Modules;
 /// </summary>
 public interface IAdminDataServerEndpointLocator
 {
-    Task<string> GetDataServerBaseUrlAsync(CancellationToken cancellationToken = default);
+    Task<string?> GetDataServerBaseUrlAsync(CancellationToken cancellationToken = default);
 }

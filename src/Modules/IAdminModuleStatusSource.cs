@@ -5,5 +5,5 @@ namespace BrinoRex.Admin.Modules;
 /// </summary>
 public interface IAdminModuleStatusSource
 {
-    Task<IReadOnlySet<string>> GetLoadedModuleIdsAsync(CancellationToken cancellationToken = default);
+    Task<IReadOnlySet<string>?> GetLoadedModuleIdsAsync(CancellationToken cancellationToken = default);
 }

@@ -1,0 +1,36 @@
+using System.Globalization;
+using System.Text.Json;
+
+namespace BrinoRex.Core;
+
+/// <summary>
+/// Looks up display text by key; a key with no text returns the key itself.
+/// </summary>
+public interface IBrinoRexLocalizer
+{
+    string this[string key] { get; }
+
+    string this[string key, params object[] args] { get; }
+
+    event Action? Changed;
+}
+
+/// <summary>
+/// English texts from the embedded resource <c>BrinoRex.Resources.en.json</c>.
+/// </summary>
+public sealed class BrinoRexLocalizer : IBrinoRexLocalizer
+{
+    private static readonly Lazy<IReadOnlyDictionary<string, string>> Texts = new(Load);
+
+    public string this[string key] => Texts.Value.TryGetValue(key, out var text) ? text : key;
+
+    public string this[string key, params object[] args] => string.Format(CultureInfo.CurrentCulture, this[key], args);
+
+    public event Action? Changed { add { } remove { } }
+
+    private static IReadOnlyDictionary<string, string> Load()
+    {
+        using var stream = typeof(BrinoRexLocalizer).Assembly.GetManifestResourceStream("BrinoRex.Resources.en.json")!;
+        return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+    }
+}

@@ -1,0 +1,28 @@
+using BrinoRex.Admin;
+using BrinoRex.Admin.Modules;
+using BrinoRex.Blazor.Services;
+using BrinoRex.Core;
+using BrinoRex.Core.Identity;
+using BrinoRex.Identity;
+using BrinoRex.Identity.Admin.Services;
+using BrinoRex.Identity.Builtin;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
+
+var builder = WebAssemblyHostBuilder.CreateDefault(args);
+builder.RootComponents.Add<AdminApp>("#app");
+builder.RootComponents.Add<HeadOutlet>("head::after");
+
+builder.Services.AddScoped(_ => new HttpClient { BaseAddress = new Uri(builder.HostEnvironment.BaseAddress) });
+builder.Services.AddSingleton<IBrinoRexLocalizer, BrinoRexLocalizer>();
+builder.Services.AddSingleton<IThemeState, ThemeState>();
+builder.Services.AddSingleton<ISxToastService, SxToastService>();
+builder.Services.AddScoped<BuiltinIdentityService>();
+builder.Services.AddScoped<IIdentityService>(sp => sp.GetRequiredService<BuiltinIdentityService>());
+builder.Services.AddScoped<ICurrentUser>(sp => sp.GetRequiredService<BuiltinIdentityService>());
+builder.Services.AddScoped<IAdminConfigStorage, LocalStorageAdminConfigStorage>();
+builder.Services.AddBrinoRexAdminModuleUi();
+
+var host = builder.Build();
+await host.Services.GetRequiredService<BuiltinIdentityService>().InitializeAsync();
+await host.RunAsync();
