@@ -1,4 +1,5 @@
 using BrinoRex.Admin;
+using BrinoRex.Admin.AccessControl;
 using BrinoRex.Admin.Modules;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
@@ -22,6 +23,7 @@ builder.Services.AddScoped<IIdentityService>(sp => sp.GetRequiredService<Builtin
 builder.Services.AddScoped<ICurrentUser>(sp => sp.GetRequiredService<BuiltinIdentityService>());
 builder.Services.AddScoped<IAdminConfigStorage, LocalStorageAdminConfigStorage>();
 builder.Services.AddBrinoRexAdminModuleUi();
+builder.Services.AddScoped<AdminAccessControlApiClient>();
 
 var host = builder.Build();
 await host.Services.GetRequiredService<BuiltinIdentityService>().InitializeAsync();

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using BrinoRex.Admin.Modules;
 using BrinoRex.App.Pages;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Components.App;
@@ -18,6 +19,8 @@ public class MainLayout : LayoutComponentBase
     /// </summary>
     private const string ScopeAttribute = "b-fh4kkfxh10";
 
+    [Inject] private AdminModuleUiCatalog ModuleCatalog { get; set; } = default!;
+
     /// <summary>
     /// Fragments are built innermost first because each one captures the fragment it wraps.
     /// Sequence numbers are unique across this whole class, fragments included, and must stay fixed
@@ -27,6 +30,8 @@ public class MainLayout : LayoutComponentBase
     {
         RenderFragment navigation = navBuilder =>
         {
+            navBuilder.OpenComponent<AdminSidebar>(32);
+            navBuilder.CloseComponent();
             navBuilder.OpenComponent<NavMenu>(14);
             navBuilder.CloseComponent();
         };
@@ -43,6 +48,7 @@ public class MainLayout : LayoutComponentBase
             shellBuilder.AddComponentParameter(11, "RouteFound", RenderRouteContent);
             shellBuilder.AddComponentParameter(12, "RouteNotFound", RenderNotFound);
             shellBuilder.AddAttribute(13, "Navigation", navigation);
+            shellBuilder.AddComponentParameter(33, "AdditionalAssemblies", ModuleCatalog.PagesAssemblies);
             shellBuilder.CloseComponent();
         };
 

@@ -50,6 +50,41 @@ using System.Reflection;
              .Where(module => !module.ServerGated || loadedIds.Contains(module.ModuleId))
              .ToList();
      }
+     /// <summary>
+     /// Keeps the modules, and within each the nav items, that the user may see: an explicit Deny
+     /// on the required permission hides; otherwise an unguarded entry, a held required role or an
+     /// allowed required permission shows. With no permissions loaded only the roles decide.
+     /// </summary>
+     public static IReadOnlyList<VisibleModule> FilterByAccess(
+        IReadOnlyList<IAdminModuleUi> modules,
+        ICurrentUser? user,
+        IReadOnlyList<EffectivePermission>? permissions)
+    {
+        ArgumentNullException.ThrowIfNull(modules);
+        return modules
+            .Where(module => IsAccessible(module.RequiredRoles, module.RequiredPermission, user, permissions))
+            .Select(module => new VisibleModule(
+                module,
+                module.NavItems
+                    .Where(item => IsAccessible(item.RequiredRoles, item.RequiredPermission, user, permissions))
+                    .ToList()))
+            .ToList();
+    }
+     private static bool IsAccessible(
+        IReadOnlyList<string>? requiredRoles,
+        AccessPermissionRef? requiredPermission,
+        ICurrentUser? user,
+        IReadOnlyList<EffectivePermission>? permissions)
+    {
+        var permissionGuard = requiredPermission is not null && permissions is not null;
+        if (permissionGuard && HasExplicitDeny(permissions!, requiredPermission!))
+            return false;
+        var roleGuard = requiredRoles is { Count: > 0 };
+        if (!roleGuard && !permissionGuard)
+            return true;
+        return (roleGuard && user is { IsAuthenticated: true } && requiredRoles!.Any(user.IsInRole)) ||
+               (permissionGuard && HasPermission(permissions!, requiredPermission!));
+    }
      private static bool HasPermission(
         IReadOnlyList<EffectivePermission> permissions,
         AccessPermissionRef required)

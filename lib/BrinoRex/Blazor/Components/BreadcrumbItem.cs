@@ -1,0 +1,3 @@
+namespace BrinoRex.Blazor.Components;
+
+public sealed record BreadcrumbItem(string Text, string? Href = null);
