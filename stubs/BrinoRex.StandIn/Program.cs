@@ -9,6 +9,7 @@ var app = builder.Build();
 
 app.MapStaticAssets();
 app.MapGatewayDownloads();
+app.MapKeycloakStandIn();
 
 // API paths the stand-in does not serve answer 404, never the app's index.html.
 app.MapFallback("/api/{**path}", () => Results.NotFound());

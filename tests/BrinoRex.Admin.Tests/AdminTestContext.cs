@@ -4,11 +4,16 @@ using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
 using BrinoRex.Identity;
+using BrinoRex.Blazor.Components.Identity.Setup;
+using BrinoRex.Identity.Admin.Models;
+using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
 using BrinoRex.Identity.Builtin;
+using BrinoRex.Blazor.Presentation;
 using Bunit;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 
 namespace BrinoRex.Admin.Tests;
 
@@ -23,6 +28,7 @@ public abstract class AdminTestContext : BunitContext
     protected AdminTestContext()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddSingleton<IJSRuntime>(LocalStorage);
         Services.AddScoped(_ => StandInClient());
         Services.AddSingleton<IBrinoRexLocalizer, BrinoRexLocalizer>();
         Services.AddSingleton<IThemeState, ThemeState>();
@@ -31,6 +37,11 @@ public abstract class AdminTestContext : BunitContext
         Services.AddScoped<IIdentityService>(sp => sp.GetRequiredService<BuiltinIdentityService>());
         Services.AddScoped<ICurrentUser>(sp => sp.GetRequiredService<BuiltinIdentityService>());
         Services.AddScoped<IAdminConfigStorage, LocalStorageAdminConfigStorage>();
+        Services.AddScoped<AdminContextService>();
+        Services.AddScoped<IAdminProviderFactory, AdminProviderFactory>();
+        Services.AddScoped<IServerRegistry, ServerRegistry>();
+        Services.AddScoped<ServerConnectionTester>();
+        Services.AddScoped<IIdentitySetupService, IdentitySetupService>();
         Services.AddBrinoRexAdminModuleUi();
         Services.AddScoped<AdminAccessControlApiClient>();
     }
@@ -41,6 +52,36 @@ public abstract class AdminTestContext : BunitContext
         var client = StandIn.CreateClient();
         client.BaseAddress = new Uri("http://127.0.0.1:5080/");
         return client;
+    }
+
+    protected LocalStorageJSRuntime LocalStorage { get; } = new();
+
+    /// <summary>Saves the stand-in's Keycloak realm as the default server.</summary>
+    protected Task<AdminServer> SaveKeycloakServerAsync()
+        => SaveServerAsync(new AdminServer { Name = "Stand-in Keycloak", Type = ServerType.Keycloak, BaseUrl = "http://127.0.0.1:5080/keycloak", IsDefault = true });
+
+    protected async Task<AdminServer> SaveServerAsync(AdminServer server)
+    {
+        await Services.GetRequiredService<IAdminConfigStorage>().SaveServerAsync(server);
+        return server;
+    }
+
+    /// <summary>Builds and initialises a page model as SxModelHost does.</summary>
+    protected async Task<TModel> CreateModelAsync<TModel>(params object[] arguments) where TModel : SxPageModel
+    {
+        var model = ActivatorUtilities.CreateInstance<TModel>(Services, arguments);
+        await model.InitializeAsync(new SxPresentationModelContext(typeof(TModel).Name, Services));
+        return model;
+    }
+
+    /// <summary>Waits up to ten seconds for work a model started without awaiting it.</summary>
+    protected static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > 10_000) throw new TimeoutException("The condition did not hold within ten seconds.");
+            await Task.Delay(20);
+        }
     }
 
     protected BuiltinIdentityService Identity => Services.GetRequiredService<BuiltinIdentityService>();

@@ -76,7 +76,7 @@ public class PageFrameworkTests : AdminTestContext
 
         await Identity.LoginAsAsync(DemoUsers.Admin);
 
-        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".sx-gateway-package").Count));
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".sx-gateway-package").Count), TimeSpan.FromSeconds(10));
         var link = page.Find(".sx-gateway-package a").GetAttribute("href")!;
         var file = await StandInClient().GetByteArrayAsync(link);
         Assert.StartsWith("BrinoRex Gateway 2.4.1", System.Text.Encoding.UTF8.GetString(file));

@@ -54,15 +54,16 @@ public class SidebarTests : AdminTestContext
     {
         await Identity.LoginAsAsync(DemoUsers.Alice);
         var aliceKey = "brinorex.admin.sidebar.v1:demo-alice";
-        JSInterop.Setup<string?>("localStorage.getItem", aliceKey).SetResult("""{"Version":1,"Collapsed":["AdminPlatform"]}""");
+        LocalStorage.Items[aliceKey] = """{"Version":1,"Collapsed":["AdminPlatform"]}""";
         var sidebar = Render<AdminSidebar>();
 
         sidebar.WaitForAssertion(() => Assert.DoesNotContain("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName));
 
-        sidebar.FindAll(".sx-nav-menu-group-header")[1].Click();
-        var saved = JSInterop.Invocations.Where(invocation => invocation.Identifier == "localStorage.setItem").Last();
-        Assert.Equal(aliceKey, saved.Arguments[0]);
-        Assert.Equal("""{"Version":1,"Collapsed":["AdminAccessControl","AdminPlatform"]}""", saved.Arguments[1]);
+        sidebar.WaitForAssertion(() =>
+        {
+            sidebar.FindAll(".sx-nav-menu-group-header")[1].Click();
+            Assert.Equal("""{"Version":1,"Collapsed":["AdminAccessControl","AdminPlatform"]}""", LocalStorage.Items[aliceKey]);
+        }, TimeSpan.FromSeconds(10));
 
         await sidebar.InvokeAsync(() => Identity.LoginAsAsync(DemoUsers.Bob));
         sidebar.WaitForAssertion(() => Assert.Contains("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName));

@@ -119,7 +119,7 @@ public class AdminOverviewPage : LocalizedComponentBase
             builder.AddComponentParameter(9, "Value", model.UseDemoMode);
             builder.AddComponentParameter(10, "ValueChanged", EventCallback.Factory.Create<bool>(this, new Func<bool, Task>(model.HandleDemoModeToggle)));
             builder.AddComponentParameter(11, "Label", "Demo Mode");
-            builder.AddComponentParameter(12, "IsDisabled", "model.IsSwitchingMode");
+            builder.AddComponentParameter(12, "IsDisabled", model.IsSwitchingMode);
             builder.CloseComponent();
             builder.OpenComponent<SxButton>(13);
             builder.AddComponentParameter(14, "Appearance", ButtonAppearance.Subtle);
@@ -405,7 +405,7 @@ public class AdminOverviewPage : LocalizedComponentBase
                 if (loading)
                 {
                     stack.OpenComponent<SxProgressRing>(1);
-                    stack.AddComponentParameter(2, "Size", "ControlSize.Small");
+                    stack.AddComponentParameter(2, "Size", ControlSize.Small);
                     stack.CloseComponent();
                 }
                 else

@@ -134,9 +134,7 @@ public class AdminServersPage : LocalizedComponentBase, IDisposable
         {
             builder.OpenComponent<SxMessageBar>(12);
             builder.AddComponentParameter(13, "Intent", _statusIntent);
-            // The value is the string "true", not a bool. Changing its type would change the value
-            // the component receives.
-            builder.AddComponentParameter(14, "Dismissible", "true");
+            builder.AddComponentParameter(14, "Dismissible", true);
             builder.AddComponentParameter(15, "OnDismiss", EventCallback.Factory.Create(this, ClearStatus));
             builder.AddAttribute(16, "ChildContent", (RenderFragment)(bar => bar.AddContent(17, _statusMessage)));
             builder.CloseComponent();

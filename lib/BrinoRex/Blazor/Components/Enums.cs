@@ -25,7 +25,7 @@ public enum ControlSize
 
 public enum IconSize
 {
-    Size, Small, Large, XLarge, ExtraLarge, XXLarge
+    Size, Sm, Small, Large, XLarge, ExtraLarge, XXLarge, Size16, Size24, Size32, Size48
 }
 
 public enum SxIconSize
