@@ -3,6 +3,7 @@
 // clients and sessions. Only the paths the admin console's provider calls are served; every answer
 // is computed from this state and writes change it. Callers must be signed in with the admin role.
 using BrinoRex.Identity.Admin.Keycloak.Models;
+using BrinoRex.Identity.Builtin;
 
 namespace BrinoRex.StandIn;
 
@@ -33,7 +34,9 @@ public sealed class KeycloakRealm
             ("carol", "Carol", "Wu", true), ("dave", "Dave", "Zhang", true)
         })
         {
-            _users.Add(new User(NewId(), username, $"{username}@example.com", first, last, enabled, now - 86_400_000L * (_users.Count + 1)));
+            // The demo accounts keep their demo user ids, so the console's user pages find them.
+            var id = DemoUsers.GetAll().FirstOrDefault(user => user.UserId == $"demo-{username}")?.UserId ?? NewId();
+            _users.Add(new User(id, username, $"{username}@example.com", first, last, enabled, now - 86_400_000L * (_users.Count + 1)));
         }
 
         foreach (var (role, description, composite) in new[]

@@ -3,7 +3,6 @@ namespace BrinoRex.Admin.Pages.Admin;
 using Microsoft.JSInterop;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Presentation;
-using BrinoRex.Core.Logging;
 using BrinoRex.Identity;
 using BrinoRex.Identity.Admin;
 

@@ -73,7 +73,7 @@ public class AdminUserDetailPage : LocalizedComponentBase
                         __builder5.AddComponentParameter(26, "VerticalAlignment", VerticalAlignment.Center);
                         __builder5.AddAttribute(27, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder6) => {
                             __builder6.OpenComponent<SxProgressRing>(28);
-                            __builder6.AddComponentParameter(29, "Size", "ControlSize.Small");
+                            __builder6.AddComponentParameter(29, "Size", ControlSize.Small);
                             __builder6.CloseComponent();
                             __builder6.AddMarkupContent(30, "\n                                ");
                             __builder6.OpenComponent<SxTypography>(31);
@@ -166,7 +166,7 @@ public class AdminUserDetailPage : LocalizedComponentBase
                                 // IsActive drives both the colour and the text of this badge, so
                                 // the two always agree.
                                 __builder8.AddComponentParameter(84, "Appearance", model.User.IsActive ? BadgeAppearance.Success : BadgeAppearance.Danger);
-                                __builder8.AddComponentParameter(85, "Size", "ControlSize.Medium");
+                                __builder8.AddComponentParameter(85, "Size", ControlSize.Medium);
                                 __builder8.AddAttribute(86, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder9) => {
                                     __builder9.AddContent(87, model.User.IsActive ? "Active" : "Disabled");
                                 }));
@@ -388,7 +388,7 @@ public class AdminUserDetailPage : LocalizedComponentBase
                                             // brand colour. The comparison is ordinal and
                                             // case-sensitive, so "Admin" stays informative.
                                             __builder10.AddComponentParameter(233, "Appearance", role == "admin" ? BadgeAppearance.Brand : BadgeAppearance.Informative);
-                                            __builder10.AddComponentParameter(234, "Size", "ControlSize.Medium");
+                                            __builder10.AddComponentParameter(234, "Size", ControlSize.Medium);
                                             __builder10.AddAttribute(235, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder11) => {
                                                 __builder11.AddContent(236, role);
                                             }));
@@ -426,7 +426,7 @@ public class AdminUserDetailPage : LocalizedComponentBase
                                             {
                                                 __builder10.OpenComponent<SxBadge>(253);
                                                 __builder10.AddComponentParameter(254, "Appearance", BadgeAppearance.Filled);
-                                                __builder10.AddComponentParameter(255, "Size", "ControlSize.Medium");
+                                                __builder10.AddComponentParameter(255, "Size", ControlSize.Medium);
                                                 __builder10.AddAttribute(256, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder11) => {
                                                     __builder11.OpenComponent<SxIcon>(257);
                                                     __builder11.AddComponentParameter(258, "Name", "users");
@@ -680,19 +680,19 @@ public class AdminUserDetailPage : LocalizedComponentBase
                 __builder4.AddComponentParameter(398, "Gap", ControlSize.Medium);
                 __builder4.AddAttribute(399, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) => {
                     __builder5.OpenComponent<SxInput>(400);
-                    __builder5.AddComponentParameter(401, "Value", "model.EditDisplayName");
+                    __builder5.AddComponentParameter(401, "Value", model.EditDisplayName);
                     __builder5.AddComponentParameter(402, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, model.SetEditDisplayName));
                     __builder5.AddComponentParameter(403, "Label", "Display Name");
                     __builder5.CloseComponent();
                     __builder5.AddMarkupContent(404, "\n                            ");
                     __builder5.OpenComponent<SxInput>(405);
-                    __builder5.AddComponentParameter(406, "Value", "model.EditEmail");
+                    __builder5.AddComponentParameter(406, "Value", model.EditEmail);
                     __builder5.AddComponentParameter(407, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, model.SetEditEmail));
                     __builder5.AddComponentParameter(408, "Label", "Email");
                     __builder5.CloseComponent();
                     __builder5.AddMarkupContent(409, "\n                            ");
                     __builder5.OpenComponent<SxInput>(410);
-                    __builder5.AddComponentParameter(411, "Value", "model.EditAvatarUrl");
+                    __builder5.AddComponentParameter(411, "Value", model.EditAvatarUrl);
                     __builder5.AddComponentParameter(412, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, model.SetEditAvatarUrl));
                     __builder5.AddComponentParameter(413, "Label", "Avatar URL");
                     __builder5.CloseComponent();

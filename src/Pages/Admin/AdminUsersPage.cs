@@ -190,7 +190,7 @@ public class AdminUsersPage : LocalizedComponentBase
                 if (model.StatsLoading)
                 {
                     stack.OpenComponent<SxProgressRing>(4);
-                    stack.AddComponentParameter(5, "Size", "ControlSize.Small");
+                    stack.AddComponentParameter(5, "Size", ControlSize.Small);
                     stack.CloseComponent();
                 }
                 else

@@ -1,3 +1,7 @@
 namespace BrinoRex.Blazor.Components;
 
-public sealed record BreadcrumbItem(string Text, string? Href = null);
+public sealed class BreadcrumbItem
+{
+    public string Text { get; set; } = "";
+    public string? Href { get; set; }
+}
