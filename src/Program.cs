@@ -5,6 +5,7 @@ using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
 using BrinoRex.Identity;
+using BrinoRex.Identity.Admin;
 using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
 using BrinoRex.Blazor.Components.Identity.Setup;
@@ -29,6 +30,7 @@ builder.Services.AddScoped<IAdminProviderFactory, AdminProviderFactory>();
 builder.Services.AddScoped<IServerRegistry, ServerRegistry>();
 builder.Services.AddScoped<ServerConnectionTester>();
 builder.Services.AddScoped<IIdentitySetupService, IdentitySetupService>();
+builder.Services.AddScoped<ISharedProfileAdminService, InMemorySharedProfileAdminService>();
 builder.Services.AddBrinoRexAdminModuleUi();
 builder.Services.AddScoped<AdminAccessControlApiClient>();
 

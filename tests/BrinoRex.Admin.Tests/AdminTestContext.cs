@@ -5,6 +5,7 @@ using BrinoRex.Core;
 using BrinoRex.Core.Identity;
 using BrinoRex.Identity;
 using BrinoRex.Blazor.Components.Identity.Setup;
+using BrinoRex.Identity.Admin;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
@@ -42,6 +43,7 @@ public abstract class AdminTestContext : BunitContext
         Services.AddScoped<IServerRegistry, ServerRegistry>();
         Services.AddScoped<ServerConnectionTester>();
         Services.AddScoped<IIdentitySetupService, IdentitySetupService>();
+        Services.AddScoped<ISharedProfileAdminService, InMemorySharedProfileAdminService>();
         Services.AddBrinoRexAdminModuleUi();
         Services.AddScoped<AdminAccessControlApiClient>();
     }

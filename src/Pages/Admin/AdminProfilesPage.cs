@@ -167,7 +167,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                                         if (model.Loading)
                                         {
                                             __builder8.OpenComponent<SxProgressRing>(4);
-                                            __builder8.AddComponentParameter(5, "Size", "ControlSize.Small");
+                                            __builder8.AddComponentParameter(5, "Size", ControlSize.Small);
                                             __builder8.CloseComponent();
                                         }
                                         else
@@ -205,7 +205,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                                         if (model.Loading)
                                         {
                                             __builder8.OpenComponent<SxProgressRing>(4);
-                                            __builder8.AddComponentParameter(5, "Size", "ControlSize.Small");
+                                            __builder8.AddComponentParameter(5, "Size", ControlSize.Small);
                                             __builder8.CloseComponent();
                                         }
                                         else
@@ -247,7 +247,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                                         if (model.Loading)
                                         {
                                             __builder8.OpenComponent<SxProgressRing>(4);
-                                            __builder8.AddComponentParameter(5, "Size", "ControlSize.Small");
+                                            __builder8.AddComponentParameter(5, "Size", ControlSize.Small);
                                             __builder8.CloseComponent();
                                         }
                                         else
@@ -287,7 +287,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                                         if (model.Loading)
                                         {
                                             __builder8.OpenComponent<SxProgressRing>(4);
-                                            __builder8.AddComponentParameter(5, "Size", "ControlSize.Small");
+                                            __builder8.AddComponentParameter(5, "Size", ControlSize.Small);
                                             __builder8.CloseComponent();
                                         }
                                         else
@@ -335,7 +335,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                                         __builder8.CloseComponent();
                                         __builder8.AddMarkupContent(6, "\n                                            ");
                                         __builder8.OpenComponent<SxSearch>(7);
-                                        __builder8.AddComponentParameter(8, "Value", "model.SearchText");
+                                        __builder8.AddComponentParameter(8, "Value", model.SearchText);
                                         // The model receives each search change, and
                                         // FilteredProfiles is derived from the search text
                                         // together with the loaded list.
@@ -373,7 +373,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                                         __builder7.AddAttribute(4, "ChildContent", (RenderFragment)(__builder8 =>
                                         {
                                             __builder8.OpenComponent<SxProgressRing>(0);
-                                            __builder8.AddComponentParameter(1, "Size", "ControlSize.Small");
+                                            __builder8.AddComponentParameter(1, "Size", ControlSize.Small);
                                             __builder8.CloseComponent();
                                             __builder8.AddMarkupContent(2, "\n                                                ");
                                             __builder8.OpenComponent<SxTypography>(3);
@@ -393,7 +393,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                                         __builder7.AddComponentParameter(1, "Items", model.FilteredProfiles.AsQueryable());
                                         __builder7.AddComponentParameter(2, "ShowHover", true);
                                         __builder7.AddComponentParameter(3, "RowSize", DataGridRowSize.Medium);
-                                        __builder7.AddComponentParameter(4, "Sizing", "DataGridSizing.FillContainer");
+                                        __builder7.AddComponentParameter(4, "Sizing", DataGridSizing.FillContainer);
                                         // This shows whenever the filtered list is empty. That
                                         // covers both no profiles at all and a search that matches
                                         // nothing, and the message does not tell the two apart.
@@ -590,21 +590,21 @@ public class AdminProfilesPage : LocalizedComponentBase
                         __builder4.AddAttribute(3, "ChildContent", (RenderFragment)(__builder5 =>
                         {
                             __builder5.OpenComponent<SxInput>(0);
-                            __builder5.AddComponentParameter(1, "Value", "model.NewUserId");
+                            __builder5.AddComponentParameter(1, "Value", model.NewUserId);
                             __builder5.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetNewUserId));
                             __builder5.AddComponentParameter(3, "Label", "User ID");
                             __builder5.AddComponentParameter(4, "Placeholder", "user-uuid-here");
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(5, "\n                            ");
                             __builder5.OpenComponent<SxInput>(6);
-                            __builder5.AddComponentParameter(7, "Value", "model.NewDisplayName");
+                            __builder5.AddComponentParameter(7, "Value", model.NewDisplayName);
                             __builder5.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetNewDisplayName));
                             __builder5.AddComponentParameter(9, "Label", "Display Name");
                             __builder5.AddComponentParameter(10, "Placeholder", "John Doe");
                             __builder5.CloseComponent();
                             __builder5.AddMarkupContent(11, "\n                            ");
                             __builder5.OpenComponent<SxInput>(12);
-                            __builder5.AddComponentParameter(13, "Value", "model.NewAvatarUrl");
+                            __builder5.AddComponentParameter(13, "Value", model.NewAvatarUrl);
                             __builder5.AddComponentParameter(14, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetNewAvatarUrl));
                             __builder5.AddComponentParameter(15, "Label", "Avatar URL");
                             __builder5.AddComponentParameter(16, "Placeholder", "https://...");

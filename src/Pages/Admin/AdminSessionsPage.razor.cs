@@ -241,7 +241,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     if (model.StatsLoading)
                                     {
                                         __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(59);
-                                        __builder8.AddComponentParameter(60, "Size", "ControlSize.Small");
+                                        __builder8.AddComponentParameter(60, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                     }
                                     else
@@ -292,7 +292,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     if (model.StatsLoading)
                                     {
                                         __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(81);
-                                        __builder8.AddComponentParameter(82, "Size", "ControlSize.Small");
+                                        __builder8.AddComponentParameter(82, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                     }
                                     else
@@ -341,7 +341,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     if (model.StatsLoading)
                                     {
                                         __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(103);
-                                        __builder8.AddComponentParameter(104, "Size", "ControlSize.Small");
+                                        __builder8.AddComponentParameter(104, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                     }
                                     else
@@ -396,7 +396,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(130, "\n                                        ");
                                     __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxSearch>(131);
-                                    __builder8.AddComponentParameter(132, "Value", "model.SearchText");
+                                    __builder8.AddComponentParameter(132, "Value", model.SearchText);
                                     // Search input changes go through the model's SetSearchText.
                                     // Filtering is the model's job, and the grid reads
                                     // FilteredSessions.
@@ -470,7 +470,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     __builder7.AddAttribute(163, "ChildContent", (RenderFragment)((__builder8) =>
                                     {
                                         __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(164);
-                                        __builder8.AddComponentParameter(165, "Size", "ControlSize.Small");
+                                        __builder8.AddComponentParameter(165, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                         __builder8.AddMarkupContent(166, "\n                                            ");
                                         __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(167);
@@ -492,7 +492,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                                 __builder7.AddComponentParameter(171, "Items", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Linq.IQueryable<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>>(global::System.Linq.Queryable.AsQueryable(model.FilteredSessions)));
                                 __builder7.AddComponentParameter(172, "ShowHover", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
                                 __builder7.AddComponentParameter(173, "RowSize", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.DataGridRowSize>(global::BrinoRex.Blazor.Components.DataGridRowSize.Medium));
-                                __builder7.AddComponentParameter(174, "Sizing", "DataGridSizing.FillContainer");
+                                __builder7.AddComponentParameter(174, "Sizing", DataGridSizing.FillContainer);
                                 // Shown when FilteredSessions is empty, whether there are no
                                 // sessions at all or the search matched none.
                                 __builder7.AddAttribute(175, "EmptyContent", (RenderFragment)((__builder8) =>

@@ -187,7 +187,7 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
             builder.AddAttribute(47, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<SxProgressRing>(48);
-                stack.AddComponentParameter(49, "Size", "ControlSize.Small");
+                stack.AddComponentParameter(49, "Size", ControlSize.Small);
                 stack.CloseComponent();
 
                 stack.OpenComponent<SxTypography>(51);

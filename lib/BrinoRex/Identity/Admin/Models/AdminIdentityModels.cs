@@ -51,3 +51,6 @@ public sealed class ConnectionTestResult
 
     public static ConnectionTestResult Failed(string message) => new() { Success = false, Message = message };
 }
+
+/// <summary>A client registered on a server, with its secret when it has one (shown once).</summary>
+public sealed record BrinoRexClientProvisioningResult(string ClientId, string? ClientSecret);

@@ -41,6 +41,7 @@ public sealed class ClientRepresentation
     public bool BearerOnly { get; set; }
     public string Protocol { get; set; } = "openid-connect";
     public List<string> RedirectUris { get; set; } = [];
+    public string? Secret { get; set; }
 }
 
 public sealed class UserSessionRepresentation
