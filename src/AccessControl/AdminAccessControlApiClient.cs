@@ -136,6 +136,9 @@ public sealed class AdminAccessControlApiClient
     public Task<AccessInvitation> RevokeInvitationAsync(string invitationId, CancellationToken cancellationToken)
         => SendJsonAsync<AccessInvitation>(HttpMethod.Post, $"api/access-control/invitations/{Uri.EscapeDataString(invitationId)}/revoke", new { }, cancellationToken);
 
+    public Task<ConfigureAppAccessRequest> ConfigureAppAccessAsync(ConfigureAppAccessRequest request, CancellationToken cancellationToken)
+        => SendJsonAsync<ConfigureAppAccessRequest>(HttpMethod.Post, "api/access-control/app-access", request, cancellationToken);
+
     public Task<AccessDecision> SimulateAccessAsync(AccessPermissionRequest request, CancellationToken cancellationToken)
         => SendJsonAsync<AccessDecision>(HttpMethod.Post, "api/access-control/decisions/simulate", request, cancellationToken);
 

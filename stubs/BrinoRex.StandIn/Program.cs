@@ -5,11 +5,15 @@ using BrinoRex.StandIn;
 
 var builder = WebApplication.CreateBuilder(args);
 
+builder.Services.AddSingleton<AccessControlState>();
+builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
+
 var app = builder.Build();
 
 app.MapStaticAssets();
 app.MapGatewayDownloads();
 app.MapKeycloakStandIn();
+app.MapAccessControlStandIn();
 
 // API paths the stand-in does not serve answer 404, never the app's index.html.
 app.MapFallback("/api/{**path}", () => Results.NotFound());

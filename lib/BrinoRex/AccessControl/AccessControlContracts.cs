@@ -1,6 +1,6 @@
 namespace BrinoRex.AccessControl;
 
-public enum AccessControlUserStatus { Active, Suspended, Disabled, Deleted, Removed }
+public enum AccessControlUserStatus { Active, Suspended, Disabled, Deleted }
 
 public enum AccessControlScopeType { Global, Tenant, App, Resource }
 
@@ -130,7 +130,7 @@ public sealed record GrantRoleRequest(
     string RoleKey,
     AccessControlScopeType ScopeType,
     string? ScopeKey,
-    DateTimeOffset? ExpiresAt,
+    string? Condition,
     AccessBindingEffect Effect);
 
 public sealed record CreateInvitationRequest(
@@ -145,3 +145,13 @@ public sealed record CreateInvitationResult(AccessInvitation Invitation, string 
 public sealed record AcceptInvitationResult(ConsoleUser User, AccessInvitation Invitation);
 
 public sealed record CurrentAccessControlUserResult(ConsoleUser User, IReadOnlyList<EffectivePermission> Permissions);
+
+/// <summary>
+/// Whether an app resource may be used at all, and the features a person must hold for it.
+/// </summary>
+public sealed record ConfigureAppAccessRequest(
+    string ResourceType,
+    string ResourceId,
+    string? TargetName,
+    IReadOnlyList<string> RequiredFeatureKeys,
+    bool IsAllowed);

@@ -217,7 +217,8 @@ public class AdminAcceptInvitationPage : LocalizedComponentBase
             // the signed-in user's name.
             await AccessControl.AcceptInvitationAsync(
                 Token,
-                IdentityService.CurrentUser.DisplayName);
+                IdentityService.CurrentUser.DisplayName,
+                CancellationToken.None);
             _accepted = true;
         }
         catch (Exception ex) when (

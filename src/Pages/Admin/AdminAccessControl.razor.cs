@@ -55,6 +55,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     /// </summary>
     private void RenderPage(RenderTreeBuilder page, AdminAccessControlPageModel model)
     {
+        this.model = model;
         page.OpenComponent<SxPageHeader>(7);
         page.AddComponentParameter(8, "Title", (string)L["Admin.AccessControl.Title"]);
         page.AddComponentParameter(9, "Description", (string)L["Admin.AccessControl.Subtitle"]);
@@ -88,9 +89,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             body.AddAttribute(23, "class", "admin-access-control__loading");
             body.AddAttribute(24, CssScope);
             body.OpenComponent<SxProgressRing>(25);
-            // This parameter is passed as a string literal, unlike the ControlSize enum values
-            // used for Size elsewhere.
-            body.AddComponentParameter(26, "Size", "ControlSize.Small");
+            body.AddComponentParameter(26, "Size", ControlSize.Small);
             body.CloseComponent();
             body.AddMarkupContent(27, "\n                                    ");
             body.OpenComponent<SxTypography>(28);
@@ -101,6 +100,10 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         }
         else
         {
+            body.OpenComponent<AdminAccessControlRoleDialogs>(869);
+            body.AddComponentParameter(870, "Model", model);
+            body.AddComponentParameter(871, "Part", AdminAccessControlRoleDialogs.HeaderPart);
+            body.CloseComponent();
             // Error and success bars are independent, so both can show at once. A null or
             // whitespace-only message shows no bar.
             if (!string.IsNullOrWhiteSpace(model.ErrorMessage))

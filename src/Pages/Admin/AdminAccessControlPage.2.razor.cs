@@ -155,8 +155,15 @@ public partial class AdminAccessControlPage
             }
             else if (model.IsAppAccessView)
             {
-                // App access offers only role granting, with the same people-or-groups
-                // precondition as the roles view.
+                // App access offers role granting, with the same people-or-groups precondition
+                // as the roles view, and the app access rules.
+                builder.OpenComponent<SxButton>(1058);
+                builder.AddComponentParameter(1059, "Appearance", (object)ButtonAppearance.Secondary);
+                builder.AddComponentParameter(1060, "IconStart", (object)"briefcase");
+                builder.AddComponentParameter(1061, "Disabled", (object)(!model.CanManageAccessControl || model.IsMutating));
+                builder.AddComponentParameter(1062, "OnClick", (object)EventCallback.Factory.Create<MouseEventArgs>((object)this, (System.Action)model.OpenAppAccessDialog));
+                builder.AddAttribute(1063, "ChildContent", (RenderFragment)(builder2 => builder2.AddContent(1064, base.L["Admin.AccessControl.ConfigureAppAccess"])));
+                builder.CloseComponent();
                 builder.OpenComponent<SxButton>(1003);
                 builder.AddComponentParameter(1004, "Appearance", (object)ButtonAppearance.Secondary);
                 builder.AddComponentParameter(1005, "IconStart", (object)"key");

@@ -143,124 +143,8 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     {
         return builder =>
         {
-            Dialog(builder, 0, model.CreatePersonDialogOpen,
-                EventCallback.Factory.Create<bool>(this, open => model.CreatePersonDialogOpen = open),
-                L["Admin.AccessControl.CreatePerson"],
-                fields =>
-                {
-                    // The person needs both an external key and a display name. Email and metadata
-                    // are optional, and metadata is raw JSON text kept as typed.
-                    TextField(fields, 0, model.CreatePersonExternalKey, value => model.CreatePersonExternalKey = value, L["Admin.AccessControl.ExternalKey"], required: true);
-                    TextField(fields, 1, model.CreatePersonDisplayName, value => model.CreatePersonDisplayName = value, L["Admin.AccessControl.DisplayName"], required: true);
-                    TextField(fields, 2, model.CreatePersonEmail, value => model.CreatePersonEmail = value, L["Admin.AccessControl.Email"], inputType: InputType.Email);
-                    TextField(fields, 3, model.CreatePersonMetadataJson, value => model.CreatePersonMetadataJson = value, L["Admin.AccessControl.MetadataJson"], multiLine: true);
-                },
-                DialogActions(() => model.CreatePersonDialogOpen = false, model.CanCreatePerson, CreatePersonAsync, L["Admin.AccessControl.CreatePersonAction"]));
-
-            Dialog(builder, 1, model.CreateGroupDialogOpen,
-                EventCallback.Factory.Create<bool>(this, open => model.CreateGroupDialogOpen = open),
-                L["Admin.AccessControl.CreateGroup"],
-                fields =>
-                {
-                    // The code and name are required, while the description and metadata JSON are
-                    // optional.
-                    TextField(fields, 0, model.CreateGroupCode, value => model.CreateGroupCode = value, L["Admin.AccessControl.Code"], required: true);
-                    TextField(fields, 1, model.CreateGroupName, value => model.CreateGroupName = value, L["Admin.AccessControl.Name"], required: true);
-                    TextField(fields, 2, model.CreateGroupDescription, value => model.CreateGroupDescription = value, L["Admin.AccessControl.Description"]);
-                    TextField(fields, 3, model.CreateGroupMetadataJson, value => model.CreateGroupMetadataJson = value, L["Admin.AccessControl.MetadataJson"], multiLine: true);
-                },
-                DialogActions(() => model.CreateGroupDialogOpen = false, model.CanCreateGroup, CreateGroupAsync, L["Admin.AccessControl.CreateGroupAction"]));
-
-            Dialog(builder, 2, model.CreateRoleDialogOpen,
-                EventCallback.Factory.Create<bool>(this, open => model.CreateRoleDialogOpen = open),
-                L["Admin.AccessControl.CreateRole"],
-                fields =>
-                {
-                    TextField(fields, 0, model.CreateRoleKey, value => model.CreateRoleKey = value, L["Admin.AccessControl.RoleKey"], required: true);
-                    TextField(fields, 1, model.CreateRoleDisplayName, value => model.CreateRoleDisplayName = value, L["Admin.AccessControl.DisplayName"], required: true);
-                    TextField(fields, 2, model.CreateRoleDescription, value => model.CreateRoleDescription = value, L["Admin.AccessControl.Description"]);
-                },
-                DialogActions(() => model.CreateRoleDialogOpen = false, model.CanCreateRole, CreateRoleAsync, L["Admin.AccessControl.CreateRoleAction"]));
-
-            Dialog(builder, 3, model.BindRoleDialogOpen,
-                EventCallback.Factory.Create<bool>(this, open => { if (!open) ResetBindingForm(false); }),
-                L["Admin.AccessControl.AssignRole"],
-                fields => fields.AddContent(0, CreateBindingFormContent(model, false)),
-                DialogActions(() => ResetBindingForm(false), model.CanBindRole, BindRoleAsync, L["Admin.AccessControl.AssignRole"]));
-
-            Dialog(builder, 4, model.DenyRoleDialogOpen,
-                EventCallback.Factory.Create<bool>(this, open => { if (!open) ResetBindingForm(true); }),
-                L["Admin.AccessControl.DenyRole"],
-                fields => fields.AddContent(0, CreateBindingFormContent(model, true)),
-                DialogActions(() => ResetBindingForm(true), model.CanBindRole, DenyRoleAsync, L["Admin.AccessControl.DenyRole"]));
-
-            Dialog(builder, 5, model.CreateInvitationDialogOpen,
-                EventCallback.Factory.Create<bool>(this, open => model.CreateInvitationDialogOpen = open),
-                L["Admin.AccessControl.CreateInvitation"],
-                fields =>
-                {
-                    TextField(fields, 0, model.InvitationEmail, value => model.InvitationEmail = value, L["Admin.AccessControl.Email"], required: true, inputType: InputType.Email);
-
-                    fields.OpenComponent<SxSelect<AccessControlScopeType>>(1);
-                    fields.AddComponentParameter(2, "Variant", FormFieldVariant.Outlined);
-                    fields.AddComponentParameter(3, "Value", model.InvitationScopeType);
-                    fields.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<AccessControlScopeType>(this, value => model.InvitationScopeType = value));
-                    fields.AddComponentParameter(5, "Label", L["Admin.AccessControl.Scope"]);
-                    fields.AddComponentParameter(6, "FullWidth", true);
-                    fields.AddComponentParameter(7, "ChildContent", (RenderFragment)(options =>
-                    {
-                        // The scope options come from the model's list, so an empty list leaves
-                        // the select with no choices. The invitation kinds below are a fixed set
-                        // of four.
-                        foreach (var scopeType in model.AvailableScopeTypes)
-                        {
-                            SelectOption(options, 0, scopeType);
-                        }
-                    }));
-                    fields.CloseComponent();
-
-                    TextField(fields, 8, model.InvitationScopeKey, value => model.InvitationScopeKey = value, L["Admin.AccessControl.ScopeKey"]);
-
-                    fields.OpenComponent<SxSelect<AccessInvitationKind>>(9);
-                    fields.AddComponentParameter(10, "Variant", FormFieldVariant.Outlined);
-                    fields.AddComponentParameter(11, "Value", model.InvitationKind);
-                    fields.AddComponentParameter(12, "ValueChanged", EventCallback.Factory.Create<AccessInvitationKind>(this, value => model.InvitationKind = value));
-                    fields.AddComponentParameter(13, "Label", L["Admin.AccessControl.Kind"]);
-                    fields.AddComponentParameter(14, "FullWidth", true);
-                    fields.AddComponentParameter(15, "ChildContent", (RenderFragment)(options =>
-                    {
-                        SelectOption(options, 0, AccessInvitationKind.TeamMember);
-                        SelectOption(options, 1, AccessInvitationKind.SharedAccess);
-                        SelectOption(options, 2, AccessInvitationKind.PlatformAdmin);
-                        SelectOption(options, 3, AccessInvitationKind.WorkspaceMember);
-                    }));
-                    fields.CloseComponent();
-
-                    fields.OpenComponent<SxAutocomplete<RoleSummary>>(16);
-                    fields.AddComponentParameter(17, "Variant", FormFieldVariant.Outlined);
-                    fields.AddComponentParameter(18, "Margin", Margin.Dense);
-                    fields.AddComponentParameter(19, "Label", L["Admin.AccessControl.Role"]);
-                    fields.AddComponentParameter(20, "Value", model.SelectedInvitationRole);
-                    fields.AddComponentParameter(21, "ValueChanged", EventCallback.Factory.Create<RoleSummary>(this, value => model.SelectedInvitationRole = value));
-                    // SearchRoles is passed as a method group and is called with the typed text on
-                    // each search.
-                    fields.AddComponentParameter(22, "SearchFunc", new Func<string, Task<IEnumerable<RoleSummary>>>(model.SearchRoles));
-                    // A null role renders as an empty string. A system role gets a localized
-                    // suffix, e.g. "Owner" becomes "Owner (System)" when the "System" text is
-                    // "System".
-                    fields.AddComponentParameter(23, "ToStringFunc", new Func<RoleSummary?, string>(item => item is null ? string.Empty : $"{item.DisplayName}{(item.IsSystemRole ? $" ({L["Admin.AccessControl.System"]})" : string.Empty)}"));
-                    // At most 50 roles are shown from a search, whatever SearchRoles returns.
-                    fields.AddComponentParameter(24, "MaxItems", 50);
-                    // With this set to false, clearing the text keeps the chosen role in the model
-                    // instead of resetting it to null. There is also no clear button, so once a
-                    // role is picked it can only be replaced.
-                    fields.AddComponentParameter(25, "ResetValueOnEmptyText", false);
-                    fields.AddComponentParameter(26, "ShowClearButton", false);
-                    fields.AddComponentParameter(27, "StartIcon", "key");
-                    fields.AddComponentParameter(28, "HelperText", L["Admin.AccessControl.RoleHelp"]);
-                    fields.CloseComponent();
-                },
-                DialogActions(() => model.CreateInvitationDialogOpen = false, model.CanCreateInvitation, CreateInvitationAsync, L["Admin.AccessControl.CreateInvitationAction"]));
+            // The eight model dialogs come from the lo frame; the app-access dialog follows it.
+            builder.AddContent(0, new lo { model = model, djq = this }.BuildDialogs);
 
             Dialog(builder, 6, model.AppAccessDialogOpen,
                 EventCallback.Factory.Create<bool>(this, open => model.AppAccessDialogOpen = open),
@@ -471,7 +355,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     {
         AccessControlUserStatus.Active => BadgeAppearance.Success,
         AccessControlUserStatus.Suspended => BadgeAppearance.Warning,
-        AccessControlUserStatus.Removed => BadgeAppearance.Danger,
+        AccessControlUserStatus.Deleted => BadgeAppearance.Danger,
         _ => BadgeAppearance.Outline
     };
 
@@ -504,11 +388,11 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     /// <summary>
     /// Critical and High risks stand out. Low and any unlisted risk share the neutral Outline.
     /// </summary>
-    private static BadgeAppearance RiskBadge(AccessFeatureRisk risk) => risk switch
+    private static BadgeAppearance RiskBadge(AccessRiskLevel risk) => risk switch
     {
-        AccessFeatureRisk.Critical => BadgeAppearance.Danger,
-        AccessFeatureRisk.High => BadgeAppearance.Warning,
-        AccessFeatureRisk.Medium => BadgeAppearance.Info,
+        AccessRiskLevel.Critical => BadgeAppearance.Danger,
+        AccessRiskLevel.High => BadgeAppearance.Warning,
+        AccessRiskLevel.Medium => BadgeAppearance.Info,
         _ => BadgeAppearance.Outline
     };
 }

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.AccessControl;
@@ -10,32 +9,19 @@ using BrinoRex.Identity;
 
 namespace BrinoRex.Admin.Pages.Admin;
 
-[Route("/admin/access-control")]
-[Route("/admin/access-control/people")]
-[Route("/admin/access-control/groups")]
-[Route("/admin/access-control/roles")]
-[Route("/admin/access-control/invitations")]
-[Route("/admin/access-control/app-access")]
-[Route("/admin/access-control/features")]
 public partial class AdminAccessControlPage : LocalizedComponentBase
 {
-    [Inject]
-    private AdminAccessControlPageModel Model { get; set; } = null!;
-
-    protected async Task OnPeriodChange(AdminAccessControlTimePeriod value)
-    {
-        // The period must be stored before loading, because LoadAsync reads the selected period.
-        // Reversing these two lines would reload the old period.
-        Model.SetSelectedPeriod(value);
-        await Model.LoadAsync();
-    }
+    /// <summary>
+    /// The host's model: the same instance the sections and the dialog frame use.
+    /// </summary>
+    private AdminAccessControlPageModel Model => model;
 
     protected async Task RetryLoadAsync()
     {
         // Clearing first removes the previous error or status while the reload runs. If loading
         // fails again, LoadAsync can set a fresh status.
         Model.ClearStatus();
-        await Model.LoadAsync();
+        await Model.ReloadAsync();
     }
 
     private void RenderEditPersonFields(RenderTreeBuilder builder)

@@ -1,10 +1,8 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.DependencyInjection;
-using BrinoRex.Blazor;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Core;
-using BrinoRex.Core.Users;
 
 namespace BrinoRex.Admin.Pages.Admin;
 

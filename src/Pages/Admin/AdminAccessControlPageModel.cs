@@ -12,7 +12,7 @@ namespace BrinoRex.Admin.Pages.Admin;
     Name = "adminAccessControl"
 )]
 [SxAgentRoute("/admin/access-control", DisplayName = "Access Control")]
-public sealed class AdminAccessControlPageModel : SxPageModel
+public sealed partial class AdminAccessControlPageModel : SxPageModel
 {
     private const string PrincipalUser = "User";
     private const string PrincipalGroup = "Group";

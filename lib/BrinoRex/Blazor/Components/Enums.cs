@@ -155,3 +155,8 @@ public enum Margin
 {
     None, Dense, Normal
 }
+
+public enum StackAlign
+{
+    Start, Center, End, Stretch
+}
