@@ -26,6 +26,8 @@ public class ServersPageTests : AdminTestContext
 
         page.FindAll(".sx-admin-server-row button")[0].Click();
         page.WaitForAssertion(() => Assert.Contains("Connected", page.Find(".sx-admin-server-test").TextContent), TimeSpan.FromSeconds(10));
+        await WaitUntilAsync(() => storage.GetServersAsync().Result.Single().LastConnectedAt is not null);
+        page.WaitForAssertion(() => Assert.Equal(5, page.FindAll(".sx-admin-server-row button").Count));
 
         page.FindAll(".sx-admin-server-row button")[3].Click();
         page.FindAll(".sx-dialog input.sx-input")[0].Change("Renamed");
