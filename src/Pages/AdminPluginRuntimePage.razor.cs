@@ -87,7 +87,7 @@ public class AdminPluginRuntimePage : ComponentBase
             section.AddAttribute(11, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<SxProgressRing>(12);
-                stack.AddComponentParameter(13, "Size", "ControlSize.Small");
+                stack.AddComponentParameter(13, "Size", ControlSize.Small);
                 stack.CloseComponent();
 
                 stack.OpenComponent<SxTypography>(15);

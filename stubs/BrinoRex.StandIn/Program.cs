@@ -6,6 +6,8 @@ using BrinoRex.StandIn;
 var builder = WebApplication.CreateBuilder(args);
 
 builder.Services.AddSingleton<AccessControlState>();
+// The plugin directory (Plugins:Directory) starts as a copy of the sample plugins in Data/plugins.
+builder.Services.AddSingleton(services => new PluginHost(PluginDirectory(builder.Configuration["Plugins:Directory"], builder.Environment.ContentRootPath)));
 builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 
 var app = builder.Build();
@@ -14,11 +16,20 @@ app.MapStaticAssets();
 app.MapGatewayDownloads();
 app.MapKeycloakStandIn();
 app.MapAccessControlStandIn();
+app.MapPluginHostStandIn();
 
 // API paths the stand-in does not serve answer 404, never the app's index.html.
 app.MapFallback("/api/{**path}", () => Results.NotFound());
 app.MapFallbackToFile("index.html");
 
 app.Run();
+
+static string PluginDirectory(string? configured, string contentRoot)
+{
+    if (!string.IsNullOrWhiteSpace(configured)) return configured;
+    var directory = Path.Combine(Path.GetTempPath(), $"brinorex-standin-plugins-{Guid.NewGuid():N}");
+    PluginHost.CopyDirectory(Path.Combine(contentRoot, "Data", "plugins"), directory);
+    return directory;
+}
 
 public partial class Program;

@@ -1,5 +1,5 @@
 using System.Globalization;
-using System.Text.Json;
+using BrinoRex.Resources;
 
 namespace BrinoRex.Core;
 
@@ -20,17 +20,9 @@ public interface IBrinoRexLocalizer
 /// </summary>
 public sealed class BrinoRexLocalizer : IBrinoRexLocalizer
 {
-    private static readonly Lazy<IReadOnlyDictionary<string, string>> Texts = new(Load);
-
-    public string this[string key] => Texts.Value.TryGetValue(key, out var text) ? text : key;
+    public string this[string key] => BrinoRexTexts.English.TryGetValue(key, out var text) ? text : key;
 
     public string this[string key, params object[] args] => string.Format(CultureInfo.CurrentCulture, this[key], args);
 
     public event Action? Changed { add { } remove { } }
-
-    private static IReadOnlyDictionary<string, string> Load()
-    {
-        using var stream = typeof(BrinoRexLocalizer).Assembly.GetManifestResourceStream("BrinoRex.Resources.en.json")!;
-        return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
-    }
 }

@@ -1,9 +1,6 @@
 using BrinoRex.Admin.Plugins;
-using BrinoRex.App.Theme;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Components.Identity;
-using BrinoRex.Blazor.Components.Navigation;
-using BrinoRex.Blazor.Theme;
 using BrinoRex.Core.Identity;
 using BrinoRex.Resources;
 using Microsoft.AspNetCore.Components;
