@@ -1,6 +1,9 @@
 using BrinoRex.Admin;
 using BrinoRex.Admin.AccessControl;
 using BrinoRex.Admin.Modules;
+using BrinoRex.Admin.Services;
+using BrinoRex.App.Notifications;
+using BrinoRex.Core.Notifications;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
@@ -33,6 +36,8 @@ builder.Services.AddScoped<IIdentitySetupService, IdentitySetupService>();
 builder.Services.AddScoped<ISharedProfileAdminService, InMemorySharedProfileAdminService>();
 builder.Services.AddBrinoRexAdminModuleUi();
 builder.Services.AddScoped<AdminAccessControlApiClient>();
+builder.Services.AddScoped<IBrinoRexNotificationCenter, BrinoRexNotificationCenter>();
+builder.Services.AddScoped<IBrinoRexRemoteNotificationBridge, AdminRemoteNotificationInboxBridge>();
 
 var host = builder.Build();
 await host.Services.GetRequiredService<BuiltinIdentityService>().InitializeAsync();

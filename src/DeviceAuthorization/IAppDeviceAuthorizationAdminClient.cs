@@ -32,7 +32,7 @@ public interface IAppDeviceAuthorizationAdminClient
         bool includeInactive = true,
         CancellationToken cancellationToken = default);
 
-    Task<DeviceAuthorizationDeviceDto> RevokeDeviceAsync(
+    Task<DeviceAuthorizationDeviceDto?> RevokeDeviceAsync(
         string deviceId,
         string? reason = null,
         CancellationToken cancellationToken = default);

@@ -1,5 +1,8 @@
 using BrinoRex.Admin.AccessControl;
 using BrinoRex.Admin.Modules;
+using BrinoRex.Admin.Services;
+using BrinoRex.App.Notifications;
+using BrinoRex.Core.Notifications;
 using BrinoRex.Blazor.Services;
 using BrinoRex.Core;
 using BrinoRex.Core.Identity;
@@ -13,6 +16,7 @@ using BrinoRex.Identity.Builtin;
 using BrinoRex.Blazor.Presentation;
 using Bunit;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 
@@ -46,6 +50,13 @@ public abstract class AdminTestContext : BunitContext
         Services.AddScoped<ISharedProfileAdminService, InMemorySharedProfileAdminService>();
         Services.AddBrinoRexAdminModuleUi();
         Services.AddScoped<AdminAccessControlApiClient>();
+        Services.AddScoped<IBrinoRexNotificationCenter, BrinoRexNotificationCenter>();
+        Services.AddScoped<IBrinoRexRemoteNotificationBridge, AdminRemoteNotificationInboxBridge>();
+        Services.AddLogging();
+        Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Identity:DataServerApi"] = "http://127.0.0.1:5080/dataserver"
+        }).Build());
     }
 
     /// <summary>An HttpClient on the in-process stand-in, as the app's own is on its host.</summary>

@@ -183,7 +183,7 @@ public class AdminDeviceAuthorizationsPage : LocalizedComponentBase
         builder.AddComponentParameter(2, "Class", "device-auth-grid");
         builder.AddComponentParameter(3, "ShowHover", true);
         builder.AddComponentParameter(4, "RowSize", DataGridRowSize.Medium);
-        builder.AddComponentParameter(5, "Sizing", "DataGridSizing.FillContainer");
+        builder.AddComponentParameter(5, "Sizing", DataGridSizing.FillContainer);
         builder.AddAttribute(6, "ChildContent", (RenderFragment)(columns =>
         {
             AddTemplateColumn<DeviceAuthorizationAppListItemDto>(columns, 0, Text("Admin.DeviceAuthorizations.App"), "18rem", app => cell =>
@@ -453,7 +453,7 @@ public class AdminDeviceAuthorizationsPage : LocalizedComponentBase
         builder.AddComponentParameter(2, "Class", "device-auth-grid device-auth-grid--devices");
         builder.AddComponentParameter(3, "ShowHover", true);
         builder.AddComponentParameter(4, "RowSize", DataGridRowSize.Medium);
-        builder.AddComponentParameter(5, "Sizing", "DataGridSizing.FillContainer");
+        builder.AddComponentParameter(5, "Sizing", DataGridSizing.FillContainer);
         builder.AddAttribute(6, "ChildContent", (RenderFragment)(columns =>
         {
             // Devices without a display name show "-" so the column is never blank.
@@ -604,7 +604,7 @@ public class AdminDeviceAuthorizationsPage : LocalizedComponentBase
         builder.OpenComponent<SxProgressRing>(0);
         // Size is passed as the string "ControlSize.Small", not the enum value used by the other
         // helpers.
-        builder.AddComponentParameter(1, "Size", "ControlSize.Small");
+        builder.AddComponentParameter(1, "Size", ControlSize.Small);
         builder.CloseComponent();
         builder.CloseRegion();
     }
