@@ -57,13 +57,11 @@ public class SidebarTests : AdminTestContext
         LocalStorage.Items[aliceKey] = """{"Version":1,"Collapsed":["AdminPlatform"]}""";
         var sidebar = Render<AdminSidebar>();
 
-        sidebar.WaitForAssertion(() => Assert.DoesNotContain("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName));
+        sidebar.WaitForAssertion(() => Assert.Contains("/plugins/hello-reports", sidebar.Markup), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName);
 
-        sidebar.WaitForAssertion(() =>
-        {
-            sidebar.FindAll(".sx-nav-menu-group-header")[1].Click();
-            Assert.Equal("""{"Version":1,"Collapsed":["AdminAccessControl","AdminPlatform"]}""", LocalStorage.Items[aliceKey]);
-        }, TimeSpan.FromSeconds(10));
+        sidebar.FindAll(".sx-nav-menu-group-header")[1].Click();
+        Assert.Equal("""{"Version":1,"Collapsed":["AdminAccessControl","AdminPlatform"]}""", LocalStorage.Items[aliceKey]);
 
         await sidebar.InvokeAsync(() => Identity.LoginAsAsync(DemoUsers.Bob));
         sidebar.WaitForAssertion(() => Assert.Contains("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName));
@@ -73,7 +71,11 @@ public class SidebarTests : AdminTestContext
     public void SidebarFilterNarrowsLinks()
     {
         var sidebar = Render<AdminSidebar>();
-        sidebar.Find(".sx-nav-menu-filter").Input("sessions");
-        Assert.Equal(["Sessions"], sidebar.FindAll(".sx-nav-menu-item-link").Select(link => link.TextContent.Trim()));
+        sidebar.WaitForAssertion(() => Assert.Contains("/plugins/hello-reports", sidebar.Markup), TimeSpan.FromSeconds(10));
+        sidebar.WaitForAssertion(() =>
+        {
+            sidebar.Find(".sx-nav-menu-filter").Input("sessions");
+            Assert.Equal(["Sessions"], sidebar.FindAll(".sx-nav-menu-item-link").Select(link => link.TextContent.Trim()));
+        }, TimeSpan.FromSeconds(10));
     }
 }
