@@ -34,6 +34,7 @@ builder.Services.AddScoped<IServerRegistry, ServerRegistry>();
 builder.Services.AddScoped<ServerConnectionTester>();
 builder.Services.AddScoped<IIdentitySetupService, IdentitySetupService>();
 builder.Services.AddScoped<ISharedProfileAdminService, InMemorySharedProfileAdminService>();
+builder.Services.AddScoped<IDataServerAdminService, DataServerAdminService>();
 builder.Services.AddBrinoRexAdminModuleUi();
 builder.Services.AddScoped<AdminAccessControlApiClient>();
 builder.Services.AddScoped<IBrinoRexNotificationCenter, BrinoRexNotificationCenter>();

@@ -97,6 +97,12 @@ public sealed class AccessControlState
             .SelectMany(binding => _permissions.Where(p => p.RoleKey == binding.RoleKey).Select(p => new EffectivePermission(p.FeatureKey, p.Action, binding.Effect)))
             .Distinct()];
 
+    /// <summary>True for a console person whose status is Active.</summary>
+    public bool IsActivePerson(string userId)
+    {
+        lock (_gate) return _users.Any(u => u.Id == userId && u.Status == AccessControlUserStatus.Active);
+    }
+
     private bool CanManage(string userId)
     {
         var permissions = EffectivePermissionsOf(userId);

@@ -8,6 +8,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton<AccessControlState>();
 builder.Services.AddSingleton<DeviceAuthorizationState>();
 builder.Services.AddSingleton<InboxState>();
+builder.Services.AddSingleton<DataState>();
 // The plugin directory (Plugins:Directory) starts as a copy of the sample plugins in Data/plugins.
 builder.Services.AddSingleton(services => new PluginHost(PluginDirectory(builder.Configuration["Plugins:Directory"], builder.Environment.ContentRootPath)));
 builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
@@ -21,6 +22,8 @@ app.MapAccessControlStandIn();
 app.MapPluginHostStandIn();
 app.Services.GetRequiredService<DeviceAuthorizationState>().Map(app.MapGroup("/dataserver/m/device-authorizations/admin"));
 app.Services.GetRequiredService<InboxState>().Map(app);
+app.Services.GetRequiredService<DataState>().Map(app);
+app.MapSharedProfilesStandIn();
 
 // API paths the stand-in does not serve answer 404, never the app's index.html.
 app.MapFallback("/api/{**path}", () => Results.NotFound());

@@ -48,6 +48,7 @@ public abstract class AdminTestContext : BunitContext
         Services.AddScoped<ServerConnectionTester>();
         Services.AddScoped<IIdentitySetupService, IdentitySetupService>();
         Services.AddScoped<ISharedProfileAdminService, InMemorySharedProfileAdminService>();
+        Services.AddScoped<IDataServerAdminService, DataServerAdminService>();
         Services.AddBrinoRexAdminModuleUi();
         Services.AddScoped<AdminAccessControlApiClient>();
         Services.AddScoped<IBrinoRexNotificationCenter, BrinoRexNotificationCenter>();

@@ -10,6 +10,8 @@ public sealed class LocalStorageJSRuntime : IJSRuntime
 {
     public Dictionary<string, string> Items { get; } = [];
 
+    public List<(string Identifier, object?[] Arguments)> Calls { get; } = [];
+
     public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args)
         => InvokeAsync<TValue>(identifier, CancellationToken.None, args);
 
@@ -26,6 +28,9 @@ public sealed class LocalStorageJSRuntime : IJSRuntime
                 break;
             case "localStorage.removeItem":
                 Items.Remove((string)args![0]!);
+                break;
+            default:
+                Calls.Add((identifier, args ?? []));
                 break;
         }
 

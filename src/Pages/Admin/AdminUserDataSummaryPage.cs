@@ -195,8 +195,8 @@ public class AdminUserDataSummaryPage : LocalizedComponentBase
             // server URL is resolved.
             _server = servers.FirstOrDefault(s => s.Id == ServerId);
 
-            // Direct servers pass their BaseUrl as the second argument and Composite servers as
-            // the first; a missing server or any other type yields null, which skips the summary
+            // Unified servers pass their BaseUrl as the second argument and data servers as the
+            // first; a missing server or any other type yields null, which skips the summary
             // request so the page shows no summary instead of failing.
             var dataServerBaseUrl = GetEffectiveDataServerBaseUrl();
             if (!string.IsNullOrWhiteSpace(dataServerBaseUrl))
@@ -243,8 +243,8 @@ public class AdminUserDataSummaryPage : LocalizedComponentBase
     {
         return _server?.Type switch
         {
-            ServerType.Direct => AdminServerEndpointResolver.ResolveDataServerUrl(null, _server.BaseUrl),
-            ServerType.Composite => AdminServerEndpointResolver.ResolveDataServerUrl(_server.BaseUrl, null),
+            ServerType.UnifiedServer => AdminServerEndpointResolver.ResolveDataServerUrl(null, _server.BaseUrl),
+            ServerType.DataServer => AdminServerEndpointResolver.ResolveDataServerUrl(_server.BaseUrl, null),
             _ => null
         };
     }
