@@ -1,16 +1,4 @@
-using BrinoRex.Admin.AccessControl;
-using BrinoRex.Admin.Modules;
-using BrinoRex.Admin.Services;
-using BrinoRex.App.Notifications;
-using BrinoRex.Core.Notifications;
-using BrinoRex.Blazor.Services;
-using BrinoRex.Core;
-using BrinoRex.Core.Identity;
-using BrinoRex.Identity;
-using BrinoRex.Blazor.Components.Identity.Setup;
-using BrinoRex.Identity.Admin;
 using BrinoRex.Identity.Admin.Models;
-using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
 using BrinoRex.Identity.Builtin;
 using BrinoRex.Blazor.Presentation;
@@ -35,24 +23,7 @@ public abstract class AdminTestContext : BunitContext
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddSingleton<IJSRuntime>(LocalStorage);
         Services.AddScoped(_ => StandInClient());
-        Services.AddSingleton<IBrinoRexLocalizer, BrinoRexLocalizer>();
-        Services.AddSingleton<IThemeState, ThemeState>();
-        Services.AddSingleton<ISxToastService, SxToastService>();
-        Services.AddScoped<BuiltinIdentityService>();
-        Services.AddScoped<IIdentityService>(sp => sp.GetRequiredService<BuiltinIdentityService>());
-        Services.AddScoped<ICurrentUser>(sp => sp.GetRequiredService<BuiltinIdentityService>());
-        Services.AddScoped<IAdminConfigStorage, LocalStorageAdminConfigStorage>();
-        Services.AddScoped<AdminContextService>();
-        Services.AddScoped<IAdminProviderFactory, AdminProviderFactory>();
-        Services.AddScoped<IServerRegistry, ServerRegistry>();
-        Services.AddScoped<ServerConnectionTester>();
-        Services.AddScoped<IIdentitySetupService, IdentitySetupService>();
-        Services.AddScoped<ISharedProfileAdminService, InMemorySharedProfileAdminService>();
-        Services.AddScoped<IDataServerAdminService, DataServerAdminService>();
-        Services.AddBrinoRexAdminModuleUi();
-        Services.AddScoped<AdminAccessControlApiClient>();
-        Services.AddScoped<IBrinoRexNotificationCenter, BrinoRexNotificationCenter>();
-        Services.AddScoped<IBrinoRexRemoteNotificationBridge, AdminRemoteNotificationInboxBridge>();
+        Services.AddBrinoRexAdminConsole();
         Services.AddLogging();
         Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
