@@ -1,4 +1,5 @@
 using BrinoRex.AccessControl;
+using BrinoRex.Admin.Modules;
 
 namespace BrinoRex.Admin.Layout;
 
@@ -18,9 +19,5 @@ public partial class AdminSidebar
     }
 
     private static bool MatchesPolicy(EffectivePermission permission, string policy)
-    {
-        var granted = AccessFeatureCatalog.NormalizeFeatureKey(permission.FeatureKey);
-        var required = AccessFeatureCatalog.NormalizeFeatureKey(policy);
-        return granted == required || required.StartsWith(granted + ".", StringComparison.Ordinal);
-    }
+        => AdminModuleUiCatalog.FeatureMatches(permission.FeatureKey, policy);
 }

@@ -108,7 +108,7 @@ using System.Reflection;
         return FeatureMatches(permission.FeatureKey, required.FeatureKey) &&
                ActionCovers(permission.Action, required.Action);
     }
-     private static bool FeatureMatches(string grantedFeatureKey, string requiredFeatureKey)
+     internal static bool FeatureMatches(string grantedFeatureKey, string requiredFeatureKey)
     {
         var granted = AccessFeatureCatalog.NormalizeFeatureKey(grantedFeatureKey);
         var required = AccessFeatureCatalog.NormalizeFeatureKey(requiredFeatureKey);

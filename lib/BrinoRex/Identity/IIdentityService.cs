@@ -14,3 +14,17 @@ public interface IIdentityService
 
     Task LogoutAsync(string? returnUrl = null);
 }
+
+public static class IdentityServiceExtensions
+{
+    /// <summary>Adds the signed-in user's access token to <paramref name="request"/> as a bearer token, when there is one.</summary>
+    public static async Task AddBearerTokenAsync(this IIdentityService identityService, HttpRequestMessage request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var token = await identityService.GetAccessTokenAsync();
+        if (!string.IsNullOrWhiteSpace(token))
+        {
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        }
+    }
+}

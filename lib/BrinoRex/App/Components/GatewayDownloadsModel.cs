@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using BrinoRex.Blazor.Presentation;
 using BrinoRex.Identity;
@@ -35,11 +34,7 @@ public sealed class GatewayDownloadsModel : SxPageModel
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, "api/gateway/downloads");
-            var token = await _identityService.GetAccessTokenAsync();
-            if (!string.IsNullOrWhiteSpace(token))
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            }
+            await _identityService.AddBearerTokenAsync(request);
 
             using var response = await _httpClient.SendAsync(request, cancellationToken);
             response.EnsureSuccessStatusCode();

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BrinoRex.Identity.Admin.Keycloak.Models;
@@ -168,11 +167,7 @@ public sealed class KeycloakAdminProvider : IAdminProvider
             request.Content = JsonContent.Create(body, options: JsonOptions);
         }
 
-        var token = await _identityService.GetAccessTokenAsync();
-        if (!string.IsNullOrWhiteSpace(token))
-        {
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        }
+        await _identityService.AddBearerTokenAsync(request);
 
         var response = await _httpClient.SendAsync(request);
         if (!response.IsSuccessStatusCode)

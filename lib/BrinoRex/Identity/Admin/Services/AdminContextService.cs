@@ -34,14 +34,11 @@ public sealed class AdminContextService
     {
         Servers = await _configStorage.GetServersAsync();
         var current = Servers.FirstOrDefault(server => server.Id == CurrentServer?.Id) ?? Servers.FirstOrDefault(server => server.IsDefault) ?? Servers.FirstOrDefault();
-        if (current?.Id != CurrentServer?.Id)
+        var changed = current?.Id != CurrentServer?.Id;
+        CurrentServer = current;
+        if (changed)
         {
-            CurrentServer = current;
             ContextChanged?.Invoke();
-        }
-        else
-        {
-            CurrentServer = current;
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BrinoRex.Identity.Admin.Models;
@@ -164,11 +163,7 @@ public sealed class DataServerAdminService : IDataServerAdminService
             request.Content = JsonContent.Create(body, options: JsonOptions);
         }
 
-        var token = await _identityService.GetAccessTokenAsync();
-        if (!string.IsNullOrWhiteSpace(token))
-        {
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        }
+        await _identityService.AddBearerTokenAsync(request);
 
         return request;
     }
