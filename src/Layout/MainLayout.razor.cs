@@ -21,6 +21,8 @@ public class MainLayout : LayoutComponentBase
 
     [Inject] private AdminModuleUiCatalog ModuleCatalog { get; set; } = default!;
 
+    private readonly SxNavMenuContext _navMenuContext = new() { OwnerFilters = true };
+
     /// <summary>
     /// Fragments are built innermost first because each one captures the fragment it wraps.
     /// Sequence numbers are unique across this whole class, fragments included, and must stay fixed
@@ -32,7 +34,14 @@ public class MainLayout : LayoutComponentBase
         {
             navBuilder.OpenComponent<AdminSidebar>(32);
             navBuilder.CloseComponent();
-            navBuilder.OpenComponent<NavMenu>(14);
+            // The gallery menu and its SxNavMenu share one filter context; the admin sidebar keeps its own.
+            navBuilder.OpenComponent<CascadingValue<SxNavMenuContext>>(40);
+            navBuilder.AddComponentParameter(41, "Value", _navMenuContext);
+            navBuilder.AddComponentParameter(42, "ChildContent", (RenderFragment)(menuBuilder =>
+            {
+                menuBuilder.OpenComponent<NavMenu>(14);
+                menuBuilder.CloseComponent();
+            }));
             navBuilder.CloseComponent();
         };
 

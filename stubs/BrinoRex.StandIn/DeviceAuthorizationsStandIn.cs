@@ -24,11 +24,11 @@ public sealed class DeviceAuthorizationState
         Device("dev-2", DemoUsers.Alice.UserId, "workdesk", "standard", "Alice's phone", "ios", "mobile", now.AddDays(-5));
         Device("dev-3", DemoUsers.Bob.UserId, "workdesk", "premium", "Bob's workstation", "linux", "desktop", now.AddDays(-40));
         Device("dev-4", DemoUsers.Bob.UserId, "helpdesk", "standard", "Bob's tablet", "android", "mobile", now.AddDays(-3));
-        _devices[^1] = _devices[^1] with { Status = "revoked", CountsTowardLimit = false, DisabledUtc = now.AddDays(-1), DisabledReason = "Lost device" };
+        _devices[^1] = _devices[^1] with { Status = "Revoked", CountsTowardLimit = false, DisabledUtc = now.AddDays(-1), DisabledReason = "Lost device" };
     }
 
     private void Device(string id, string user, string app, string scope, string name, string platform, string kind, DateTimeOffset activated)
-        => _devices.Add(new DeviceAuthorizationDeviceDto(id, user, app, scope, name, platform, kind, "", "1.0.0", "stable", "active", true, false, true,
+        => _devices.Add(new DeviceAuthorizationDeviceDto(id, user, app, scope, name, platform, kind, "", "1.0.0", "stable", "Active", true, false, true,
             activated, DateTimeOffset.UtcNow.AddHours(-2), null, "", DateTimeOffset.UtcNow.AddDays(30)));
 
     private DeviceAuthorizationPolicyDto? Policy(string appKey, string? scope)
@@ -45,7 +45,7 @@ public sealed class DeviceAuthorizationState
         {
             var devices = _devices.Where(d => d.AppKey == p.AppKey && d.EntitlementScope == p.EntitlementScope).ToList();
             return new DeviceAuthorizationAppSummaryDto(p.AppKey, p.EntitlementScope, p.DisplayName, p.Enabled, p.MaxActiveDevices, p.CountWebDevices,
-                devices.Count(d => d.Status == "active"), devices.Count, p.UpdatedAt);
+                devices.Count(d => d.Status == "Active"), devices.Count, p.UpdatedAt);
         }).ToList())));
         api.MapGet("/apps/{appKey}/policy", (string appKey, string? entitlementScope) => Locked(() =>
             Policy(appKey, entitlementScope) is { } policy ? Results.Ok(policy) : Results.NotFound()));
@@ -72,7 +72,7 @@ public sealed class DeviceAuthorizationState
             .Where(d => string.IsNullOrWhiteSpace(userId) || d.UserId == userId)
             .Where(d => string.IsNullOrWhiteSpace(appKey) || d.AppKey == appKey)
             .Where(d => string.IsNullOrWhiteSpace(entitlementScope) || d.EntitlementScope == entitlementScope)
-            .Where(d => includeInactive != false || d.Status == "active")
+            .Where(d => includeInactive != false || d.Status == "Active")
             .OrderByDescending(d => d.LastSeenUtc)
             .ToList())));
         api.MapPost("/devices/{id}/revoke", (string id, DeviceRevokeRequestDto request) => Locked(() =>
@@ -81,7 +81,7 @@ public sealed class DeviceAuthorizationState
             if (index < 0) return Results.NotFound();
             _devices[index] = _devices[index] with
             {
-                Status = "revoked", CountsTowardLimit = false, CanDeactivate = false, DisabledUtc = DateTimeOffset.UtcNow, DisabledReason = request.Reason ?? ""
+                Status = "Revoked", CountsTowardLimit = false, CanDeactivate = false, DisabledUtc = DateTimeOffset.UtcNow, DisabledReason = request.Reason ?? ""
             };
             return Results.Ok(_devices[index]);
         }));

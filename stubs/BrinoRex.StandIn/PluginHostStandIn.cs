@@ -207,7 +207,7 @@ public sealed class PluginHost
         {
             ZipFile.ExtractToDirectory(package, unpacked);
         }
-        catch (InvalidDataException exception)
+        catch (Exception exception) when (exception is InvalidDataException or ArgumentOutOfRangeException)
         {
             return Result("invalid", [$"The package is not a valid .nplug archive: {exception.Message}"]);
         }

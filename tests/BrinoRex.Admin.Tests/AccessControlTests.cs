@@ -267,6 +267,37 @@ public class AccessControlTests : AdminTestContext
     }
 
     [Fact]
+    public async Task MovingBetweenViewsDrawsTheNewView()
+    {
+        await Identity.LoginAsAsync(DemoUsers.Admin);
+        var navigation = Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("/admin/access-control");
+        var page = Render<AdminAccessControlPage>();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".admin-access-control__summary")), TimeSpan.FromSeconds(10));
+
+        navigation.NavigateTo("/admin/access-control/roles");
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".admin-access-control__summary")));
+    }
+
+    [Fact]
+    public async Task PermissionMatrixTicksTheFeaturesOwnActions()
+    {
+        var model = await ManagerModelAsync();
+        var key = Unique("matrix");
+        model.PrepareCreateRoleDialog();
+        model.SetNewRoleKey(key);
+        model.SetConfigureRolePermissionsAfterCreate(true);
+        await model.UpsertRoleAsync();
+        var dialog = Render<AdminAccessControlRoleDialogs>(parameters => parameters.Add(p => p.Model, model).Add(p => p.Part, AdminAccessControlRoleDialogs.PermissionsBodyPart));
+
+        var servers = dialog.FindAll(".sx-access-control__permission-matrix-row").Single(row => row.InnerHtml.Contains("title=\"admin.servers\""));
+        Assert.Equal(["Read", "Write"], servers.QuerySelectorAll("input[type=checkbox]").Select(box => box.GetAttribute("value")));
+        servers.QuerySelectorAll("input[value=Write]").Single().Change(true);
+        Assert.True(model.HasStandardRolePermissionDraft("admin.servers", AccessAction.Write));
+        await model.DeleteRoleAsync(key);
+    }
+
+    [Fact]
     public void RouteTableHoldsEachAccessControlRouteOnce()
     {
         var routes = typeof(AdminApp).Assembly.GetTypes()

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using BrinoRex.AccessControl;
+using BrinoRex.Blazor.Components.Admin;
 using BrinoRex.Admin.AccessControl;
 using BrinoRex.Admin.Pages.Admin;
 using BrinoRex.Identity.Admin.Models;
@@ -105,6 +106,46 @@ public class DataBrowserTests : AdminTestContext
         Assert.True(model.ConnectionResult!.Success);
         Assert.Equal(2, model.DataServerOverview!.NamespaceCount);
         Assert.True(model.DataServerOverview.ManagedTableCount >= 2);
+    }
+
+    [Fact]
+    public async Task ATableOpenedFromItsAddressShowsItsRowsWithoutAClick()
+    {
+        await SignedInDataServerAsync();
+        var page = Render<AdminDataBrowserPage>(parameters => parameters.Add(p => p.ServerId, "ds").Add(p => p.Namespace, "crm").Add(p => p.Table, "contacts"));
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".admin-data-row")), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task ServerDetailsOpenNamespaceListsATableCreatedAfterItOpened()
+    {
+        await SignedInDataServerAsync();
+        var page = Render<AdminServerDetailPage>(parameters => parameters.Add(p => p.ServerId, "ds"));
+        page.WaitForAssertion(() => Assert.Contains("crm (", page.Markup), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.FindAll("details").Single(details => details.TextContent.Contains("crm (")).TriggerEvent("ontoggle", EventArgs.Empty));
+        page.WaitForAssertion(() => Assert.Contains("Contacts", page.Find(".admin-server-table").ParentElement!.TextContent), TimeSpan.FromSeconds(10));
+
+        var service = Services.GetRequiredService<IDataServerAdminService>();
+        await service.UpsertManagedTableAsync("http://127.0.0.1:5080/dataserver", new ManagedTableUpsertRequest("crm", "leads", "user", "Leads", null, "last_write_wins", true, true, null, [], null, false, null, "off",
+            [new ColumnDefinitionInfo("title", "string")]));
+        try
+        {
+            await page.InvokeAsync(() => page.FindAll("button").Single(button => button.TextContent.Contains("Refresh")).Click());
+            page.WaitForAssertion(() => Assert.Contains("Leads", page.Markup), TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            await service.DeleteManagedTableAsync("http://127.0.0.1:5080/dataserver", "crm", "leads");
+        }
+    }
+
+    [Fact]
+    public void TheTableEditorKeepsANewTablesFieldsAfterARefusal()
+    {
+        var editor = Render<SxManagedTableEditor>(parameters => parameters.Add(p => p.Open, true).Add(p => p.IsNew, true).Add(p => p.DefaultNamespace, "crm"));
+        editor.FindAll("input").First(input => input.GetAttribute("value") == "crm").Change("sales");
+        editor.Render(parameters => parameters.Add(p => p.Error, "The row limit must be a whole number."));
+        Assert.Contains(editor.FindAll("input"), input => input.GetAttribute("value") == "sales");
     }
 
     [Fact]

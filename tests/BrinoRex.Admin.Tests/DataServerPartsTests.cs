@@ -41,10 +41,13 @@ public class DataServerPartsTests : AdminTestContext
         Assert.Equal(3, (await client.GetPolicyAsync("helpdesk", "standard")).MaxActiveDevices);
 
         await model.SelectAppAsync("workdesk", "standard");
-        var device = model.Devices.First(d => d.Status == "active");
+        var active = model.ActiveDeviceCount;
+        Assert.True(active > 0);
+        var device = model.Devices.First(d => d.Status == "Active");
         await model.RevokeDeviceAsync(device.Id, "Stolen");
         var revoked = model.Devices.Single(d => d.Id == device.Id);
-        Assert.Equal(("revoked", "Stolen"), (revoked.Status, revoked.DisabledReason));
+        Assert.Equal(("Revoked", "Stolen"), (revoked.Status, revoked.DisabledReason));
+        Assert.Equal(active - 1, model.ActiveDeviceCount);
         Assert.Null(model.Error);
     }
 

@@ -100,6 +100,15 @@ public class PluginTests : AdminTestContext
     }
 
     [Fact]
+    public async Task APackageTooShortForAZipIsRefusedAsNotAnArchive()
+    {
+        var model = await PageModelAsync();
+        await model.InstallPackageAsync(new MemoryStream("not a zip"u8.ToArray()), "short.nplug");
+        Assert.False(model.LastInstallResult!.Succeeded);
+        Assert.Contains("not a valid .nplug archive", model.Error);
+    }
+
+    [Fact]
     public void RuntimePageShowsThePluginSummary()
     {
         var page = Render<AdminPluginRuntimePage>(parameters => parameters.Add(p => p.PluginSlug, "hello-reports"));

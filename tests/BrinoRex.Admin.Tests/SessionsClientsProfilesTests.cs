@@ -75,6 +75,14 @@ public class SessionsClientsProfilesTests : AdminTestContext
     }
 
     [Fact]
+    public async Task ClientsPageDrawsItsStatsWhileTheyLoad()
+    {
+        await SignInWithKeycloakAsync();
+        var page = Render<AdminClientsPage>();
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".sx-admin-client-row").Count), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task ProfilesModelCreatesPatchesAndDeletesThroughTheService()
     {
         var service = Services.GetRequiredService<ISharedProfileAdminService>();

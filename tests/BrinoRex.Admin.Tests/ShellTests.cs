@@ -33,6 +33,17 @@ public class ShellTests : AdminTestContext
     }
 
     [Fact]
+    public void LayoutsGalleryMenuFiltersOnSubtitlesAndOpensCollapsedGroups()
+    {
+        var layout = Render<MainLayout>();
+        layout.Find(".sx-workbench-nav .sx-nav-menu-filter").Input("按钮");
+        Assert.Contains(layout.FindAll(".sx-workbench-nav .sx-nav-menu-item-link"), link => link.TextContent.Contains("SxLoginButton"));
+
+        layout.Find(".sx-workbench-nav .sx-nav-menu-filter").Input("grid");
+        Assert.Contains(layout.FindAll(".sx-workbench-nav a"), link => link.GetAttribute("href")?.Contains("SxDataGrid") == true);
+    }
+
+    [Fact]
     public void NavMenuSwitchesBetweenGroupedAndAlphabeticalLists()
     {
         var menu = Render<NavMenu>();

@@ -14,6 +14,27 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     private AdminAccessControlPageModel CreateModel(IServiceProvider services) =>
         ActivatorUtilities.CreateInstance<AdminAccessControlPageModel>(services);
 
+    [Inject] private NavigationManager Navigation { get; set; } = default!;
+
+    /// <summary>The routes share this page, so a move between its views draws the new view.</summary>
+    protected override void OnInitialized()
+    {
+        base.OnInitialized();
+        Navigation.LocationChanged += OnLocationChanged;
+    }
+
+    private void OnLocationChanged(object? sender, Microsoft.AspNetCore.Components.Routing.LocationChangedEventArgs args) => InvokeAsync(StateHasChanged);
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            Navigation.LocationChanged -= OnLocationChanged;
+        }
+
+        base.Dispose(disposing);
+    }
+
     /// <summary>
     /// Builds the row in a fixed order: overview, people, groups, roles, features, app-access,
     /// invitations. Each button's view key must equal the value the model reports as CurrentView

@@ -221,7 +221,7 @@ public class AdminClientsPage : LocalizedComponentBase
                 if (loading)
                 {
                     statBuilder.OpenComponent<SxProgressRing>(4);
-                    statBuilder.AddComponentParameter(5, nameof(SxProgressRing.Size), "ControlSize.Small");
+                    statBuilder.AddComponentParameter(5, nameof(SxProgressRing.Size), ControlSize.Small);
                     statBuilder.CloseComponent();
                 }
                 else

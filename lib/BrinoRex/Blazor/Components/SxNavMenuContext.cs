@@ -10,6 +10,15 @@ public sealed class SxNavMenuContext
     public bool IsFiltering => !string.IsNullOrWhiteSpace(FilterText);
 
     /// <summary>
+    /// True when the component that supplies this context filters its own items (on texts the menu
+    /// does not see); its groups and links then show all that they are given.
+    /// </summary>
+    public bool OwnerFilters { get; init; }
+
+    /// <summary>True when groups and links hide what the filter does not match.</summary>
+    public bool HidesUnmatched => IsFiltering && !OwnerFilters;
+
+    /// <summary>
     /// True when no filter is typed or <paramref name="text"/> contains it, ignoring case.
     /// </summary>
     public bool IsMatch(string? text)
