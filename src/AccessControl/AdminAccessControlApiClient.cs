@@ -142,6 +142,93 @@ public sealed class AdminAccessControlApiClient
     public Task<AccessDecision> SimulateAccessAsync(AccessPermissionRequest request, CancellationToken cancellationToken)
         => SendJsonAsync<AccessDecision>(HttpMethod.Post, "api/access-control/decisions/simulate", request, cancellationToken);
 
+    public Task<AccessControlSettings> GetSettingsAsync(CancellationToken cancellationToken)
+        => GetJsonAsync<AccessControlSettings>("api/access-control/settings", cancellationToken);
+
+    public Task<AccessControlPage<AccessControlUserSummary>> QueryUsersAsync(string search, string role, string assignment, string display, string roleAdmin, string lockout, int page, int pageSize, CancellationToken cancellationToken)
+        => GetJsonAsync<AccessControlPage<AccessControlUserSummary>>("api/access-control/users/page" + Query(("search", search), ("role", role), ("assignment", assignment),
+            ("display", display), ("roleAdmin", roleAdmin), ("lockout", lockout), ("page", page.ToString()), ("pageSize", pageSize.ToString())), cancellationToken);
+
+    public Task<UserRoleAssignment> GetUserAssignmentAsync(string userId, CancellationToken cancellationToken)
+        => GetJsonAsync<UserRoleAssignment>($"api/access-control/users/{Uri.EscapeDataString(userId)}/assignment", cancellationToken);
+
+    public Task<UserRoleAssignment> SaveUserAssignmentAsync(UserRoleAssignment assignment, CancellationToken cancellationToken)
+        => SendJsonAsync<UserRoleAssignment>(HttpMethod.Put, $"api/access-control/users/{Uri.EscapeDataString(assignment.UserId)}/assignment", assignment, cancellationToken);
+
+    public Task UnlockUserAsync(string userId, CancellationToken cancellationToken)
+        => SendAsync(HttpMethod.Post, $"api/access-control/users/{Uri.EscapeDataString(userId)}/unlock", cancellationToken);
+
+    public Task<IReadOnlyList<AccessOrgGroup>> ListOrgGroupsAsync(CancellationToken cancellationToken)
+        => GetListAsync<AccessOrgGroup>("api/access-control/org-groups", cancellationToken);
+
+    /// <summary>Creates the group when <paramref name="groupId"/> is null, else updates it.</summary>
+    public Task<AccessOrgGroup> SaveOrgGroupAsync(string? groupId, UpsertOrgGroupRequest request, CancellationToken cancellationToken)
+        => groupId is null
+            ? SendJsonAsync<AccessOrgGroup>(HttpMethod.Post, "api/access-control/org-groups", request, cancellationToken)
+            : SendJsonAsync<AccessOrgGroup>(HttpMethod.Put, $"api/access-control/org-groups/{Uri.EscapeDataString(groupId)}", request, cancellationToken);
+
+    public Task<AccessOrgGroup> MoveOrgGroupAsync(string groupId, string parentId, CancellationToken cancellationToken)
+        => SendJsonAsync<AccessOrgGroup>(HttpMethod.Put, $"api/access-control/org-groups/{Uri.EscapeDataString(groupId)}/parent", new { parentId }, cancellationToken);
+
+    public Task DeleteOrgGroupAsync(string groupId, CancellationToken cancellationToken)
+        => SendAsync(HttpMethod.Delete, $"api/access-control/org-groups/{Uri.EscapeDataString(groupId)}", cancellationToken);
+
+    public Task SetOrgGroupMemberAsync(string groupId, string userId, bool member, CancellationToken cancellationToken)
+        => SendAsync(member ? HttpMethod.Post : HttpMethod.Delete, $"api/access-control/org-groups/{Uri.EscapeDataString(groupId)}/members/{Uri.EscapeDataString(userId)}", cancellationToken);
+
+    public Task<AccessControlPage<AccessInvitation>> QueryInvitationsAsync(string search, string scope, string status, int page, int pageSize, CancellationToken cancellationToken)
+        => GetJsonAsync<AccessControlPage<AccessInvitation>>("api/access-control/invitations/page" + Query(("search", search), ("scope", scope), ("status", status),
+            ("page", page.ToString()), ("pageSize", pageSize.ToString())), cancellationToken);
+
+    public Task<CreateInvitationResult> ResendInvitationAsync(string invitationId, CancellationToken cancellationToken)
+        => SendJsonAsync<CreateInvitationResult>(HttpMethod.Post, $"api/access-control/invitations/{Uri.EscapeDataString(invitationId)}/resend", new { }, cancellationToken);
+
+    public Task<CreateInvitationResult> GetInvitationLinkAsync(string invitationId, CancellationToken cancellationToken)
+        => GetJsonAsync<CreateInvitationResult>($"api/access-control/invitations/{Uri.EscapeDataString(invitationId)}/link", cancellationToken);
+
+    public Task DeleteInvitationAsync(string invitationId, CancellationToken cancellationToken)
+        => SendAsync(HttpMethod.Delete, $"api/access-control/invitations/{Uri.EscapeDataString(invitationId)}", cancellationToken);
+
+    public Task<AccessClientApplication> GetClientApplicationAsync(CancellationToken cancellationToken)
+        => GetJsonAsync<AccessClientApplication>("api/access-control/client-application", cancellationToken);
+
+    public Task<AccessClientApplication> SaveClientApplicationAsync(AccessClientApplication application, CancellationToken cancellationToken)
+        => SendJsonAsync<AccessClientApplication>(HttpMethod.Put, "api/access-control/client-application", application, cancellationToken);
+
+    public Task<AccessControlPage<AccessFeatureDescriptor>> QueryFeaturesAsync(string search, string source, string status, string risk, int page, int pageSize, CancellationToken cancellationToken)
+        => GetJsonAsync<AccessControlPage<AccessFeatureDescriptor>>("api/access-control/features/page" + Query(("search", search), ("source", source), ("status", status),
+            ("risk", risk), ("page", page.ToString()), ("pageSize", pageSize.ToString())), cancellationToken);
+
+    /// <summary>Creates the feature when <paramref name="update"/> is false, else updates the feature with the request's key.</summary>
+    public Task<AccessFeatureDescriptor> SaveFeatureAsync(UpsertFeatureRequest request, bool update, CancellationToken cancellationToken)
+        => update
+            ? SendJsonAsync<AccessFeatureDescriptor>(HttpMethod.Put, $"api/access-control/features/{Uri.EscapeDataString(request.Key)}", request, cancellationToken)
+            : SendJsonAsync<AccessFeatureDescriptor>(HttpMethod.Post, "api/access-control/features", request, cancellationToken);
+
+    public Task<AccessFeatureDescriptor> SetFeatureEnabledAsync(string featureKey, bool enabled, CancellationToken cancellationToken)
+        => SendJsonAsync<AccessFeatureDescriptor>(HttpMethod.Put, $"api/access-control/features/{Uri.EscapeDataString(featureKey)}/enabled", new { enabled }, cancellationToken);
+
+    public Task DeleteFeatureAsync(string featureKey, CancellationToken cancellationToken)
+        => SendAsync(HttpMethod.Delete, $"api/access-control/features/{Uri.EscapeDataString(featureKey)}", cancellationToken);
+
+    public Task<DataContentScope> GetDataContentScopeAsync(string roleKey, CancellationToken cancellationToken)
+        => GetJsonAsync<DataContentScope>($"api/access-control/data-scopes/{Uri.EscapeDataString(roleKey)}", cancellationToken);
+
+    public Task<DataContentScope> SaveDataContentScopeAsync(DataContentScope scope, CancellationToken cancellationToken)
+        => SendJsonAsync<DataContentScope>(HttpMethod.Put, $"api/access-control/data-scopes/{Uri.EscapeDataString(scope.RoleKey)}", scope, cancellationToken);
+
+    private static string Query(params (string Name, string Value)[] parameters)
+        => "?" + string.Join("&", parameters.Select(parameter => $"{parameter.Name}={Uri.EscapeDataString(parameter.Value ?? "")}"));
+
+    private async Task<T> GetJsonAsync<T>(string path, CancellationToken cancellationToken)
+    {
+        using var request = await CreateRequestAsync(HttpMethod.Get, path).ConfigureAwait(false);
+        using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
+        return await response.Content.ReadFromJsonAsync<T>(JsonOptions, cancellationToken).ConfigureAwait(false)
+               ?? throw new InvalidOperationException("Access control API returned an empty response.");
+    }
+
     private async Task<IReadOnlyList<T>> GetListAsync<T>(string path, CancellationToken cancellationToken)
     {
         using var request = await CreateRequestAsync(HttpMethod.Get, path).ConfigureAwait(false);

@@ -92,6 +92,7 @@ public partial class AdminSidebar : LocalizedComponentBase
             AddNavLink(links, 5, L["Admin.Nav.FeatureAccess"], "/admin/access-control/features", "sitemap");
             AddNavLink(links, 6, L["Admin.Nav.AppAccess"], "/admin/access-control/app-access", "briefcase");
             AddNavLink(links, 7, L["Admin.Nav.DeviceAuthorizations"], "/admin/device-authorizations", "desktop");
+            AddNavLink(links, 8, L["Admin.Nav.Administration"], "/admin/access-control/administration", "screwdriver-wrench");
         });
 
         AddNavGroup(builder, 3, L["Admin.Nav.IdentitySources"], null, "id-card", GroupIdentitySources, links =>

@@ -23,6 +23,17 @@ public sealed class AccessControlState
     private readonly List<AccessAuditEvent> _audit = [];
     private readonly List<AccessFeatureDescriptor> _features = [];
     private readonly List<ConfigureAppAccessRequest> _appAccess = [];
+    private readonly HashSet<string> _lockedOut = ["p-erin"];
+    private readonly HashSet<string> _setupAdministrators = [DemoUsers.Admin.UserId];
+    private readonly HashSet<string> _systemAdministrators = [DemoUsers.Admin.UserId];
+    private readonly List<AccessOrgGroup> _orgGroups = [];
+    private readonly Dictionary<string, List<string>> _dataScopes = [];
+    private AccessClientApplication _clientApplication = new("brinorex-admin", "BrinoRex Admin",
+    [
+        new("web", "Web", null, true, "http://127.0.0.1:5080", "http://127.0.0.1:5080/authentication/login-callback", true, false),
+        new("desktop", "Desktop", null, false, "", "http://127.0.0.1:8400/callback", true, false),
+        new("api", "Api", null, true, "", "", false, true)
+    ]);
 
     public AccessControlState()
     {
@@ -49,6 +60,16 @@ public sealed class AccessControlState
         Bind(AccessControlPrincipalType.User, DemoUsers.Admin.UserId, "console.admin", AccessControlScopeType.Global, null, AccessBindingEffect.Allow);
         Bind(AccessControlPrincipalType.User, DemoUsers.Bob.UserId, "console.viewer", AccessControlScopeType.Global, null, AccessBindingEffect.Allow);
         Bind(AccessControlPrincipalType.Group, "g-support", "workdesk.agent", AccessControlScopeType.App, "workdesk", AccessBindingEffect.Allow);
+        _orgGroups.Add(new AccessOrgGroup("og-org", "organisation", null, "Organisation", "ORG", null, []));
+        _orgGroups.Add(new AccessOrgGroup("og-sales", "organisation", "og-org", "Sales", "SAL", "Sells the products.", [DemoUsers.Bob.UserId]));
+        _orgGroups.Add(new AccessOrgGroup("og-support", "organisation", "og-org", "Support", "SUP", "Answers the customers.", [DemoUsers.Alice.UserId]));
+        _orgGroups.Add(new AccessOrgGroup("og-regions", "regions", null, "Regions", "REG", null, []));
+        _orgGroups.Add(new AccessOrgGroup("og-europe", "regions", "og-regions", "Europe", "EU", null, []));
+        var now = DateTimeOffset.UtcNow;
+        _invitations.Add((new AccessInvitation("inv-dana", "dana@example.com", AccessInvitationStatus.Pending, now.AddDays(5),
+            [new InvitationRoleGrant("console.viewer", AccessControlScopeType.Global, null)], now.AddDays(-2)), "seed-dana"));
+        _invitations.Add((new AccessInvitation("inv-finn", "finn@example.com", AccessInvitationStatus.Expired, now.AddDays(-1),
+            [new InvitationRoleGrant("workdesk.agent", AccessControlScopeType.App, "workdesk")], now.AddDays(-8)), "seed-finn"));
     }
 
     private void Feature(string key, string name, string domain, AccessRiskLevel risk, params AccessAction[] actions)
@@ -192,7 +213,7 @@ public sealed class AccessControlState
         api.MapGet("/group-memberships", () => Read(() => _memberships.ToList()));
         api.MapGet("/roles", () => Read(() => _roles.ToList()));
         api.MapGet("/role-bindings", () => Read(() => _bindings.ToList()));
-        api.MapGet("/invitations", () => Read(() => _invitations.Select(i => i.Invitation).ToList()));
+        api.MapGet("/invitations", () => Read(() => _invitations.Select(i => Present(i.Invitation)).ToList()));
         api.MapGet("/audit-events", () => Read(() => _audit.ToList()));
         api.MapGet("/features", () => Read(() => _features.ToList()));
         api.MapGet("/role-permissions", () => Read(() => _permissions.ToList()));
@@ -322,7 +343,7 @@ public sealed class AccessControlState
         api.MapPost("/invitations", (CreateInvitationRequest request) => Write(() =>
         {
             if (string.IsNullOrWhiteSpace(request.Email) || !request.Email.Contains('@')) return Invalid("An email is required.");
-            var invitation = new AccessInvitation(NewId("inv"), request.Email.Trim(), AccessInvitationStatus.Pending, request.ExpiresAt ?? DateTimeOffset.UtcNow.AddDays(7), request.Roles);
+            var invitation = new AccessInvitation(NewId("inv"), request.Email.Trim(), AccessInvitationStatus.Pending, request.ExpiresAt ?? DateTimeOffset.UtcNow.AddDays(7), request.Roles, DateTimeOffset.UtcNow);
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
             _invitations.Add((invitation, token));
             Audit(AccessAuditEventKind.InvitationChanged, $"Invited {invitation.Email}.");
@@ -357,7 +378,7 @@ public sealed class AccessControlState
                 Bind(AccessControlPrincipalType.User, user.Id, role.RoleKey, role.ScopeType, role.ScopeKey, AccessBindingEffect.Allow);
             }
 
-            _invitations[index] = (invitation with { Status = AccessInvitationStatus.Accepted }, token);
+            _invitations[index] = (invitation with { Status = AccessInvitationStatus.Accepted, UseCount = invitation.UseCount + 1 }, token);
             Audit(AccessAuditEventKind.InvitationChanged, $"{user.DisplayName} accepted the invitation of {invitation.Email}.");
             return Results.Ok(new AcceptInvitationResult(user, _invitations[index].Invitation));
         }));
@@ -370,7 +391,271 @@ public sealed class AccessControlState
             return Results.Ok(request);
         }));
         api.MapPost("/decisions/simulate", (AccessPermissionRequest request) => Read(() => Simulate(request)));
+        MapAdministration(api);
     }
+
+    /// <summary>An invitation as the lists show it: past its date it is Expired, and what may still be done with it.</summary>
+    private static AccessInvitation Present(AccessInvitation invitation)
+    {
+        var status = invitation.Status == AccessInvitationStatus.Pending && invitation.ExpiresAt < DateTimeOffset.UtcNow ? AccessInvitationStatus.Expired : invitation.Status;
+        return invitation with
+        {
+            Status = status,
+            RemainingUses = Math.Max(0, invitation.MaxUses - invitation.UseCount),
+            IsResendable = status is AccessInvitationStatus.Pending or AccessInvitationStatus.Expired,
+            HasActionLink = status == AccessInvitationStatus.Pending
+        };
+    }
+
+    private static AccessControlPage<T> Page<T>(IEnumerable<T> matches, int page, int pageSize)
+    {
+        var all = matches.ToList();
+        return new AccessControlPage<T>([.. all.Skip(Math.Max(0, page) * Math.Max(1, pageSize)).Take(Math.Max(1, pageSize))], all.Count);
+    }
+
+    private static bool Contains(string? text, string search) => text?.Contains(search, StringComparison.OrdinalIgnoreCase) == true;
+
+    private IReadOnlyList<string> DirectRoles(string userId, AccessBindingEffect effect)
+        => [.. _bindings.Where(b => b.PrincipalType == AccessControlPrincipalType.User && b.PrincipalId == userId && b.ScopeType == AccessControlScopeType.Global && b.Effect == effect)
+            .Select(b => b.RoleKey).Distinct()];
+
+    private AccessControlUserSummary Summary(ConsoleUser user, string callerId)
+        => new(user.Id, user.Email, user.DisplayName,
+            [.. DirectRoles(user.Id, AccessBindingEffect.Allow), .. _systemAdministrators.Contains(user.Id) ? ["SystemAdmin"] : Array.Empty<string>()],
+            DirectRoles(user.Id, AccessBindingEffect.Deny), user.Id == callerId, CanManage(user.Id), _lockedOut.Contains(user.Id));
+
+    private UserRoleAssignment AssignmentOf(string userId)
+        => new(userId, DirectRoles(userId, AccessBindingEffect.Allow), _setupAdministrators.Contains(userId), _systemAdministrators.Contains(userId));
+
+    private bool IsUnder(string groupId, string ancestorId)
+    {
+        for (var group = _orgGroups.FirstOrDefault(g => g.Id == groupId); group is not null; group = _orgGroups.FirstOrDefault(g => g.Id == group.ParentId))
+        {
+            if (group.Id == ancestorId) return true;
+        }
+
+        return false;
+    }
+
+    private static AccessFeatureDescriptor FeatureFrom(UpsertFeatureRequest request, IReadOnlyList<AccessFeatureAction> actions)
+        => new(request.Key.Trim(), string.IsNullOrWhiteSpace(request.DisplayName) ? request.Key.Trim() : request.DisplayName.Trim(), request.Domain.Trim(),
+            request.Key.Contains('.') ? request.Key[..request.Key.LastIndexOf('.')] : null, request.Risk, actions, request.Icon, request.Description,
+            request.IsStandard ? "Standard" : "Custom", request.Group, request.IsStandard, request.IsCustom, request.IsEnabled, request.IconDescription, [.. request.ReplacesProductFeatureKeys]);
+
+    /// <summary>The administration view's endpoints: paged lists, role assignment, lockout, the org group trees, the client application, the feature catalog and data scopes.</summary>
+    private void MapAdministration(RouteGroupBuilder api)
+    {
+        api.MapGet("/settings", () => Results.Ok(new AccessControlSettings(AccessManagementMode.Legacy)));
+        api.MapGet("/users/page", (HttpContext http, string? search, string? role, string? assignment, string? display, string? roleAdmin, string? lockout, int page, int pageSize) => Read(() =>
+        {
+            var callerId = Caller(http).UserId;
+            var users = _users.Select(user => (User: user, Summary: Summary(user, callerId)))
+                .Where(u => string.IsNullOrWhiteSpace(search) || Contains(u.User.Email, search) || Contains(u.User.DisplayName, search) || Contains(u.User.Id, search))
+                .Where(u => string.IsNullOrEmpty(role) || u.Summary.Roles.Contains(role))
+                .Where(u => assignment switch { "assigned" => u.Summary.Roles.Count > 0, "unassigned" => u.Summary.Roles.Count == 0, _ => true })
+                .Where(u => display switch { "active" => u.User.Status == AccessControlUserStatus.Active, "inactive" => u.User.Status != AccessControlUserStatus.Active, _ => true })
+                .Where(u => roleAdmin switch { "admins" => u.Summary.IsRoleAdministrator, "others" => !u.Summary.IsRoleAdministrator, _ => true })
+                .Where(u => lockout switch { "locked" => u.Summary.IsLockedOut, "unlocked" => !u.Summary.IsLockedOut, _ => true })
+                .OrderBy(u => u.User.Email, StringComparer.OrdinalIgnoreCase)
+                .Select(u => u.Summary);
+            return Page(users, page, pageSize);
+        }));
+        api.MapGet("/users/{id}/assignment", (string id) => Read(() => AssignmentOf(id)));
+        api.MapPut("/users/{id}/assignment", (string id, UserRoleAssignment request) => Write(() =>
+        {
+            if (_users.All(u => u.Id != id)) return Results.NotFound();
+            if (request.Roles.FirstOrDefault(key => _roles.All(r => r.RoleKey != key)) is { } unknown) return Invalid($"Unknown role {unknown}.");
+            var current = AssignmentOf(id);
+            if (current is { IsSetupAdministrator: true, IsSystemAdministrator: true } && (current.Roles.Except(request.Roles).Any() || !request.IsSetupAdministrator || !request.IsSystemAdministrator))
+            {
+                return Invalid("The setup super administrator keeps its roles and flags.");
+            }
+
+            _bindings.RemoveAll(b => b.PrincipalType == AccessControlPrincipalType.User && b.PrincipalId == id && b.ScopeType == AccessControlScopeType.Global && b.Effect == AccessBindingEffect.Allow);
+            foreach (var key in request.Roles.Distinct())
+            {
+                Bind(AccessControlPrincipalType.User, id, key, AccessControlScopeType.Global, null, AccessBindingEffect.Allow);
+            }
+
+            if (request.IsSetupAdministrator) _setupAdministrators.Add(id); else _setupAdministrators.Remove(id);
+            if (request.IsSystemAdministrator) _systemAdministrators.Add(id); else _systemAdministrators.Remove(id);
+            Audit(AccessAuditEventKind.UserChanged, $"Assigned {string.Join(", ", request.Roles)} to {id}.");
+            return Results.Ok(AssignmentOf(id));
+        }));
+        api.MapPost("/users/{id}/unlock", (string id) => Write(() =>
+        {
+            if (!_lockedOut.Remove(id)) return Invalid("This user is not locked out.");
+            Audit(AccessAuditEventKind.UserChanged, $"Unlocked {id}.");
+            return Results.NoContent();
+        }));
+
+        api.MapGet("/org-groups", () => Read(() => _orgGroups.ToList()));
+        api.MapPost("/org-groups", (UpsertOrgGroupRequest request) => Write(() => SaveOrgGroup(null, request)));
+        api.MapPut("/org-groups/{id}", (string id, UpsertOrgGroupRequest request) => Write(() => SaveOrgGroup(id, request)));
+        api.MapPut("/org-groups/{id}/parent", (string id, MoveOrgGroupRequest request) => Write(() =>
+        {
+            var group = _orgGroups.FirstOrDefault(g => g.Id == id);
+            if (group is null) return Results.NotFound();
+            return SaveOrgGroup(id, new UpsertOrgGroupRequest(group.TreeKey, request.ParentId, group.Name, group.Code, group.Description));
+        }));
+        api.MapDelete("/org-groups/{id}", (string id) => Write(() =>
+        {
+            var group = _orgGroups.FirstOrDefault(g => g.Id == id);
+            if (group is null) return Results.NotFound();
+            if (group.ParentId is null) return Invalid("The root of a tree cannot be deleted.");
+            if (_orgGroups.Any(g => g.ParentId == id)) return Invalid("Move or delete its subgroups first.");
+            _orgGroups.Remove(group);
+            foreach (var scope in _dataScopes.Values) scope.Remove(id);
+            Audit(AccessAuditEventKind.GroupChanged, $"Deleted org group {group.Name}.");
+            return Results.NoContent();
+        }));
+        api.MapPost("/org-groups/{id}/members/{userId}", (string id, string userId) => Write(() => SetOrgGroupMember(id, userId, true)));
+        api.MapDelete("/org-groups/{id}/members/{userId}", (string id, string userId) => Write(() => SetOrgGroupMember(id, userId, false)));
+
+        api.MapGet("/invitations/page", (string? search, string? scope, string? status, int page, int pageSize) => Read(() => Page(_invitations
+            .Select(i => Present(i.Invitation))
+            .Where(i => string.IsNullOrWhiteSpace(search) || Contains(i.Email, search) || i.Roles.Any(r => Contains(r.RoleKey, search)))
+            .Where(i => string.IsNullOrEmpty(scope) || i.Roles.Any(r => r.ScopeType.ToString() == scope))
+            .Where(i => string.IsNullOrEmpty(status) || i.Status.ToString() == status)
+            .OrderByDescending(i => i.CreatedAt), page, pageSize)));
+        api.MapPost("/invitations/{id}/resend", (string id) => Write(() =>
+        {
+            var index = _invitations.FindIndex(i => i.Invitation.Id == id);
+            if (index < 0) return Results.NotFound();
+            if (!Present(_invitations[index].Invitation).IsResendable) return Invalid("Only a pending or expired invitation can be sent again.");
+            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+            _invitations[index] = (_invitations[index].Invitation with { Status = AccessInvitationStatus.Pending, ExpiresAt = DateTimeOffset.UtcNow.AddDays(7) }, token);
+            Audit(AccessAuditEventKind.InvitationChanged, $"Sent the invitation of {_invitations[index].Invitation.Email} again.");
+            return Results.Ok(new CreateInvitationResult(Present(_invitations[index].Invitation), token));
+        }));
+        api.MapGet("/invitations/{id}/link", (string id) => Write(() =>
+        {
+            var entry = _invitations.FirstOrDefault(i => i.Invitation.Id == id);
+            if (entry.Invitation is null) return Results.NotFound();
+            return Present(entry.Invitation).HasActionLink ? Results.Ok(new CreateInvitationResult(Present(entry.Invitation), entry.Token)) : Invalid("Only a pending invitation has a link.");
+        }));
+        api.MapDelete("/invitations/{id}", (string id) => Write(() =>
+        {
+            if (_invitations.RemoveAll(i => i.Invitation.Id == id) == 0) return Results.NotFound();
+            Audit(AccessAuditEventKind.InvitationChanged, $"Deleted invitation {id}.");
+            return Results.NoContent();
+        }));
+
+        api.MapGet("/client-application", () => Read(() => _clientApplication));
+        api.MapPut("/client-application", (AccessClientApplication request) => Write(() =>
+        {
+            var rules = new List<AccessClientInterfaceRule>();
+            foreach (var rule in _clientApplication.InterfaceRules)
+            {
+                var edited = request.InterfaceRules.FirstOrDefault(r => r.ClientInterfaceId == rule.ClientInterfaceId);
+                if (rule.IsManaged || edited is null)
+                {
+                    rules.Add(rule);
+                    continue;
+                }
+
+                var origins = edited.AllowedOriginsText.Split([',', ' ', '\n'], StringSplitOptions.RemoveEmptyEntries);
+                if (origins.FirstOrDefault(o => !Uri.TryCreate(o, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https")) is { } bad)
+                {
+                    return Invalid($"{bad} is not an http(s) origin.");
+                }
+
+                rules.Add(rule with { IsAllowed = edited.IsAllowed, AllowedOriginsText = edited.AllowedOriginsText.Trim(), RedirectUrisText = edited.RedirectUrisText.Trim(), ClientShouldCheckPkce = edited.ClientShouldCheckPkce });
+            }
+
+            _clientApplication = _clientApplication with { InterfaceRules = rules };
+            Audit(AccessAuditEventKind.RoleChanged, $"Saved the interface rules of {_clientApplication.ClientId}.");
+            return Results.Ok(_clientApplication);
+        }));
+
+        api.MapGet("/features/page", (string? search, string? source, string? status, string? risk, int page, int pageSize) => Read(() => Page(_features
+            .Where(f => string.IsNullOrWhiteSpace(search) || Contains(f.Key, search) || Contains(f.DisplayName, search) || Contains(f.Group, search) || Contains(f.Domain, search))
+            .Where(f => string.IsNullOrEmpty(source) || f.Source == source)
+            .Where(f => status switch { "enabled" => f.IsEnabled, "disabled" => !f.IsEnabled, _ => true })
+            .Where(f => string.IsNullOrEmpty(risk) || f.Risk.ToString() == risk)
+            .OrderBy(f => f.Key, StringComparer.OrdinalIgnoreCase), page, pageSize)));
+        api.MapPost("/features", (UpsertFeatureRequest request) => Write(() =>
+        {
+            if (string.IsNullOrWhiteSpace(request.Key)) return Invalid("A feature key is required.");
+            if (string.IsNullOrWhiteSpace(request.Domain)) return Invalid("A feature domain is required.");
+            if (_features.Any(f => string.Equals(f.Key, request.Key.Trim(), StringComparison.OrdinalIgnoreCase))) return Invalid($"Feature {request.Key.Trim()} already exists.");
+            var feature = FeatureFrom(request, [new AccessFeatureAction(AccessAction.Read, request.Risk), new AccessFeatureAction(AccessAction.Write, request.Risk)]);
+            _features.Add(feature);
+            Audit(AccessAuditEventKind.RoleChanged, $"Created feature {feature.Key}.");
+            return Results.Ok(feature);
+        }));
+        api.MapPut("/features/{key}", (string key, UpsertFeatureRequest request) => Write(() =>
+        {
+            var index = _features.FindIndex(f => f.Key == key);
+            if (index < 0) return Results.NotFound();
+            if (string.IsNullOrWhiteSpace(request.Domain)) return Invalid("A feature domain is required.");
+            _features[index] = FeatureFrom(request with { Key = key }, _features[index].Actions);
+            Audit(AccessAuditEventKind.RoleChanged, $"Updated feature {key}.");
+            return Results.Ok(_features[index]);
+        }));
+        api.MapPut("/features/{key}/enabled", (string key, FeatureEnabledRequest request) => Write(() =>
+        {
+            var index = _features.FindIndex(f => f.Key == key);
+            if (index < 0) return Results.NotFound();
+            _features[index] = _features[index] with { IsEnabled = request.Enabled };
+            Audit(AccessAuditEventKind.RoleChanged, $"{(request.Enabled ? "Enabled" : "Disabled")} feature {key}.");
+            return Results.Ok(_features[index]);
+        }));
+        api.MapDelete("/features/{key}", (string key) => Write(() =>
+        {
+            var feature = _features.FirstOrDefault(f => f.Key == key);
+            if (feature is null) return Results.NotFound();
+            if (feature.IsStandard) return Invalid("A standard feature cannot be deleted.");
+            _features.Remove(feature);
+            _permissions.RemoveAll(p => p.FeatureKey == key);
+            Audit(AccessAuditEventKind.RoleChanged, $"Deleted feature {key}.");
+            return Results.NoContent();
+        }));
+
+        api.MapGet("/data-scopes/{roleKey}", (string roleKey) => Read(() => new DataContentScope(roleKey, _dataScopes.GetValueOrDefault(roleKey) ?? [])));
+        api.MapPut("/data-scopes/{roleKey}", (string roleKey, DataContentScope request) => Write(() =>
+        {
+            if (_roles.All(r => r.RoleKey != roleKey)) return Invalid($"Unknown role {roleKey}.");
+            if (request.OrgGroupIds.FirstOrDefault(id => _orgGroups.All(g => g.Id != id)) is { } unknown) return Invalid($"Unknown org group {unknown}.");
+            _dataScopes[roleKey] = [.. request.OrgGroupIds.Distinct()];
+            Audit(AccessAuditEventKind.RoleChanged, $"Role {roleKey} sees the data of {_dataScopes[roleKey].Count} org groups.");
+            return Results.Ok(new DataContentScope(roleKey, _dataScopes[roleKey]));
+        }));
+    }
+
+    /// <summary>Creates a group (id null) or updates one; its parent must be a group of the same tree that is not the group or below it.</summary>
+    private IResult SaveOrgGroup(string? id, UpsertOrgGroupRequest request)
+    {
+        if (string.IsNullOrWhiteSpace(request.Name)) return Invalid("A group name is required.");
+        var existing = _orgGroups.FirstOrDefault(g => g.Id == id);
+        if (id is not null && existing is null) return Results.NotFound();
+        var parentId = existing is { ParentId: null } ? null : request.ParentId;
+        var parent = _orgGroups.FirstOrDefault(g => g.Id == parentId);
+        if (existing is not { ParentId: null } && (parent is null || parent.TreeKey != request.TreeKey)) return Invalid("Choose a parent group of this tree.");
+        if (id is not null && parentId is not null && IsUnder(parentId, id)) return Invalid("A group cannot move under itself or its own subgroup.");
+        if (!string.IsNullOrWhiteSpace(request.Code) && _orgGroups.Any(g => g.Id != id && g.TreeKey == request.TreeKey && string.Equals(g.Code, request.Code.Trim(), StringComparison.OrdinalIgnoreCase)))
+        {
+            return Invalid($"The code {request.Code.Trim()} is already used in this tree.");
+        }
+
+        var group = new AccessOrgGroup(id ?? NewId("og"), request.TreeKey, parentId, request.Name.Trim(), request.Code?.Trim(), request.Description?.Trim(), existing?.MemberIds ?? []);
+        if (existing is null) _orgGroups.Add(group); else _orgGroups[_orgGroups.IndexOf(existing)] = group;
+        Audit(AccessAuditEventKind.GroupChanged, $"Saved org group {group.Name}.");
+        return Results.Ok(group);
+    }
+
+    private IResult SetOrgGroupMember(string id, string userId, bool member)
+    {
+        var index = _orgGroups.FindIndex(g => g.Id == id);
+        if (index < 0 || _users.All(u => u.Id != userId)) return Results.NotFound();
+        _orgGroups[index] = _orgGroups[index] with { MemberIds = member ? [.. _orgGroups[index].MemberIds.Append(userId).Distinct()] : [.. _orgGroups[index].MemberIds.Where(m => m != userId)] };
+        Audit(AccessAuditEventKind.GroupChanged, $"{(member ? "Added" : "Removed")} {userId} {(member ? "to" : "from")} org group {_orgGroups[index].Name}.");
+        return Results.NoContent();
+    }
+
+    public sealed record MoveOrgGroupRequest(string ParentId);
+
+    public sealed record FeatureEnabledRequest(bool Enabled);
 
     public sealed record AcceptTokenRequest(string Token, string? DisplayName);
 

@@ -305,7 +305,7 @@ public class AccessControlTests : AdminTestContext
             .Select(route => route.Template)
             .Where(template => template.StartsWith("/admin/access-control"))
             .ToList();
-        Assert.Equal(8, routes.Count);
+        Assert.Equal(9, routes.Count);
         Assert.Equal(routes.Count, routes.Distinct().Count());
     }
 }

@@ -46,7 +46,14 @@ public sealed record AccessInvitation(
     string Email,
     AccessInvitationStatus Status,
     DateTimeOffset ExpiresAt,
-    IReadOnlyList<InvitationRoleGrant> Roles);
+    IReadOnlyList<InvitationRoleGrant> Roles,
+    DateTimeOffset CreatedAt = default,
+    string Interface = "Console",
+    int MaxUses = 1,
+    int UseCount = 0,
+    int? RemainingUses = null,
+    bool IsResendable = false,
+    bool HasActionLink = false);
 
 public sealed record AccessAuditEvent(string Id, AccessAuditEventKind Kind, string Summary, DateTimeOffset CreatedAt);
 
@@ -59,7 +66,18 @@ public sealed record AccessFeatureDescriptor(
     string? ParentKey,
     AccessRiskLevel Risk,
     IReadOnlyList<AccessFeatureAction> Actions,
-    string? Icon = null);
+    string? Icon = null,
+    string? Description = null,
+    string Source = "Standard",
+    string? Group = null,
+    bool IsStandard = true,
+    bool IsCustom = false,
+    bool IsEnabled = true,
+    string? IconDescription = null,
+    string[]? ReplacesProductFeatureKeys = null)
+{
+    public string[] ReplacesProductFeatureKeys { get; init; } = ReplacesProductFeatureKeys ?? [];
+}
 
 public sealed record AccessPermissionGrant(
     string RoleKey,
@@ -90,7 +108,10 @@ public sealed record AccessDecisionEvidence(
 
 public sealed record AccessDecision(bool Allowed, string? DenialReason, IReadOnlyList<AccessDecisionEvidence> Evidence);
 
-public sealed record InvitationRoleGrant(string RoleKey, AccessControlScopeType ScopeType, string? ScopeKey);
+public sealed record InvitationRoleGrant(string RoleKey, AccessControlScopeType ScopeType, string? ScopeKey)
+{
+    public override string ToString() => ScopeKey is null ? RoleKey : $"{RoleKey} ({ScopeType} {ScopeKey})";
+}
 
 public sealed record RegisterLocalUserRequest(
     string? ExternalKey,
@@ -155,3 +176,58 @@ public sealed record ConfigureAppAccessRequest(
     string? TargetName,
     IReadOnlyList<string> RequiredFeatureKeys,
     bool IsAllowed);
+
+/// <summary>How people get roles: Standard binds roles on the role pages; Legacy edits each person's role set.</summary>
+public enum AccessManagementMode { Standard, Legacy }
+
+public sealed record AccessControlSettings(AccessManagementMode AccessMode);
+
+/// <summary>One page of a list the server filtered, with the count of all that matched.</summary>
+public sealed record AccessControlPage<T>(IReadOnlyList<T> Items, int TotalCount);
+
+public sealed record AccessControlUserSummary(
+    string Id,
+    string Email,
+    string DisplayName,
+    IReadOnlyList<string> Roles,
+    IReadOnlyList<string> DeniedRoles,
+    bool IsCurrentUser,
+    bool IsRoleAdministrator,
+    bool IsLockedOut);
+
+/// <summary>A person's own global roles and administrator flags, as the role assignment editor saves them.</summary>
+public sealed record UserRoleAssignment(string UserId, IReadOnlyList<string> Roles, bool IsSetupAdministrator, bool IsSystemAdministrator);
+
+/// <summary>A node of an organisation group tree; the tree's root has no parent.</summary>
+public sealed record AccessOrgGroup(string Id, string TreeKey, string? ParentId, string Name, string? Code, string? Description, IReadOnlyList<string> MemberIds);
+
+public sealed record UpsertOrgGroupRequest(string TreeKey, string? ParentId, string Name, string? Code, string? Description);
+
+public sealed record AccessClientApplication(string ClientId, string DisplayName, IReadOnlyList<AccessClientInterfaceRule> InterfaceRules);
+
+public sealed record AccessClientInterfaceRule(
+    string ClientInterfaceId,
+    string Kind,
+    string? DisplayKind,
+    bool IsAllowed,
+    string AllowedOriginsText,
+    string RedirectUrisText,
+    bool ClientShouldCheckPkce,
+    bool IsManaged);
+
+public sealed record UpsertFeatureRequest(
+    string Key,
+    string DisplayName,
+    string? Group,
+    string Domain,
+    AccessRiskLevel Risk,
+    string? Description,
+    string? Icon,
+    string? IconDescription,
+    IReadOnlyList<string> ReplacesProductFeatureKeys,
+    bool IsStandard,
+    bool IsCustom,
+    bool IsEnabled);
+
+/// <summary>The organisation groups whose data a role may see.</summary>
+public sealed record DataContentScope(string RoleKey, IReadOnlyList<string> OrgGroupIds);

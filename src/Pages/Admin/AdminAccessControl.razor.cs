@@ -14,6 +14,7 @@ namespace BrinoRex.Admin.Pages.Admin;
 [Route("/admin/access-control/invitations")]
 [Route("/admin/access-control/app-access")]
 [Route("/admin/access-control/features")]
+[Route("/admin/access-control/administration")]
 public partial class AdminAccessControlPage : LocalizedComponentBase
 {
     /// <summary>
@@ -184,6 +185,12 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
                 RenderAuditSection(body, model);
             }
             body.CloseElement();
+            if (model.IsAdministrationView)
+            {
+                body.OpenComponent<AdminAccessControlAdministration>(886);
+                body.AddComponentParameter(887, nameof(AdminAccessControlAdministration.model), model);
+                body.CloseComponent();
+            }
             // Dialogs sit outside the grid but inside the page root, and they are created only
             // after loading. Number 867 is the last in the body range.
             body.AddContent(867, CreateDialogs(model));

@@ -323,7 +323,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     /// <summary>
     /// Placeholder for an empty list, with a large icon, a title and a muted caption.
     /// </summary>
-    private RenderFragment EmptyState(string icon, string title, string caption)
+    internal static RenderFragment EmptyState(string icon, string title, string caption)
     {
         return builder =>
         {
@@ -388,7 +388,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     /// <summary>
     /// Critical and High risks stand out. Low and any unlisted risk share the neutral Outline.
     /// </summary>
-    private static BadgeAppearance RiskBadge(AccessRiskLevel risk) => risk switch
+    internal static BadgeAppearance RiskBadge(AccessRiskLevel risk) => risk switch
     {
         AccessRiskLevel.Critical => BadgeAppearance.Danger,
         AccessRiskLevel.High => BadgeAppearance.Warning,

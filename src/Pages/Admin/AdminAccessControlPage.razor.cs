@@ -61,6 +61,8 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             __builder.AddContent(13, ViewNavButton(model, "app-access", "/admin/access-control/app-access", "briefcase", L["Admin.AccessControl.AppAccess"]));
             __builder.AddMarkupContent(14, "\n            ");
             __builder.AddContent(15, ViewNavButton(model, "invitations", "/admin/access-control/invitations", "envelope-open-text", L["Admin.AccessControl.Invitations"]));
+            __builder.AddMarkupContent(16, "\n            ");
+            __builder.AddContent(17, ViewNavButton(model, "administration", "/admin/access-control/administration", "screwdriver-wrench", L["Admin.AccessControl.Administration"]));
             __builder.CloseElement();
         };
 

@@ -24,6 +24,7 @@ public sealed partial class AdminAccessControlPageModel : SxPageModel
     public const string InvitationsView = "invitations";
     public const string FeaturesView = "features";
     public const string AppAccessView = "app-access";
+    public const string AdministrationView = "administration";
 
     private readonly AdminAccessControlApiClient _accessControl;
     private readonly NavigationManager _navigation;
@@ -220,6 +221,7 @@ public sealed partial class AdminAccessControlPageModel : SxPageModel
     public bool IsInvitationsView => string.Equals(CurrentView, InvitationsView, StringComparison.Ordinal);
     public bool IsFeaturesView => string.Equals(CurrentView, FeaturesView, StringComparison.Ordinal);
     public bool IsAppAccessView => string.Equals(CurrentView, AppAccessView, StringComparison.Ordinal);
+    public bool IsAdministrationView => string.Equals(CurrentView, AdministrationView, StringComparison.Ordinal);
     public bool IsFocusedView => !IsOverviewView;
     public bool ShouldShowPeopleSection => IsOverviewView || IsPeopleView;
     public bool ShouldShowGroupsSection => IsOverviewView || IsGroupsView;
@@ -258,6 +260,7 @@ public sealed partial class AdminAccessControlPageModel : SxPageModel
     protected override async ValueTask OnInitializeAsync(SxPresentationModelContext context, CancellationToken cancellationToken)
     {
         await base.OnInitializeAsync(context, cancellationToken);
+        _services = context.Services;
         await ReloadCoreAsync(cancellationToken);
     }
 
@@ -1231,6 +1234,11 @@ public sealed partial class AdminAccessControlPageModel : SxPageModel
             PermissionDraftFeatureKey = FeatureKeyOptions.FirstOrDefault() ?? "";
         }
         NormalizePermissionDraftAction();
+        if (IsAdministrationView)
+        {
+            await LoadAdministrationAsync(cancellationToken);
+        }
+
         IsLoading = false;
     }
 
@@ -1437,6 +1445,7 @@ public sealed partial class AdminAccessControlPageModel : SxPageModel
             InvitationsView => InvitationsView,
             FeaturesView => FeaturesView,
             AppAccessView => AppAccessView,
+            AdministrationView => AdministrationView,
             _ => OverviewView
         };
     }
