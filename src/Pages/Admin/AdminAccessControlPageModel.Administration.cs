@@ -441,7 +441,7 @@ public sealed partial class AdminAccessControlPageModel
     public Task ApplyOrgGroupAsync()
     {
         var editing = _editingOrgGroupId;
-        var request = new UpsertOrgGroupRequest(OrgGroupTreeKey, Optional(OrgGroupParentId), OrgGroupName, Optional(OrgGroupCode), Optional(OrgGroupDescription));
+        var request = new UpsertOrgGroupRequest(OrgGroupTreeKey, Optional(OrgGroupParentId) ?? OrgGroups.FirstOrDefault(node => node.IsRoot)?.Id, OrgGroupName, Optional(OrgGroupCode), Optional(OrgGroupDescription));
         return RunMutationAsync(ct => _accessControl.SaveOrgGroupAsync(editing, request, ct), editing is null ? "Group created." : "Group updated.", ClearOrgGroupForm);
     }
 
