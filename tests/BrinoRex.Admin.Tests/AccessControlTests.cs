@@ -22,7 +22,7 @@ public class AccessControlTests : AdminTestContext
         return model;
     }
 
-    private static string Unique(string prefix) => $"{prefix}-{Guid.NewGuid():N}"[..(prefix.Length + 9)];
+    internal static string Unique(string prefix) => $"{prefix}-{Guid.NewGuid():N}"[..(prefix.Length + 9)];
 
     private static async Task<ConsoleUser> CreatePersonAsync(AdminAccessControlPageModel model, string email)
     {

@@ -21,8 +21,6 @@ public class AdministrationTests : AdminTestContext
         return await CreateModelAsync<AdminAccessControlPageModel>();
     }
 
-    private static string Unique(string prefix) => $"{prefix}-{Guid.NewGuid():N}"[..(prefix.Length + 9)];
-
     [Fact]
     public async Task PageShowsEverySectionToTheAdminAndNoneToAViewer()
     {
@@ -41,7 +39,7 @@ public class AdministrationTests : AdminTestContext
     public async Task RoleAssignmentIsSavedAndTheSetupSuperAdministratorKeepsItsRoles()
     {
         var model = await AdministrationModelAsync();
-        var email = Unique("assign") + "@example.com";
+        var email = AccessControlTests.Unique("assign") + "@example.com";
         model.SetNewPersonEmail(email);
         await model.CreatePersonAsync();
         var person = model.People.Single(p => p.Email == email);
@@ -96,7 +94,7 @@ public class AdministrationTests : AdminTestContext
         await model.ApplyOrgGroupAsync();
         Assert.Contains("A group name is required.", model.ErrorMessage);
 
-        var name = Unique("Ops");
+        var name = AccessControlTests.Unique("Ops");
         model.SetOrgGroupName(name);
         await model.ApplyOrgGroupAsync();
         var ops = model.OrgGroups.Single(node => node.Name == name);
@@ -118,7 +116,7 @@ public class AdministrationTests : AdminTestContext
     public async Task RolePermissionFlagsChooseTheDraftActionAndSaveWithTheState()
     {
         var model = await AdministrationModelAsync();
-        var key = Unique("admin-role");
+        var key = AccessControlTests.Unique("admin-role");
         model.PrepareCreateRoleDialog();
         model.SetNewRoleKey(key);
         model.SetConfigureRolePermissionsAfterCreate(false);
@@ -138,7 +136,7 @@ public class AdministrationTests : AdminTestContext
     public async Task InvitationsFilterResendOpenAndDelete()
     {
         var model = await AdministrationModelAsync();
-        var email = Unique("inv") + "@example.com";
+        var email = AccessControlTests.Unique("inv") + "@example.com";
         model.SetInviteEmail(email);
         await model.CreateInvitationAsync();
         await model.SearchInvitationsAsync(email);
@@ -180,7 +178,7 @@ public class AdministrationTests : AdminTestContext
     public async Task FeatureCatalogCreatesEditsDisablesAndDeletesAndRefusesMistakes()
     {
         var model = await AdministrationModelAsync();
-        var key = Unique("reports") + ".export";
+        var key = AccessControlTests.Unique("reports") + ".export";
         model.SetFeatureKey(key);
         model.SetFeatureDomain("reports");
         await model.ApplyFeatureAsync();
