@@ -118,8 +118,7 @@ public class AccessControlTests : AdminTestContext
         Assert.Contains(model.Roles, role => role.RoleKey == key);
         Assert.True(model.EditRolePermissionsDialogOpen);
 
-        var servers = model.PermissionMatrixFeatures.Single(feature => feature.Key == "admin.servers");
-        model.ToggleMatrixFeatureAction(servers, AccessAction.Read);
+        model.SetRolePermissionMatrixValue("admin.servers", AccessAction.Read, true);
         model.SetPermissionDraftFeatureKey("workdesk.tickets");
         model.SetPermissionDraftAction(AccessAction.Approve);
         model.AddRolePermissionDraft();

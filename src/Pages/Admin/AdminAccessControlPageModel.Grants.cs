@@ -57,12 +57,6 @@ public sealed partial class AdminAccessControlPageModel
         SetCreateRoleDialogOpen(true);
     }
 
-    public bool IsPermissionMatrixActionSelected(AccessFeatureDescriptor feature, AccessAction action) =>
-        HasStandardRolePermissionDraft(feature.Key, action);
-
-    public void ToggleMatrixFeatureAction(AccessFeatureDescriptor feature, AccessAction action) =>
-        SetRolePermissionMatrixValue(feature.Key, action, !IsPermissionMatrixActionSelected(feature, action));
-
     public Task RemoveRolePermissionAsync(AccessPermissionGrant permission)
     {
         RemoveRolePermissionDraft(EditingRolePermissions.ToList().IndexOf(permission));
