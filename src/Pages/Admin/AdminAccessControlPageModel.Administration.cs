@@ -409,12 +409,13 @@ public sealed partial class AdminAccessControlPageModel
         NotifyChanged();
     }
 
-    public void SetOrgGroupParent(string value) => SetOrgGroupField(() => OrgGroupParentId = value ?? "");
-    public void SetOrgGroupName(string value) => SetOrgGroupField(() => OrgGroupName = value ?? "");
-    public void SetOrgGroupCode(string value) => SetOrgGroupField(() => OrgGroupCode = value ?? "");
-    public void SetOrgGroupDescription(string value) => SetOrgGroupField(() => OrgGroupDescription = value ?? "");
+    public void SetOrgGroupParent(string value) => SetField(() => OrgGroupParentId = value ?? "");
+    public void SetOrgGroupName(string value) => SetField(() => OrgGroupName = value ?? "");
+    public void SetOrgGroupCode(string value) => SetField(() => OrgGroupCode = value ?? "");
+    public void SetOrgGroupDescription(string value) => SetField(() => OrgGroupDescription = value ?? "");
 
-    private void SetOrgGroupField(Action set)
+    /// <summary>Sets a form field and redraws.</summary>
+    private void SetField(Action set)
     {
         set();
         NotifyChanged();
@@ -577,24 +578,18 @@ public sealed partial class AdminAccessControlPageModel
     }
 
     // The feature catalog.
-    public void SetFeatureKey(string value) => SetFeatureField(() => FeatureKeyInput = value ?? "");
-    public void SetFeatureDisplayName(string value) => SetFeatureField(() => FeatureDisplayName = value ?? "");
-    public void SetFeatureGroup(string value) => SetFeatureField(() => FeatureGroup = value ?? "");
-    public void SetFeatureDomain(string value) => SetFeatureField(() => FeatureDomain = value ?? "");
-    public void SetFeatureRisk(AccessRiskLevel value) => SetFeatureField(() => FeatureRisk = value);
-    public void SetFeatureDescription(string value) => SetFeatureField(() => FeatureDescription = value ?? "");
-    public void SetFeatureIconHint(string value) => SetFeatureField(() => FeatureIconHint = value ?? "");
-    public void SetFeatureIconDescription(string value) => SetFeatureField(() => FeatureIconDescription = value ?? "");
-    public void SetFeatureReplacesProductFeatureKey(string value) => SetFeatureField(() => FeatureReplacesProductFeatureKeyText = value ?? "");
-    public void SetFeatureIsStandard(bool value) => SetFeatureField(() => FeatureIsStandard = value);
-    public void SetFeatureIsCustom(bool value) => SetFeatureField(() => FeatureIsCustom = value);
-    public void SetFeatureIsEnabled(bool value) => SetFeatureField(() => FeatureIsEnabled = value);
-
-    private void SetFeatureField(Action set)
-    {
-        set();
-        NotifyChanged();
-    }
+    public void SetFeatureKey(string value) => SetField(() => FeatureKeyInput = value ?? "");
+    public void SetFeatureDisplayName(string value) => SetField(() => FeatureDisplayName = value ?? "");
+    public void SetFeatureGroup(string value) => SetField(() => FeatureGroup = value ?? "");
+    public void SetFeatureDomain(string value) => SetField(() => FeatureDomain = value ?? "");
+    public void SetFeatureRisk(AccessRiskLevel value) => SetField(() => FeatureRisk = value);
+    public void SetFeatureDescription(string value) => SetField(() => FeatureDescription = value ?? "");
+    public void SetFeatureIconHint(string value) => SetField(() => FeatureIconHint = value ?? "");
+    public void SetFeatureIconDescription(string value) => SetField(() => FeatureIconDescription = value ?? "");
+    public void SetFeatureReplacesProductFeatureKey(string value) => SetField(() => FeatureReplacesProductFeatureKeyText = value ?? "");
+    public void SetFeatureIsStandard(bool value) => SetField(() => FeatureIsStandard = value);
+    public void SetFeatureIsCustom(bool value) => SetField(() => FeatureIsCustom = value);
+    public void SetFeatureIsEnabled(bool value) => SetField(() => FeatureIsEnabled = value);
 
     public void StartEditFeature(AccessFeatureDescriptor feature)
     {
