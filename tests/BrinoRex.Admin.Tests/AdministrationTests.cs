@@ -36,6 +36,34 @@ public class AdministrationTests : AdminTestContext
     }
 
     [Fact]
+    public async Task AChangeKeepsTheSectionsAndTheRoleChosenForDataScopes()
+    {
+        await AdministrationModelAsync();
+        var page = Render<AdminAccessControlPage>();
+        const string roleSelect = ".admin-access-control__data-scopes select";
+        page.WaitForAssertion(() => Assert.Contains("workdesk.agent", page.Find(roleSelect).InnerHtml), TimeSpan.FromSeconds(10));
+        var roles = page.FindAll($"{roleSelect} option").Select(option => option.TextContent).ToList();
+        page.Find(roleSelect).Change(roles.IndexOf("workdesk.agent").ToString());
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".admin-access-control__data-scope-groups")), TimeSpan.FromSeconds(10));
+
+        page.Find("button:contains('Save app access')").Click();
+        page.WaitForAssertion(() => Assert.Contains("App access saved.", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.Equal("workdesk.agent", page.Find($"{roleSelect} option[selected]").TextContent);
+    }
+
+    [Fact]
+    public async Task UserAndParentGroupPickersNameTheirChoices()
+    {
+        await AdministrationModelAsync();
+        var page = Render<AdminAccessControlPage>();
+        page.WaitForAssertion(() => Assert.Contains("Alice Chen (alice@demo.local)", page.Find(".admin-access-control__assignment select").InnerHtml), TimeSpan.FromSeconds(10));
+        Assert.DoesNotContain("demo-alice", page.Find(".admin-access-control__assignment select").InnerHtml);
+        var parents = page.FindAll(".admin-access-control__org-group-form select")[1].InnerHtml;
+        Assert.Contains(">Sales<", parents);
+        Assert.DoesNotContain("og-", parents);
+    }
+
+    [Fact]
     public async Task RoleAssignmentIsSavedAndTheSetupSuperAdministratorKeepsItsRoles()
     {
         var model = await AdministrationModelAsync();

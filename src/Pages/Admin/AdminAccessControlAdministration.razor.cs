@@ -20,7 +20,7 @@ public partial class AdminAccessControlAdministration
         base.OnInitialized();
         // The model reads these lists itself when it first loads on this view; coming from
         // another view it has not read them yet.
-        if (model.UsersPage is null)
+        if (model.UsersPage is null && !model.UsersLoading)
         {
             await model.RefreshAdministrationAsync();
         }

@@ -484,6 +484,8 @@ public sealed partial class AdminAccessControlPageModel
     public string GetOrgGroupTreeLabelText(string treeKey) =>
         _orgGroups.FirstOrDefault(group => group.TreeKey == treeKey && group.ParentId is null)?.Name ?? treeKey;
 
+    public string GetOrgGroupLabel(string groupId) => _orgGroups.FirstOrDefault(group => group.Id == groupId)?.Name ?? groupId;
+
     // Invitations.
     public Task RequestInvitationsSearch(string text) => SearchInvitationsAsync(text);
 

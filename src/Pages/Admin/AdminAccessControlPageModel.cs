@@ -1234,12 +1234,11 @@ public sealed partial class AdminAccessControlPageModel : SxPageModel
             PermissionDraftFeatureKey = FeatureKeyOptions.FirstOrDefault() ?? "";
         }
         NormalizePermissionDraftAction();
+        IsLoading = false;
         if (IsAdministrationView)
         {
             await LoadAdministrationAsync(cancellationToken);
         }
-
-        IsLoading = false;
     }
 
     /// <summary>
