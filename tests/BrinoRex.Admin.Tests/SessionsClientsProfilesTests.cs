@@ -67,6 +67,7 @@ public class SessionsClientsProfilesTests : AdminTestContext
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".sx-admin-client-row").Count), TimeSpan.FromSeconds(10));
 
         page.Find("button:contains('Register client')").Click();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".sx-dialog input.sx-input")));
         page.FindAll(".sx-dialog input.sx-input")[0].Change("billing-portal");
         page.Find(".sx-dialog-actions button:contains('Register')").Click();
 

@@ -58,10 +58,10 @@ public class SidebarTests : AdminTestContext
         var sidebar = Render<AdminSidebar>();
 
         sidebar.WaitForAssertion(() => Assert.Contains("/plugins/hello-reports", sidebar.Markup), TimeSpan.FromSeconds(10));
-        Assert.DoesNotContain("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName);
+        sidebar.WaitForAssertion(() => Assert.DoesNotContain("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName));
 
         sidebar.FindAll(".sx-nav-menu-group-header")[1].Click();
-        Assert.Equal("""{"Version":1,"Collapsed":["AdminAccessControl","AdminPlatform"]}""", LocalStorage.Items[aliceKey]);
+        sidebar.WaitForAssertion(() => Assert.Equal("""{"Version":1,"Collapsed":["AdminAccessControl","AdminPlatform"]}""", LocalStorage.Items[aliceKey]));
 
         await sidebar.InvokeAsync(() => Identity.LoginAsAsync(DemoUsers.Bob));
         sidebar.WaitForAssertion(() => Assert.Contains("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName));
