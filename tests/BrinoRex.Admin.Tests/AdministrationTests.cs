@@ -49,6 +49,16 @@ public class AdministrationTests : AdminTestContext
         page.Find("button:contains('Save app access')").Click();
         page.WaitForAssertion(() => Assert.Contains("App access saved.", page.Markup), TimeSpan.FromSeconds(10));
         Assert.Equal("workdesk.agent", page.Find($"{roleSelect} option[selected]").TextContent);
+
+        var model = page.FindComponent<AdminAccessControlAdministration>().Instance.model;
+        var roleKey = AccessControlTests.Unique("scoped");
+        await page.InvokeAsync(async () =>
+        {
+            model.SetNewRoleKey(roleKey);
+            await model.UpsertRoleAsync();
+        });
+        page.WaitForAssertion(() => Assert.Contains(roleKey, page.Find(roleSelect).InnerHtml), TimeSpan.FromSeconds(10));
+        Assert.Equal("workdesk.agent", page.Find($"{roleSelect} option[selected]").TextContent);
     }
 
     [Fact]
