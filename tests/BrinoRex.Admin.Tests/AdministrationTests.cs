@@ -44,13 +44,15 @@ public class AdministrationTests : AdminTestContext
         page.WaitForAssertion(() => Assert.Contains("workdesk.agent", page.Find(roleSelect).InnerHtml), TimeSpan.FromSeconds(10));
         var roles = page.FindAll($"{roleSelect} option").Select(option => option.TextContent).ToList();
         page.Find(roleSelect).Change(roles.IndexOf("workdesk.agent").ToString());
-        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".admin-access-control__data-scope-groups")), TimeSpan.FromSeconds(10));
+        // The Roles section follows the choice once the role's scope is read; a change made before then reloads the model under it.
+        var model = page.FindComponent<AdminAccessControlAdministration>().Instance.model;
+        page.WaitForAssertion(() => Assert.Equal("workdesk.agent", model.EditingRolePermissionRoleKey), TimeSpan.FromSeconds(10));
 
         page.Find("button:contains('Save app access')").Click();
-        page.WaitForAssertion(() => Assert.Contains("App access saved.", page.Markup), TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(() => Assert.False(model.IsMutating), TimeSpan.FromSeconds(10));
+        Assert.Contains("App access saved.", page.Markup);
         Assert.Equal("workdesk.agent", page.Find($"{roleSelect} option[selected]").TextContent);
 
-        var model = page.FindComponent<AdminAccessControlAdministration>().Instance.model;
         var roleKey = AccessControlTests.Unique("scoped");
         await page.InvokeAsync(async () =>
         {

@@ -72,7 +72,7 @@ public class SessionsClientsProfilesTests : AdminTestContext
         page.Find(".sx-dialog-actions button:contains('Register')").Click();
 
         page.WaitForAssertion(() => Assert.Contains("billing-portal", page.FindAll(".sx-admin-client-row").Select(row => row.TextContent).Last()), TimeSpan.FromSeconds(10));
-        Assert.Contains("Secret:", page.Find(".sx-dialog .sx-message-bar").TextContent);
+        page.WaitForAssertion(() => Assert.Contains("Secret:", page.Find(".sx-dialog .sx-message-bar").TextContent));
     }
 
     [Fact]
