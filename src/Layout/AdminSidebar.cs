@@ -510,7 +510,13 @@ public partial class AdminSidebar : LocalizedComponentBase
             // new user's key before that user's state is read.
             _stateLoaded = false;
             _collapsedIds.Clear();
+            // The previous user's permissions, module filter and plugin items go with them; the
+            // new user's are read before their stored state.
+            _effectivePermissions = null;
+            RecomputeRoleFilter();
             ResetExpandedGroups();
+            await LoadEffectivePermissionsAsync();
+            await LoadPluginNavAsync();
             await LoadNavigationStateAsync();
         });
     }

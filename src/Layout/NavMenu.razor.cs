@@ -61,6 +61,12 @@ public class NavMenu : ComponentBase, IDisposable
 
     private void RenderMenuContent(RenderTreeBuilder builder)
     {
+        // Collapses made during a filter end with it, so a later filter starts with every group open.
+        if (!IsFiltering)
+        {
+            _filterCollapsedIds.Clear();
+        }
+
         // A top group with no matching items is left out altogether rather than shown empty.
         var overview = GetFilteredItems(_overviewItems);
         if (overview.Count > 0)

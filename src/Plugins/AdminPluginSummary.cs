@@ -49,10 +49,10 @@ public sealed record AdminPluginSummary
     public IReadOnlyList<AdminPluginPermission> Permissions { get; init; } = [];
 
     /// <summary>
-    /// No initializer, so this holds the default of AdminPluginStorage when an object initializer
-    /// omits it.
+    /// Null when the plugin declares no storage, including when an object initializer omits it;
+    /// readers show "none" then.
     /// </summary>
-    public AdminPluginStorage Storage { get; init; }
+    public AdminPluginStorage? Storage { get; init; }
 
     public IReadOnlyList<string> Errors { get; init; } = [];
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Net;
 using System.Net.Http.Json;
@@ -23,7 +24,7 @@ public sealed class AdminRemoteNotificationInboxBridge : IBrinoRexRemoteNotifica
     private readonly ILogger<AdminRemoteNotificationInboxBridge> _logger;
     private readonly string _appKey;
     private readonly SemaphoreSlim _mutationGate = new(1, 1);
-    private readonly Dictionary<Guid, RemoteState> _remoteStates = new();
+    private readonly ConcurrentDictionary<Guid, RemoteState> _remoteStates = new();
     private bool _loading;
     private bool _disposed;
 
@@ -125,7 +126,7 @@ public sealed class AdminRemoteNotificationInboxBridge : IBrinoRexRemoteNotifica
         // the cache entry needs dropping.
         if (response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.NotFound)
         {
-            _remoteStates.Remove(remoteId);
+            _remoteStates.TryRemove(remoteId, out _);
             return;
         }
 
@@ -155,7 +156,8 @@ public sealed class AdminRemoteNotificationInboxBridge : IBrinoRexRemoteNotifica
         if (!response.IsSuccessStatusCode)
         {
             _logger.LogDebug("Admin notification inbox read returned HTTP {StatusCode}.", (int)response.StatusCode);
-            return Array.Empty<InboxItem>();
+            // A refused read is no empty inbox: the refresh stops and the local notifications stay.
+            response.EnsureSuccessStatusCode();
         }
 
         return await response.Content.ReadFromJsonAsync<List<InboxItem>>(JsonOptions, cancellationToken).ConfigureAwait(false)
@@ -227,7 +229,7 @@ public sealed class AdminRemoteNotificationInboxBridge : IBrinoRexRemoteNotifica
                     _notificationCenter.Delete(local.Id);
                 }
 
-                _remoteStates.Remove(removedId);
+                _remoteStates.TryRemove(removedId, out _);
             }
         }
         finally

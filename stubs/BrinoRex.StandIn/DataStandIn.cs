@@ -55,6 +55,13 @@ public sealed class DataState
         Row(settings, users[0], start, new JsonObject { ["theme"] = "dark" });
         Row(settings, users[1], start, new JsonObject { ["theme"] = "light" });
         Row(settings, null, start, new JsonObject { ["maintenance"] = false });
+        // More app rows than one page of the grid holds.
+        var activity = Table("crm", "activity", null);
+        for (var i = 0; i < 60; i++)
+        {
+            Row(activity, null, start.AddHours(i), new JsonObject { ["event"] = $"Sync {i + 1}" });
+        }
+
         foreach (var (name, company, score, owner) in new[] { ("Ann", "Acme", 70, 0), ("Ben", "Globex", 40, 1), ("Cid", "Acme", 90, 1), ("Dee", "Initech", 55, 2) })
         {
             Row(contacts, users[owner], start.AddDays(score / 10), new JsonObject { ["name"] = name, ["company"] = company, ["score"] = score });

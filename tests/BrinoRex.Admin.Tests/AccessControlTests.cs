@@ -212,6 +212,12 @@ public class AccessControlTests : AdminTestContext
         await Identity.LoginAsAsync(DemoUsers.Admin);
         var bindings = await client.ListRoleBindingsAsync(CancellationToken.None);
         Assert.Single(bindings, b => b.PrincipalId == DemoUsers.Alice.UserId && b.RoleKey == "console.viewer");
+
+        navigation.NavigateTo("/admin/access-control/invitations");
+        var list = Render<AdminAccessControlPage>();
+        string Badge(string email) => list.FindAll(".sx-badge").Last(badge => badge.ParentElement!.TextContent.Contains(email)).ClassName!;
+        list.WaitForAssertion(() => Assert.Contains("sx-badge--success", Badge("carol.invited@example.com")), TimeSpan.FromSeconds(10));
+        Assert.Contains("sx-badge--danger", Badge("dave.invited@example.com"));
     }
 
     [Fact]

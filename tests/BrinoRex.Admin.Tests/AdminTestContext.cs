@@ -22,7 +22,7 @@ public abstract class AdminTestContext : BunitContext
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddSingleton<IJSRuntime>(LocalStorage);
-        Services.AddScoped(_ => StandInClient());
+        Services.AddScoped(_ => StandInClient(new BeforeSendHandler(this)));
         Services.AddBrinoRexAdminConsole();
         Services.AddLogging();
         Services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -32,11 +32,23 @@ public abstract class AdminTestContext : BunitContext
     }
 
     /// <summary>An HttpClient on the in-process stand-in, as the app's own is on its host.</summary>
-    protected static HttpClient StandInClient()
+    protected static HttpClient StandInClient(params DelegatingHandler[] handlers)
     {
-        var client = StandIn.CreateClient();
+        var client = StandIn.CreateDefaultClient(handlers);
         client.BaseAddress = new Uri("http://127.0.0.1:5080/");
         return client;
+    }
+
+    /// <summary>Runs before each request the app sends; a test sets it to hold a request back or change it.</summary>
+    protected Func<HttpRequestMessage, Task>? BeforeSend { get; set; }
+
+    private sealed class BeforeSendHandler(AdminTestContext test) : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (test.BeforeSend is { } before) await before(request);
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 
     protected LocalStorageJSRuntime LocalStorage { get; } = new();

@@ -68,11 +68,25 @@ public class DataBrowserTests : AdminTestContext
         await model.HandleFilterByUser(DemoUsers.Bob.UserId);
         await model.HandleExport();
 
+        string Exported() => Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match((string)LocalStorage.Calls.Last(call => call.Identifier == "eval").Arguments[0]!, "[A-Za-z0-9+/=]{40,}").Value));
         var script = (string)LocalStorage.Calls.Last(call => call.Identifier == "eval").Arguments[0]!;
-        var json = Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(script, "[A-Za-z0-9+/=]{40,}").Value));
+        var json = Exported();
         Assert.Contains($"_default_notes_{DemoUsers.Bob.UserId}_export.json", script);
         Assert.Equal(3, Regex.Matches(json, "\"rowId\"").Count);
         Assert.DoesNotContain(DemoUsers.Alice.UserId, json);
+
+        var activity = await BrowserAsync("crm", "activity");
+        await activity.HandleExport();
+        Assert.Equal(60, Regex.Matches(Exported(), "\"rowId\"").Count);
+    }
+
+    [Fact]
+    public async Task ACreateDialogAskedForInANamespaceOpensThere()
+    {
+        await SignedInDataServerAsync();
+        var model = await CreateModelAsync<AdminDataBrowserPageModel>("ds", "", "", "crm", "", "", "create");
+        await WaitUntilAsync(() => model.TableEditorOpen);
+        Assert.Equal("crm", model.GetCreateNamespace());
     }
 
     [Fact]

@@ -49,6 +49,11 @@ public class DataServerPartsTests : AdminTestContext
         Assert.Equal(("Revoked", "Stolen"), (revoked.Status, revoked.DisabledReason));
         Assert.Equal(active - 1, model.ActiveDeviceCount);
         Assert.Null(model.Error);
+
+        await model.SelectAppAsync("no-such-app");
+        Assert.False(model.HasSelectedApp);
+        Assert.Empty(model.Devices);
+        Assert.NotNull(model.Error);
     }
 
     [Fact]
@@ -82,6 +87,25 @@ public class DataServerPartsTests : AdminTestContext
         var again = fresh.Notifications.Single(item => item.Title == "Plugin approval pending");
         Assert.Equal((true, BrinoRexNotificationStatus.Completed), (again.IsRead, again.Status));
         Assert.DoesNotContain(fresh.Notifications, item => item.Title == "Welcome");
+    }
+
+    [Fact]
+    public async Task ARefusedInboxReadKeepsTheMirroredNotifications()
+    {
+        await Identity.LoginAsAsync(DemoUsers.Alice);
+        var center = Services.GetRequiredService<IBrinoRexNotificationCenter>();
+        var bridge = Services.GetRequiredService<IBrinoRexRemoteNotificationBridge>();
+        await bridge.RefreshAsync();
+        var mirrored = center.Notifications.Count;
+        Assert.NotEqual(0, mirrored);
+
+        BeforeSend = request =>
+        {
+            request.Headers.Authorization = null;
+            return Task.CompletedTask;
+        };
+        await bridge.LoadLocalAsync();
+        Assert.Equal(mirrored, center.Notifications.Count);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using BrinoRex.Admin.Layout;
 using BrinoRex.Admin.Modules;
 using BrinoRex.Identity.Builtin;
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoRex.Admin.Tests;
 
@@ -16,6 +17,7 @@ public class SidebarTests : AdminTestContext
         public System.Reflection.Assembly PagesAssembly => typeof(TestModule).Assembly;
         public IReadOnlyList<string>? RequiredRoles => roles;
         public AccessPermissionRef? RequiredPermission => permission;
+        public bool ServerGated => false;
     }
 
     private static bool Visible(IAdminModuleUi module, IReadOnlyList<EffectivePermission>? permissions, BrinoRex.Core.Identity.ICurrentUser? user = null)
@@ -65,6 +67,19 @@ public class SidebarTests : AdminTestContext
 
         await sidebar.InvokeAsync(() => Identity.LoginAsAsync(DemoUsers.Bob));
         sidebar.WaitForAssertion(() => Assert.Contains("sx-nav-menu-group--expanded", sidebar.Find("[data-level='1']").ClassName));
+    }
+
+    [Fact]
+    public async Task SidebarFollowsTheRolesOfTheUserWhoSignsInNext()
+    {
+        Services.AddSingleton<IAdminModuleUi>(new TestModule(["manager"], null, new AdminModuleNavItem("Team", "/team")));
+        await Identity.LoginAsAsync(DemoUsers.Alice);
+        var sidebar = Render<AdminSidebar>();
+        sidebar.WaitForAssertion(() => Assert.Contains("/plugins/hello-reports", sidebar.Markup), TimeSpan.FromSeconds(10));
+        Assert.Contains("/team", sidebar.Markup);
+
+        await sidebar.InvokeAsync(() => Identity.LoginAsAsync(DemoUsers.Bob));
+        sidebar.WaitForAssertion(() => Assert.DoesNotContain("/team", sidebar.Markup), TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -364,9 +364,9 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     /// </summary>
     private static BadgeAppearance InvitationBadge(AccessInvitationStatus status) => status switch
     {
-        AccessInvitationStatus.Pending => BadgeAppearance.Success,
-        AccessInvitationStatus.Accepted => BadgeAppearance.Danger,
-        AccessInvitationStatus.Revoked => BadgeAppearance.Warning,
+        AccessInvitationStatus.Pending => BadgeAppearance.Warning,
+        AccessInvitationStatus.Accepted => BadgeAppearance.Success,
+        AccessInvitationStatus.Revoked => BadgeAppearance.Danger,
         _ => BadgeAppearance.Outline
     };
 

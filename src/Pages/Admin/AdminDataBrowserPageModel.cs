@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
@@ -44,7 +45,7 @@ public sealed class AdminDataBrowserPageModel : SxPageModel
     /// <summary>Suggestions for the user filter box.</summary>
     public List<UserFilterSuggestion> UserFilterSuggestions { get; private set; } = new();
     /// <summary>Cache of known / resolved users (used to backfill the display name when it is missing).</summary>
-    private readonly Dictionary<string, UserFilterSuggestion> _userDirectory = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, UserFilterSuggestion> _userDirectory = new(StringComparer.Ordinal);
 
     /// <summary>Current data source filter (all / user / app).</summary>
     [SxAgentState("The current source filter (all / user / app)", Name = "source-filter", Domain = "admin")]
@@ -295,8 +296,10 @@ public sealed class AdminDataBrowserPageModel : SxPageModel
                     }
 
                     // Reached when nothing was requested, or the requested namespace has no usable
-                    // table; the default namespace then replaces the requested one.
-                    if (Namespaces is { Count: > 0 })
+                    // table; the default namespace then replaces the requested one, except for the
+                    // create dialog, which stays on the requested namespace.
+                    if (Namespaces is { Count: > 0 } &&
+                        (string.IsNullOrWhiteSpace(requestedNamespace) || !string.Equals(requestedDialog, "create", StringComparison.Ordinal)))
                     {
                         SelectedNamespace = GetDefaultNamespace(Namespaces);
                         if (!string.IsNullOrWhiteSpace(SelectedNamespace))
@@ -706,9 +709,9 @@ public sealed class AdminDataBrowserPageModel : SxPageModel
 
         try
         {
-            // Export passes skip 0 and take PageSize, so the server is asked for at most the first
-            // 50 rows under the current filters, not the grid's current page or the whole table.
-            var bytes = await _dataServerAdminService.ExportDataAsync(dataServerBaseUrl, SelectedNamespace, SelectedTable, BuildQueryOptions(0, PageSize));
+            // Export passes skip 0 and no row limit, so the server is asked for every row under
+            // the current filters, not the grid's current page.
+            var bytes = await _dataServerAdminService.ExportDataAsync(dataServerBaseUrl, SelectedNamespace, SelectedTable, BuildQueryOptions(0, int.MaxValue));
 
             if (bytes.Length > 0)
             {

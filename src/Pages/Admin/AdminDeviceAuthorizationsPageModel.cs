@@ -88,11 +88,11 @@ public sealed class AdminDeviceAuthorizationsPageModel : SxPageModel
   public int TotalDeviceCount => Devices.Count;
 
   /// <summary>
-  /// Matches the same substrings ToFriendlyError tests, but against the raw message only when it
-  /// was passed through unchanged; the friendly 401/403 texts contain none of these words, so after
-  /// translation this reads false.
+  /// Matches the friendly 401/403 texts ToFriendlyError gives, and the same substrings it tests
+  /// in a raw message.
   /// </summary>
   public bool HasAuthorizationError =>
+      Error is TokenRejectedError or AdminRoleMissingError ||
       Error?.Contains("401", StringComparison.OrdinalIgnoreCase) == true ||
       Error?.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase) == true ||
       Error?.Contains("403", StringComparison.OrdinalIgnoreCase) == true ||
@@ -467,6 +467,9 @@ public sealed class AdminDeviceAuthorizationsPageModel : SxPageModel
     }
     catch (Exception ex)
     {
+      // The previous app's policy and devices are not shown, or saved, under the new key.
+      Policy = null;
+      Devices = Array.Empty<DeviceAuthorizationDeviceDto>();
       Error = ToFriendlyError(ex);
     }
     finally
@@ -571,19 +574,25 @@ public sealed class AdminDeviceAuthorizationsPageModel : SxPageModel
   /// "401" or "403" anywhere is mapped to an authorization text. 401 is checked first, so a message
   /// containing both yields the token text.
   /// </summary>
+  private const string TokenRejectedError =
+      "DataServer rejected the current admin token. In local development, use Demo Admin or sign in with a Keycloak user that has the admin role.";
+
+  private const string AdminRoleMissingError =
+      "The current user is signed in but does not have the DataServer admin role.";
+
   private static string ToFriendlyError(Exception ex)
   {
     var message = ex.Message;
     if (message.Contains("401", StringComparison.OrdinalIgnoreCase) ||
         message.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase))
     {
-      return "DataServer rejected the current admin token. In local development, use Demo Admin or sign in with a Keycloak user that has the admin role.";
+      return TokenRejectedError;
     }
 
     if (message.Contains("403", StringComparison.OrdinalIgnoreCase) ||
         message.Contains("Forbidden", StringComparison.OrdinalIgnoreCase))
     {
-      return "The current user is signed in but does not have the DataServer admin role.";
+      return AdminRoleMissingError;
     }
 
     return message;

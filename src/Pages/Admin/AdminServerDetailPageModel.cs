@@ -147,7 +147,10 @@ public sealed class AdminServerDetailPageModel : SxPageModel
         try
         {
             var servers = await _configStorage.GetServersAsync();
-            Server = servers.FirstOrDefault(s => s.Id == _serverId);
+            // A sign-out or a lost admin role during the read keeps the server cleared.
+            Server = _currentUser.IsAuthenticated && _currentUser.Roles.Contains("admin")
+                ? servers.FirstOrDefault(s => s.Id == _serverId)
+                : null;
 
             if (Server != null)
             {
