@@ -2,6 +2,7 @@ using BrinoRex.Admin.Pages.Admin;
 using BrinoRex.Blazor.Components.Admin;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Providers;
+using BrinoRex.Identity.Admin.Services;
 using BrinoRex.Identity.Builtin;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -25,6 +26,50 @@ public class IdentityPagesTests : AdminTestContext
         await WaitUntilAsync(() => !model.StatsLoading);
 
         Assert.Equal((5, 4, 1, 1), (model.TotalUsers, model.ActiveUsers, model.AdminUsers, model.DisabledUsers));
+    }
+
+    /// <summary>Holds back the app's requests whose path ends so until the returned source is set.</summary>
+    private TaskCompletionSource HoldRequests(string pathEnd, out Task reached)
+    {
+        var held = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        reached = held.Task;
+        BeforeSend = request =>
+        {
+            if (!request.RequestUri!.AbsolutePath.EndsWith(pathEnd)) return Task.CompletedTask;
+            held.TrySetResult();
+            return release.Task;
+        };
+        return release;
+    }
+
+    [Fact]
+    public async Task UsersModelKeepsTheCountsOfTheServerChosenLast()
+    {
+        await SignedInProviderAsync();
+        var model = await CreateModelAsync<AdminUsersPageModel>();
+        await WaitUntilAsync(() => !model.StatsLoading);
+
+        var release = HoldRequests("/users", out var reached);
+        var earlier = model.ReloadStatsAsync();
+        await reached;
+        var data = await SaveServerAsync(new AdminServer { Name = "Data", Type = ServerType.DataServer, BaseUrl = "http://127.0.0.1:5080/dataserver" });
+        await Services.GetRequiredService<AdminContextService>().SetCurrentServerAsync(data);
+        release.SetResult();
+        await earlier;
+        Assert.Equal((0, false), (model.TotalUsers, model.StatsLoading));
+    }
+
+    [Fact]
+    public async Task StatsModelsEndLoadingWhenTheSavedServersCannotBeRead()
+    {
+        await Identity.LoginAsAsync(DemoUsers.Admin);
+        LocalStorage.Items["brinorex.admin.servers"] = "not json";
+        var users = await CreateModelAsync<AdminUsersPageModel>();
+        var roles = await CreateModelAsync<AdminRolesPageModel>();
+        var sessions = await CreateModelAsync<AdminSessionsPageModel>();
+        await WaitUntilAsync(() => !users.StatsLoading && !roles.StatsLoading && !sessions.Loading);
+        Assert.NotNull(sessions.Error);
     }
 
     [Fact]
@@ -78,6 +123,24 @@ public class IdentityPagesTests : AdminTestContext
         Assert.Equal("bob", Assert.Single(await provider.GetGroupMembersAsync(child.Id)).Username);
         Assert.Equal("manager", Assert.Single(await provider.GetGroupRolesAsync(child.Id)).Name);
     }
+
+    [Fact]
+    public async Task GroupsModelShowsTheMembersOfTheGroupSelectedLast()
+    {
+        await SignedInProviderAsync();
+        var model = await CreateModelAsync<AdminGroupsPageModel>();
+        await WaitUntilAsync(() => model.Groups.Count > 0 && !model.Loading);
+        var engineering = model.Groups.Single(group => group.Name == "Engineering");
+
+        var release = HoldRequests($"/groups/{engineering.Id}/members", out var reached);
+        var earlier = model.SelectGroup(engineering);
+        await reached;
+        await model.SelectGroup(model.Groups.Single(group => group.Name == "Sales"));
+        release.SetResult();
+        await earlier;
+        Assert.Equal("Sales", model.SelectedGroup!.Name);
+        Assert.Empty(model.GroupMembers);
+    }
 }
 
 public class UserDetailModelTests : AdminTestContext
@@ -97,6 +160,17 @@ public class UserDetailModelTests : AdminTestContext
         Assert.Equal("Alice Chen", model.UserDisplayName);
         Assert.Equal(["manager", "user"], model.AvailableRoles.Where(role => role.IsSelected).Select(role => role.Name).Order());
         Assert.Equal(2, model.UserSessionCount);
+    }
+
+    [Fact]
+    public async Task SigningOutDuringALoadLeavesTheDetailsCleared()
+    {
+        var model = await LoadedAliceAsync();
+        var load = model.LoadUserAsync();
+        await Identity.LogoutAsync();
+        await load;
+        Assert.Null(model.User);
+        Assert.Equal(0, model.UserSessionCount);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using BrinoRex.Admin.Pages.Admin;
+using BrinoRex.Admin.Pages.Identity;
 using BrinoRex.Identity.Admin;
 using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Services;
@@ -45,12 +46,14 @@ public class SessionsClientsProfilesTests : AdminTestContext
         await SignInWithKeycloakAsync();
         var model = await CreateModelAsync<AdminSessionsPageModel>();
         await WaitUntilAsync(() => !model.Loading && !model.StatsLoading && model.TotalSessions == 3);
+        var loaded = model.Sessions[0].Id;
 
         var data = await SaveServerAsync(new AdminServer { Name = "Data", Type = ServerType.DataServer, BaseUrl = "http://127.0.0.1:5080/dataserver" });
         await Services.GetRequiredService<AdminContextService>().SetCurrentServerAsync(data);
         await WaitUntilAsync(() => model.TotalSessions == 0);
         Assert.Empty(model.Sessions);
         Assert.Equal((0, 0), (model.UniqueUsers, model.ClientsWithSessions));
+        Assert.False(await model.TerminateSessionByIdAsync(loaded));
     }
 
     [Fact]
@@ -81,6 +84,17 @@ public class SessionsClientsProfilesTests : AdminTestContext
         await SignInWithKeycloakAsync();
         var page = Render<AdminClientsPage>();
         page.WaitForAssertion(() => Assert.Equal(3, page.FindAll(".sx-admin-client-row").Count), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task SharedProfilesPageShowsAChangeMadeOffItsRenderer()
+    {
+        await Identity.LoginAsAsync(DemoUsers.Admin);
+        var page = Render<SharedProfileAdminPage>();
+        page.WaitForAssertion(() => Assert.Contains("Alice Chen", page.Markup), TimeSpan.FromSeconds(10));
+
+        await Services.GetRequiredService<ISharedProfileAdminService>().PatchProfileAsync(DemoUsers.Alice.UserId, new() { ["displayName"] = "Alice Renamed" });
+        page.WaitForAssertion(() => Assert.Contains("Alice Renamed", page.Markup), TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -14,6 +14,7 @@ public sealed class AdminClientsPageModel : SxPageModel
 {
     private readonly AdminContextService _context;
     private readonly BrinoRex.Identity.Admin.Providers.IAdminProviderFactory _providerFactory;
+    private int _loadCount;
 
     /// <summary>
     /// Whether client stats are loading.
@@ -81,8 +82,8 @@ public sealed class AdminClientsPageModel : SxPageModel
     }
 
     /// <summary>
-    /// Each context change starts a new load without waiting for a running one, so overlapping
-    /// loads can finish in either order and the last to finish sets the counts.
+    /// Each context change starts a new load without waiting for a running one; overlapping loads
+    /// can finish in either order, and only the last one started sets the counts.
     /// </summary>
     private void OnContextChanged() =>
         _ = LoadStatsAsync();
@@ -103,6 +104,8 @@ public sealed class AdminClientsPageModel : SxPageModel
     /// </summary>
     public async Task LoadStatsAsync()
     {
+        // Each load takes the next number; one that a later load has overtaken sets nothing.
+        var load = ++_loadCount;
         // Only Keycloak servers are queried; with no server or another type all counts show zero
         // and loading ends without any call.
         if (_context.CurrentServer == null || _context.CurrentServer.Type != BrinoRex.Identity.Admin.Models.ServerType.Keycloak)
@@ -126,6 +129,7 @@ public sealed class AdminClientsPageModel : SxPageModel
                 // With no realm selected the counts come from the "master" realm.
                 var realm = _context.CurrentRealm ?? "master";
                 var clients = await kcProvider.GetClientsAsync(realm);
+                if (load != _loadCount) return;
 
                 TotalClients = clients.Count;
                 ActiveClients = clients.Count(c => c.Enabled);
@@ -141,12 +145,15 @@ public sealed class AdminClientsPageModel : SxPageModel
             Console.WriteLine($"Failed to load client stats: {ex.Message}");
             // On failure the counts are reset to zero rather than left from an earlier realm, and
             // the finally block still clears the loading flag.
-            SetCounts(0, 0, 0, 0);
+            if (load == _loadCount) SetCounts(0, 0, 0, 0);
         }
         finally
         {
-            StatsLoading = false;
-            NotifyChanged();
+            if (load == _loadCount)
+            {
+                StatsLoading = false;
+                NotifyChanged();
+            }
         }
     }
 

@@ -118,15 +118,24 @@ public sealed class AdminGroupsPageModel : SxPageModel
     /// </summary>
     public async Task InitializeAndLoadAsync()
     {
-        // Ensure context is initialized
-        if (!_context.IsInitialized)
+        try
         {
-            await _context.InitializeAsync();
-        }
+            // Ensure context is initialized
+            if (!_context.IsInitialized)
+            {
+                await _context.InitializeAsync();
+            }
 
-        SelectedServer = _context.CurrentServer;
-        LoadProvider();
-        await LoadGroupsAsync();
+            SelectedServer = _context.CurrentServer;
+            LoadProvider();
+            await LoadGroupsAsync();
+        }
+        catch (Exception ex)
+        {
+            // The saved servers could not be read, so no server or group can be shown.
+            Error = "Failed to load groups: " + ex.Message;
+            NotifyChanged();
+        }
 
         // Load splitter position
         try
@@ -381,6 +390,10 @@ public sealed class AdminGroupsPageModel : SxPageModel
                 catch (Exception ex)
                 {
                     Console.WriteLine("Failed to load group children: " + ex.Message);
+                    // The placeholder goes, so the group no longer shows as loading.
+                    item.Children = [];
+                    Error = "Failed to load subgroups: " + ex.Message;
+                    NotifyChanged();
                 }
             }
         }
@@ -413,8 +426,11 @@ public sealed class AdminGroupsPageModel : SxPageModel
         {
             try
             {
-                GroupMembers = await _provider.GetGroupMembersAsync(group.Id);
-                GroupRoles = await _provider.GetGroupRolesAsync(group.Id);
+                // A reply that arrives after another group was selected is dropped.
+                var members = await _provider.GetGroupMembersAsync(group.Id);
+                if (SelectedGroup == group) GroupMembers = members;
+                var roles = await _provider.GetGroupRolesAsync(group.Id);
+                if (SelectedGroup == group) GroupRoles = roles;
             }
             catch (Exception ex)
             {

@@ -117,9 +117,17 @@ namespace BrinoRex.Admin.Pages.Admin
             // whether to open the wizard.
             await DetectIdentityModeAsync();
 
-            if (!_context.IsInitialized)
+            try
             {
-                await _context.InitializeAsync();
+                if (!_context.IsInitialized)
+                {
+                    await _context.InitializeAsync();
+                }
+            }
+            catch (System.Exception ex)
+            {
+                // Without the saved servers there is no current server; the stats still load.
+                System.Console.WriteLine($"Failed to initialize the admin context: {ex.Message}");
             }
 
             // Stats are loaded only for authenticated users holding the "admin" role; everyone
@@ -195,8 +203,8 @@ namespace BrinoRex.Admin.Pages.Admin
         private void OnContextChanged()
         {
             // Switching the current server invalidates the user counts, so stats are reloaded for
-            // the new server.
-            _ = LoadStatsAsync();
+            // the new server, for an admin only, as on a sign-in change.
+            _ = HandleUserChangedAsync();
         }
 
         [SxAgentAction(
@@ -225,12 +233,20 @@ namespace BrinoRex.Admin.Pages.Admin
                 if (_context.CurrentServer != null)
                 {
                     var provider = _providerFactory.CreateProvider(_context.CurrentServer);
-                    // TotalUsers comes from the provider's TotalCount, but ActiveUsers counts only
-                    // the fetched page of at most 1000 users; with 1500 users, ActiveUsers can be
-                    // at most 1000.
-                    var users = await provider.GetUsersAsync(new UserQuery { PageSize = 1000 });
+                    // TotalUsers comes from the provider's TotalCount; ActiveUsers counts every
+                    // page of 1000 users, read until all are counted.
+                    var query = new UserQuery { PageSize = 1000 };
+                    var users = await provider.GetUsersAsync(query);
+                    var active = users.Items.Count(u => u.Enabled);
+                    for (var read = users.Items.Count; read < users.TotalCount && users.Items.Count > 0; read += users.Items.Count)
+                    {
+                        query.Page++;
+                        users = await provider.GetUsersAsync(query);
+                        active += users.Items.Count(u => u.Enabled);
+                    }
+
                     TotalUsers = users.TotalCount;
-                    ActiveUsers = users.Items.Count(u => u.Enabled);
+                    ActiveUsers = active;
                 }
                 else
                 {
@@ -376,7 +392,7 @@ namespace BrinoRex.Admin.Pages.Admin
             try
             {
                 // Relative URI, so this relies on the HttpClient having a base address.
-                var response = await _http.PostAsync("/api/dev/start-identity", null);
+                using var response = await _http.PostAsync("/api/dev/start-identity", null);
                 if (response.IsSuccessStatusCode)
                 {
                     // On success the page reloads fully so the auth guard re-evaluates; the

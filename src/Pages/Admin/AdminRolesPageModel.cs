@@ -16,6 +16,7 @@ public sealed class AdminRolesPageModel : SxPageModel
 {
     private readonly AdminContextService _context;
     private readonly IAdminProviderFactory _providerFactory;
+    private int _loadCount;
 
     public bool StatsLoading { get; private set; } = true;
 
@@ -52,7 +53,16 @@ public sealed class AdminRolesPageModel : SxPageModel
     {
         // The context is initialized before the first load so CurrentServer can be set; otherwise
         // the page would show zero roles.
-        if (!_context.IsInitialized) await _context.InitializeAsync();
+        try
+        {
+            if (!_context.IsInitialized) await _context.InitializeAsync();
+        }
+        catch (Exception ex)
+        {
+            // Without the saved servers there is no current server; the load below ends loading.
+            Console.WriteLine($"Failed to initialize the admin context: {ex.Message}");
+        }
+
         await LoadStatsAsync();
     }
 
@@ -67,6 +77,8 @@ public sealed class AdminRolesPageModel : SxPageModel
 
     public async Task LoadStatsAsync()
     {
+        // Each load takes the next number; one that a later load has overtaken sets nothing.
+        var load = ++_loadCount;
         var server = _context.CurrentServer;
         // Without a selected server all counts are zero and loading ends without calling any
         // provider.
@@ -87,6 +99,7 @@ public sealed class AdminRolesPageModel : SxPageModel
             // reload.
             var provider = _providerFactory.CreateProvider(server);
             var roles = await provider.GetRolesAsync();
+            if (load != _loadCount) return;
             // A role that is both system and composite counts in both of those totals, so
             // SystemRoles + CompositeRoles can exceed TotalRoles. For example, 10 roles with 3
             // system, 4 composite and 1 both give custom = 10 - 3 - 4 + 1 = 4.
@@ -100,12 +113,15 @@ public sealed class AdminRolesPageModel : SxPageModel
             Console.WriteLine($"Failed to load role stats: {ex.Message}");
             // On failure all counts are zeroed together, so no partial mix of old and new values
             // is shown.
-            SetCounts(0, 0, 0, 0);
+            if (load == _loadCount) SetCounts(0, 0, 0, 0);
         }
         finally
         {
-            StatsLoading = false;
-            NotifyChanged();
+            if (load == _loadCount)
+            {
+                StatsLoading = false;
+                NotifyChanged();
+            }
         }
     }
 

@@ -80,8 +80,20 @@ public sealed class AdminSessionsPageModel : SxPageModel
 	private async Task InitializeAndLoadAsync()
 	{
 		// Ensure context is initialized before checking if user is admin
-		if (!_context.IsInitialized)
-			await _context.InitializeAsync();
+		try
+		{
+			if (!_context.IsInitialized)
+				await _context.InitializeAsync();
+		}
+		catch (Exception ex)
+		{
+			// Without the saved servers nothing can load; the failure is shown and loading ends.
+			Error = ex.Message;
+			Loading = false;
+			StatsLoading = false;
+			NotifyChanged();
+			return;
+		}
 		
 		// Only an authenticated user with the "admin" role triggers a load; anyone else just
 		// clears the spinners, so the page never stays stuck in its initial Loading state.
@@ -106,7 +118,12 @@ public sealed class AdminSessionsPageModel : SxPageModel
 			await LoadSessionsAsync();
 		else
 		{
+			// The counters and the terminate actions go with the list.
 			Sessions = new();
+			TotalSessions = 0;
+			UniqueUsers = 0;
+			ClientsWithSessions = 0;
+			_keycloakProvider = null;
 			Loading = false;
 			StatsLoading = false;
 			NotifyChanged();
@@ -124,6 +141,9 @@ public sealed class AdminSessionsPageModel : SxPageModel
 		// previously selected Keycloak server never linger after switching.
 		if (_context.CurrentServer is null || _context.CurrentServer.Type != ServerType.Keycloak)
 		{
+			// The earlier server's provider and error go too, so no action reaches its sessions.
+			_keycloakProvider = null;
+			Error = null;
 			Sessions = new();
 			TotalSessions = 0;
 			UniqueUsers = 0;

@@ -105,8 +105,8 @@ public sealed class AdminUserDetailPageModel : SxPageModel
         => _ = HandleUserChangedAsync();
 
     /// <summary>
-    /// Runs on every sign-in change. Losing the admin role or signing out clears User, so loaded
-    /// details stop showing.
+    /// Runs on every sign-in change. Losing the admin role or signing out clears User, its sessions
+    /// and roles, so loaded details stop showing.
     /// </summary>
     private async Task HandleUserChangedAsync()
     {
@@ -117,6 +117,8 @@ public sealed class AdminUserDetailPageModel : SxPageModel
         }
 
         User = null;
+        Sessions = new();
+        AvailableRoles = new();
         Loading = false;
         NotifyChanged();
     }
@@ -132,8 +134,11 @@ public sealed class AdminUserDetailPageModel : SxPageModel
 
         await Task.Delay(300);
         
-        // Exact match on _userId. An unknown ID leaves User null.
-        var userData = DemoUsers.GetAll().FirstOrDefault(u => u.UserId == _userId);
+        // Exact match on _userId. An unknown ID leaves User null, and so does a sign-out or a lost
+        // admin role during the wait.
+        var userData = _currentUser.IsAuthenticated && _currentUser.Roles.Contains("admin")
+            ? DemoUsers.GetAll().FirstOrDefault(u => u.UserId == _userId)
+            : null;
         if (userData != null)
         {
             // LastLogin and CreatedAt are random on every load. LastLogin is 1 to 71 hours back

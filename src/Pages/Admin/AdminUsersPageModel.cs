@@ -23,6 +23,7 @@ public sealed class AdminUsersPageModel : SxPageModel
 {
     private readonly AdminContextService _context;
     private readonly IAdminProviderFactory _providerFactory;
+    private int _loadCount;
 
     public AdminUsersPageModel(AdminContextService context,
         IAdminProviderFactory providerFactory)
@@ -61,8 +62,16 @@ public sealed class AdminUsersPageModel : SxPageModel
     private async Task InitializeAndLoadAsync()
     {
         // The context is initialized once, before the first load reads CurrentServer.
-        if (!_context.IsInitialized)
-            await _context.InitializeAsync();
+        try
+        {
+            if (!_context.IsInitialized)
+                await _context.InitializeAsync();
+        }
+        catch (Exception ex)
+        {
+            // Without the saved servers there is no current server; the load below ends loading.
+            Console.WriteLine($"Failed to initialize the admin context: {ex.Message}");
+        }
 
         await LoadStatsAsync();
     }
@@ -77,6 +86,8 @@ public sealed class AdminUsersPageModel : SxPageModel
 
     public async Task LoadStatsAsync()
     {
+        // Each load takes the next number; one that a later load has overtaken sets nothing.
+        var load = ++_loadCount;
         // With no server selected, counts are zeroed and loading ends without calling a provider.
         if (_context.CurrentServer == null)
         {
@@ -94,26 +105,38 @@ public sealed class AdminUsersPageModel : SxPageModel
             var provider = _providerFactory.CreateProvider(_context.CurrentServer);
             var query = new UserQuery { PageSize = 1000 };  // Get all users to count
             var result = await provider.GetUsersAsync(query);
+            // Pages of 1000 are read until every user is counted.
+            var users = result.Items.ToList();
+            while (users.Count < result.TotalCount && result.Items.Count > 0)
+            {
+                query.Page++;
+                result = await provider.GetUsersAsync(query);
+                users.AddRange(result.Items);
+            }
 
+            if (load != _loadCount) return;
             TotalUsers = result.TotalCount;
-            // Active and disabled partition the returned items, so they sum to Items.Count. The
+            // Active and disabled partition the returned users, so they sum to their count. The
             // admin count overlaps both: 3 enabled, 1 disabled and 2 admins give 3/1/2.
-            ActiveUsers = result.Items.Count(u => u.Enabled);
-            DisabledUsers = result.Items.Count(u => !u.Enabled);
-            AdminUsers = result.Items.Count(u => u.Roles.Contains("admin"));
+            ActiveUsers = users.Count(u => u.Enabled);
+            DisabledUsers = users.Count(u => !u.Enabled);
+            AdminUsers = users.Count(u => u.Roles.Contains("admin"));
         }
         catch (Exception ex)
         {
             // Counts are zeroed on failure, so numbers from an earlier server or load are not left
             // showing.
             Console.WriteLine($"Failed to load user stats: {ex.Message}");
-            SetCounts(0, 0, 0, 0);
+            if (load == _loadCount) SetCounts(0, 0, 0, 0);
         }
         finally
         {
-            // Runs on success and failure alike, so the loading state always ends.
-            StatsLoading = false;
-            NotifyChanged();
+            // Runs on success and failure alike, so the loading state ends with the latest load.
+            if (load == _loadCount)
+            {
+                StatsLoading = false;
+                NotifyChanged();
+            }
         }
     }
 

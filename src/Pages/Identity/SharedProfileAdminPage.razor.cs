@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Components.Identity;
+using BrinoRex.Blazor.Services;
 using BrinoRex.Core.Identity;
 using BrinoRex.Identity;
 using BrinoRex.Identity.Admin;
@@ -25,6 +26,9 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
 
     [Inject]
     private ICurrentUser CurrentUser { get; set; } = null!;
+
+    [Inject]
+    private ISxToastService Toasts { get; set; } = null!;
 
     /// <summary>
     /// Holds the last list returned by the admin service. It is replaced wholesale on each load and
@@ -680,7 +684,7 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
     {
         if (CurrentUser.IsAuthenticated && CurrentUser.Roles.Contains("admin"))
         {
-            await LoadProfiles();
+            await ReloadFromEventAsync();
         }
         else
         {
@@ -698,21 +702,40 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
     /// </summary>
     private async void OnProfilesChanged()
     {
-        await LoadProfiles();
+        await ReloadFromEventAsync();
         await InvokeAsync(StateHasChanged);
     }
 
     /// <summary>
-    /// The first StateHasChanged shows the spinner before the await yields. The second shows the
-    /// result. If the fetch throws, _loading stays true.
+    /// A reload for an event handler: a failed fetch ends the spinner and shows as a toast, as it
+    /// cannot escape an async void handler.
+    /// </summary>
+    private async Task ReloadFromEventAsync()
+    {
+        try
+        {
+            await LoadProfiles();
+        }
+        catch (Exception ex)
+        {
+            _loading = false;
+            Toasts.Notify($"Failed to load shared profiles: {ex.Message}", "Error", ToastAppearance.Error);
+        }
+    }
+
+    /// <summary>
+    /// The first render shows the spinner before the await yields. The second shows the result.
+    /// Both go through InvokeAsync, as a change event may call this off the renderer's context.
+    /// If the fetch throws, _loading stays true. A sign-out during the fetch keeps the list empty.
     /// </summary>
     private async Task LoadProfiles()
     {
         _loading = true;
-        StateHasChanged();
-        _profiles = await AdminService.GetAllProfilesAsync();
+        await InvokeAsync(StateHasChanged);
+        var profiles = await AdminService.GetAllProfilesAsync();
+        _profiles = CurrentUser.IsAuthenticated && CurrentUser.Roles.Contains("admin") ? profiles : [];
         _loading = false;
-        StateHasChanged();
+        await InvokeAsync(StateHasChanged);
     }
 
     private async Task HandleLogin()
