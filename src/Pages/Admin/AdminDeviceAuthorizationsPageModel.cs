@@ -569,17 +569,17 @@ public sealed class AdminDeviceAuthorizationsPageModel : SxPageModel
     }
   }
 
-  /// <summary>
-  /// Classification goes by substring match on the exception message, so any message mentioning
-  /// "401" or "403" anywhere is mapped to an authorization text. 401 is checked first, so a message
-  /// containing both yields the token text.
-  /// </summary>
   private const string TokenRejectedError =
       "DataServer rejected the current admin token. In local development, use Demo Admin or sign in with a Keycloak user that has the admin role.";
 
   private const string AdminRoleMissingError =
       "The current user is signed in but does not have the DataServer admin role.";
 
+  /// <summary>
+  /// Classification goes by substring match on the exception message, so any message mentioning
+  /// "401" or "403" anywhere is mapped to an authorization text. 401 is checked first, so a message
+  /// containing both yields the token text.
+  /// </summary>
   private static string ToFriendlyError(Exception ex)
   {
     var message = ex.Message;

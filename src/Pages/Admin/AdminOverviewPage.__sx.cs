@@ -237,16 +237,16 @@ namespace BrinoRex.Admin.Pages.Admin
                     // page of 1000 users, read until all are counted.
                     var query = new UserQuery { PageSize = 1000 };
                     var users = await provider.GetUsersAsync(query);
-                    var active = users.Items.Count(u => u.Enabled);
-                    for (var read = users.Items.Count; read < users.TotalCount && users.Items.Count > 0; read += users.Items.Count)
+                    var all = users.Items.ToList();
+                    while (all.Count < users.TotalCount && users.Items.Count > 0)
                     {
                         query.Page++;
                         users = await provider.GetUsersAsync(query);
-                        active += users.Items.Count(u => u.Enabled);
+                        all.AddRange(users.Items);
                     }
 
                     TotalUsers = users.TotalCount;
-                    ActiveUsers = active;
+                    ActiveUsers = all.Count(u => u.Enabled);
                 }
                 else
                 {
