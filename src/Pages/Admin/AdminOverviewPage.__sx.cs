@@ -234,19 +234,10 @@ namespace BrinoRex.Admin.Pages.Admin
                 {
                     var provider = _providerFactory.CreateProvider(_context.CurrentServer);
                     // TotalUsers comes from the provider's TotalCount; ActiveUsers counts every
-                    // page of 1000 users, read until all are counted.
-                    var query = new UserQuery { PageSize = 1000 };
-                    var users = await provider.GetUsersAsync(query);
-                    var all = users.Items.ToList();
-                    while (all.Count < users.TotalCount && users.Items.Count > 0)
-                    {
-                        query.Page++;
-                        users = await provider.GetUsersAsync(query);
-                        all.AddRange(users.Items);
-                    }
-
-                    TotalUsers = users.TotalCount;
-                    ActiveUsers = all.Count(u => u.Enabled);
+                    // user, read page by page as the users page reads them.
+                    var (users, totalCount) = await AdminUsersPageModel.ReadAllUsersAsync(provider);
+                    TotalUsers = totalCount;
+                    ActiveUsers = users.Count(u => u.Enabled);
                 }
                 else
                 {

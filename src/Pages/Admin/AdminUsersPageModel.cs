@@ -103,19 +103,10 @@ public sealed class AdminUsersPageModel : SxPageModel
         try
         {
             var provider = _providerFactory.CreateProvider(_context.CurrentServer);
-            var query = new UserQuery { PageSize = 1000 };  // Get all users to count
-            var result = await provider.GetUsersAsync(query);
-            // Pages of 1000 are read until every user is counted.
-            var users = result.Items.ToList();
-            while (users.Count < result.TotalCount && result.Items.Count > 0)
-            {
-                query.Page++;
-                result = await provider.GetUsersAsync(query);
-                users.AddRange(result.Items);
-            }
+            var (users, totalCount) = await ReadAllUsersAsync(provider);
 
             if (load != _loadCount) return;
-            TotalUsers = result.TotalCount;
+            TotalUsers = totalCount;
             // Active and disabled partition the returned users, so they sum to their count. The
             // admin count overlaps both: 3 enabled, 1 disabled and 2 admins give 3/1/2.
             ActiveUsers = users.Count(u => u.Enabled);
@@ -138,6 +129,26 @@ public sealed class AdminUsersPageModel : SxPageModel
                 NotifyChanged();
             }
         }
+    }
+
+    /// <summary>
+    /// Reads every user of the provider, page by page, with the total it reports; the overview
+    /// counts from the same read.
+    /// </summary>
+    internal static async Task<(List<BrinoRex.Identity.Admin.Models.AdminUser> Users, int TotalCount)> ReadAllUsersAsync(IAdminProvider provider)
+    {
+        var query = new UserQuery { PageSize = 1000 };  // Get all users to count
+        var result = await provider.GetUsersAsync(query);
+        // Pages of 1000 are read until every user is counted.
+        var users = result.Items.ToList();
+        while (users.Count < result.TotalCount && result.Items.Count > 0)
+        {
+            query.Page++;
+            result = await provider.GetUsersAsync(query);
+            users.AddRange(result.Items);
+        }
+
+        return (users, result.TotalCount);
     }
 
     private void SetCounts(int total, int active, int admin, int disabled)
