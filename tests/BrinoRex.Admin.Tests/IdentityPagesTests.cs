@@ -31,8 +31,8 @@ public class IdentityPagesTests : AdminTestContext
     /// <summary>Holds back the app's requests whose path ends so until the returned source is set.</summary>
     private TaskCompletionSource HoldRequests(string pathEnd, out Task reached)
     {
-        var held = new TaskCompletionSource();
-        var release = new TaskCompletionSource();
+        var held = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         reached = held.Task;
         BeforeSend = request =>
         {
