@@ -58,8 +58,8 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     {
         this.model = model;
         page.OpenComponent<SxPageHeader>(7);
-        page.AddComponentParameter(8, "Title", (string)L["Admin.AccessControl.Title"]);
-        page.AddComponentParameter(9, "Description", (string)L["Admin.AccessControl.Subtitle"]);
+        page.AddComponentParameter(8, "Title", L["Admin.AccessControl.Title"]);
+        page.AddComponentParameter(9, "Description", L["Admin.AccessControl.Subtitle"]);
         page.AddComponentParameter(10, "Icon", "user-shield");
         page.CloseComponent();
         page.AddMarkupContent(11, "\n\n                ");
@@ -384,7 +384,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
                     body.AddComponentParameter(194, "Appearance", ButtonAppearance.Subtle);
                     body.AddComponentParameter(195, "Size", ControlSize.Small);
                     body.AddComponentParameter(196, "IconStart", "xmark");
-                    body.AddComponentParameter(197, "Title", (string)L["Common.Remove"]);
+                    body.AddComponentParameter(197, "Title", L["Common.Remove"]);
                     body.AddComponentParameter(198, "Disabled", !model.CanManageAccessControl || model.IsMutating);
                     // Removal takes both ids from the membership itself. The groups panel instead
                     // passes its outer group's id.
@@ -645,7 +645,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
                     body.AddComponentParameter(374, "Appearance", ButtonAppearance.Subtle);
                     body.AddComponentParameter(375, "Size", ControlSize.Small);
                     body.AddComponentParameter(376, "IconStart", "xmark");
-                    body.AddComponentParameter(377, "Title", (string)L["Common.Remove"]);
+                    body.AddComponentParameter(377, "Title", L["Common.Remove"]);
                     body.AddComponentParameter(378, "Disabled", !model.CanManageAccessControl || model.IsMutating);
                     // The group id comes from the enclosing loop, which captures that iteration's
                     // group.
@@ -1151,7 +1151,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         stack.OpenComponent<SxSelect<string>>(641);
         stack.AddComponentParameter(642, "Value", model.SimulatorUserId);
         stack.AddComponentParameter(643, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetSimulatorUserId));
-        stack.AddComponentParameter(644, "Label", (string)L["Admin.AccessControl.SimulatorUser"]);
+        stack.AddComponentParameter(644, "Label", L["Admin.AccessControl.SimulatorUser"]);
         stack.AddComponentParameter(645, "Options", model.UserIdOptions);
         stack.AddComponentParameter(646, "LabelSelector", new Func<string, string>(model.GetUserLabel));
         stack.CloseComponent();
@@ -1159,7 +1159,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         stack.OpenComponent<SxSelect<string>>(648);
         stack.AddComponentParameter(649, "Value", model.SimulatorFeatureKey);
         stack.AddComponentParameter(650, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetSimulatorFeatureKey));
-        stack.AddComponentParameter(651, "Label", (string)L["Admin.AccessControl.SimulatorFeature"]);
+        stack.AddComponentParameter(651, "Label", L["Admin.AccessControl.SimulatorFeature"]);
         stack.AddComponentParameter(652, "Options", model.FeatureKeyOptions);
         stack.AddComponentParameter(653, "LabelSelector", new Func<string, string>(model.GetFeatureLabel));
         stack.CloseComponent();
@@ -1167,7 +1167,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         stack.OpenComponent<SxSelect<AccessAction>>(655);
         stack.AddComponentParameter(656, "Value", model.SimulatorAction);
         stack.AddComponentParameter(657, "ValueChanged", EventCallback.Factory.Create<AccessAction>(this, model.SetSimulatorAction));
-        stack.AddComponentParameter(658, "Label", (string)L["Admin.AccessControl.SimulatorAction"]);
+        stack.AddComponentParameter(658, "Label", L["Admin.AccessControl.SimulatorAction"]);
         stack.AddComponentParameter(659, "Options", model.GetSimulatorActionOptions());
         // Actions are labelled with their enum names, not localized text.
         stack.AddComponentParameter(660, "LabelSelector", new Func<AccessAction, string>(value => value.ToString()));
@@ -1182,7 +1182,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             field.AddComponentParameter(667, "Value", model.SimulatorAppKey);
             field.AddComponentParameter(668, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetSimulatorAppKey));
             field.AddComponentParameter(669, "Immediate", true);
-            field.AddComponentParameter(670, "Label", (string)L["Admin.AccessControl.SimulatorAppKey"]);
+            field.AddComponentParameter(670, "Label", L["Admin.AccessControl.SimulatorAppKey"]);
             field.AddComponentParameter(671, "Placeholder", "workdesk");
             field.CloseComponent();
             field.AddMarkupContent(672, "\n                                                            ");
@@ -1190,7 +1190,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             field.AddComponentParameter(674, "Value", model.SimulatorTenantKey);
             field.AddComponentParameter(675, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetSimulatorTenantKey));
             field.AddComponentParameter(676, "Immediate", true);
-            field.AddComponentParameter(677, "Label", (string)L["Admin.AccessControl.SimulatorTenantKey"]);
+            field.AddComponentParameter(677, "Label", L["Admin.AccessControl.SimulatorTenantKey"]);
             field.AddComponentParameter(678, "Placeholder", "tenant-a");
             field.CloseComponent();
         }));
@@ -1205,7 +1205,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             field.AddComponentParameter(685, "Value", model.SimulatorResourceType);
             field.AddComponentParameter(686, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetSimulatorResourceType));
             field.AddComponentParameter(687, "Immediate", true);
-            field.AddComponentParameter(688, "Label", (string)L["Admin.AccessControl.SimulatorResourceType"]);
+            field.AddComponentParameter(688, "Label", L["Admin.AccessControl.SimulatorResourceType"]);
             field.AddComponentParameter(689, "Placeholder", "site");
             field.CloseComponent();
             field.AddMarkupContent(690, "\n                                                            ");
@@ -1213,7 +1213,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             field.AddComponentParameter(692, "Value", model.SimulatorResourceId);
             field.AddComponentParameter(693, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetSimulatorResourceId));
             field.AddComponentParameter(694, "Immediate", true);
-            field.AddComponentParameter(695, "Label", (string)L["Admin.AccessControl.SimulatorResourceId"]);
+            field.AddComponentParameter(695, "Label", L["Admin.AccessControl.SimulatorResourceId"]);
             field.AddComponentParameter(696, "Placeholder", "site-123");
             field.CloseComponent();
         }));
@@ -1394,8 +1394,8 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     private void RenderUnauthorizedContent(RenderTreeBuilder unauthorized)
     {
         unauthorized.OpenComponent<SxPageHeader>(869);
-        unauthorized.AddComponentParameter(870, "Title", (string)L["Admin.AccessControl.Title"]);
-        unauthorized.AddComponentParameter(871, "Description", (string)L["Admin.AccessControl.Subtitle"]);
+        unauthorized.AddComponentParameter(870, "Title", L["Admin.AccessControl.Title"]);
+        unauthorized.AddComponentParameter(871, "Description", L["Admin.AccessControl.Subtitle"]);
         unauthorized.AddComponentParameter(872, "Icon", "user-shield");
         unauthorized.CloseComponent();
         unauthorized.AddMarkupContent(873, "\n        ");

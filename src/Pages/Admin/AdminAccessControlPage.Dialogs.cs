@@ -9,7 +9,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     /// <summary>
     /// The create-role fields, which AdminAccessControlRoleDialogs supplies.
     /// </summary>
-    private void RenderNextDialogFields(RenderTreeBuilder builder) =>
+    private void RenderCreateRoleFields(RenderTreeBuilder builder) =>
         RoleDialogPart(builder, 1330, model, AdminAccessControlRoleDialogs.CreateRoleFieldsPart);
 
     private static void RoleDialogPart(RenderTreeBuilder builder, int sequence, AdminAccessControlPageModel model, string part)
@@ -24,31 +24,31 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     /// The dialog frame's fragments: the page's builders for the person, group, member and
     /// invitation dialogs, and AdminAccessControlRoleDialogs for the role dialogs.
     /// </summary>
-    private sealed partial class lo
+    private sealed partial class DialogFrame
     {
         internal AdminAccessControlPageModel model = null!;
-        internal AdminAccessControlPage djq = null!;
+        internal AdminAccessControlPage page = null!;
 
-        private void dmm(RenderTreeBuilder builder) => djq.RenderEditPersonFields(builder);
-        private void dmo(RenderTreeBuilder builder) => djq.RenderEditPersonActions(builder);
-        private void dms(RenderTreeBuilder builder) => djq.RenderCreateGroupBody(builder);
-        private void dmu(RenderTreeBuilder builder) => djq.RenderCreateGroupActions(builder);
-        private void dmy(RenderTreeBuilder builder) => djq.RenderAddGroupMemberBody(builder);
-        private void dna(RenderTreeBuilder builder) => djq.RenderAddGroupMemberActions(builder);
-        private void dne(RenderTreeBuilder builder) => djq.RenderNextDialogBody(builder);
-        private void dnh(RenderTreeBuilder builder) => RoleDialogPart(builder, 1370, model, AdminAccessControlRoleDialogs.CreateRoleActionsPart);
-        private void dnl(RenderTreeBuilder builder) => RoleDialogPart(builder, 1387, model, AdminAccessControlRoleDialogs.PermissionsBodyPart);
-        private void dnw(RenderTreeBuilder builder) => RoleDialogPart(builder, 1583, model, AdminAccessControlRoleDialogs.PermissionsActionsPart);
+        private void EditPersonBody(RenderTreeBuilder builder) => page.RenderEditPersonFields(builder);
+        private void EditPersonFooter(RenderTreeBuilder builder) => page.RenderEditPersonActions(builder);
+        private void CreateGroupBody(RenderTreeBuilder builder) => page.RenderCreateGroupBody(builder);
+        private void CreateGroupFooter(RenderTreeBuilder builder) => page.RenderCreateGroupActions(builder);
+        private void AddGroupMemberBody(RenderTreeBuilder builder) => page.RenderAddGroupMemberBody(builder);
+        private void AddGroupMemberFooter(RenderTreeBuilder builder) => page.RenderAddGroupMemberActions(builder);
+        private void CreateRoleBody(RenderTreeBuilder builder) => page.RenderCreateRoleBody(builder);
+        private void CreateRoleFooter(RenderTreeBuilder builder) => RoleDialogPart(builder, 1370, model, AdminAccessControlRoleDialogs.CreateRoleActionsPart);
+        private void EditPermissionsBody(RenderTreeBuilder builder) => RoleDialogPart(builder, 1387, model, AdminAccessControlRoleDialogs.PermissionsBodyPart);
+        private void EditPermissionsFooter(RenderTreeBuilder builder) => RoleDialogPart(builder, 1583, model, AdminAccessControlRoleDialogs.PermissionsActionsPart);
 
-        private void doa(RenderTreeBuilder builder)
+        private void GrantRoleBody(RenderTreeBuilder builder)
         {
             RoleDialogPart(builder, 1600, model, AdminAccessControlRoleDialogs.GrantPart);
-            builder.AddContent(1634, djq.GrantRoleScopeFragment());
+            builder.AddContent(1634, page.GrantRoleScopeFragment());
         }
 
-        private void doe(RenderTreeBuilder builder) => djq.GrantRoleActionsFragment()(builder);
-        private void doi(RenderTreeBuilder builder) => djq.InviteBodyFragment()(builder);
-        private void dom(RenderTreeBuilder builder) => djq.InviteActionsFragment()(builder);
+        private void GrantRoleFooter(RenderTreeBuilder builder) => page.GrantRoleActionsFragment()(builder);
+        private void InviteBody(RenderTreeBuilder builder) => page.InviteBodyFragment()(builder);
+        private void InviteFooter(RenderTreeBuilder builder) => page.InviteActionsFragment()(builder);
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             __builder.AddAttribute(1, "class", "admin-access-control__view-nav");
             // Scoped-CSS attribute that ties this div to the page's isolated styles; without it
             // the view-nav class rules would not apply.
-            __builder.AddAttribute(2, "b-sknk793d5r");
+            __builder.AddAttribute(2, CssScope);
             __builder.AddContent(3, ViewNavButton(model, "overview", "/admin/access-control", "chart-simple", L["Nav.Overview"]));
             __builder.AddMarkupContent(4, "\n            ");
             __builder.AddContent(5, ViewNavButton(model, "people", "/admin/access-control/people", "users", L["Admin.AccessControl.People"]));

@@ -21,7 +21,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             builder.AddAttribute(1, "class", "admin-access-control__access-map");
             // The same scope attribute is placed on every raw element in this file so the page's
             // isolated CSS can match them. Elements without it would lose those styles.
-            builder.AddAttribute(2, "b-sknk793d5r");
+            builder.AddAttribute(2, CssScope);
             // Counts are drawn left to right as people, group memberships, role grants and feature
             // permissions, joined by arrows. The Groups node shows the number of memberships, not
             // the number of groups.
@@ -54,12 +54,12 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         {
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "admin-access-control__access-map-node");
-            builder.AddAttribute(2, "b-sknk793d5r");
+            builder.AddAttribute(2, CssScope);
             builder.OpenComponent<SxIcon>(3);
             builder.AddComponentParameter(4, "Name", icon);
             builder.CloseComponent();
             builder.OpenElement(5, "span");
-            builder.AddAttribute(6, "b-sknk793d5r");
+            builder.AddAttribute(6, CssScope);
             builder.AddContent(7, label);
             builder.CloseElement();
             builder.OpenComponent<SxBadge>(8);
@@ -84,12 +84,12 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
 
             builder.OpenElement(0, "span");
             builder.AddAttribute(1, "class", cssClass);
-            builder.AddAttribute(2, "b-sknk793d5r");
+            builder.AddAttribute(2, CssScope);
             builder.OpenComponent<SxIcon>(3);
             builder.AddComponentParameter(4, "Name", binding.Effect == AccessBindingEffect.Deny ? "ban" : "user-shield");
             builder.CloseComponent();
             builder.OpenElement(5, "span");
-            builder.AddAttribute(6, "b-sknk793d5r");
+            builder.AddAttribute(6, CssScope);
             builder.AddContent(7, model.GetRoleLabel(binding.RoleKey));
             builder.CloseElement();
             builder.OpenComponent<SxBadge>(8);
@@ -106,7 +106,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             {
                 builder.OpenElement(11, "span");
                 builder.AddAttribute(12, "class", "admin-access-control__chip-meta");
-                builder.AddAttribute(13, "b-sknk793d5r");
+                builder.AddAttribute(13, CssScope);
                 // The principal-kind label is passed as a format argument into a localized
                 // template, followed by a space and the principal's display label.
                 builder.AddContent(14, L["Admin.AccessControl.PrincipalKind", model.GetRoleBindingPrincipalTypeLabel(binding)]);
@@ -116,7 +116,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             }
             builder.OpenElement(17, "span");
             builder.AddAttribute(18, "class", "admin-access-control__chip-meta");
-            builder.AddAttribute(19, "b-sknk793d5r");
+            builder.AddAttribute(19, CssScope);
             builder.AddContent(20, model.GetBindingScopeLabel(binding));
             builder.CloseElement();
             if (allowRevoke)
@@ -143,8 +143,8 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
     {
         return builder =>
         {
-            // The eight model dialogs come from the lo frame; the app-access dialog follows it.
-            builder.AddContent(0, new lo { model = model, djq = this }.BuildDialogs);
+            // The eight model dialogs come from the dialog frame; the app-access dialog follows it.
+            builder.AddContent(0, new DialogFrame { model = model, page = this }.BuildDialogs);
 
             Dialog(builder, 6, model.AppAccessDialogOpen,
                 EventCallback.Factory.Create<bool>(this, open => model.AppAccessDialogOpen = open),
@@ -299,7 +299,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         {
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "admin-access-control__summary-card");
-            builder.AddAttribute(2, "b-sknk793d5r");
+            builder.AddAttribute(2, CssScope);
             builder.OpenComponent<SxIcon>(3);
             builder.AddComponentParameter(4, "Name", icon);
             builder.CloseComponent();
@@ -329,7 +329,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         {
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "admin-access-control__empty");
-            builder.AddAttribute(2, "b-sknk793d5r");
+            builder.AddAttribute(2, CssScope);
             builder.OpenComponent<SxIcon>(3);
             builder.AddComponentParameter(4, "Name", icon);
             builder.AddComponentParameter(5, "Size", IconSize.Large);

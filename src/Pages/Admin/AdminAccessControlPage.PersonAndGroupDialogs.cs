@@ -35,10 +35,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         // setter runs.
         builder.AddComponentParameter(1198, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetEditPersonDisplayName));
         builder.AddComponentParameter(1199, "Immediate", true);
-        // The cast turns the LocalizedString into a plain string. AddComponentParameter takes
-        // object, so without the cast the component would receive a LocalizedString instead of a
-        // string.
-        builder.AddComponentParameter(1200, "Label", (string)L["Admin.AccessControl.DisplayName"]);
+        builder.AddComponentParameter(1200, "Label", L["Admin.AccessControl.DisplayName"]);
         builder.CloseComponent();
         // This whitespace reproduces the spacing between elements in the markup layout.
         builder.AddMarkupContent(1201, "\n                    ");
@@ -46,10 +43,8 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.OpenComponent<SxSelect<AccessControlUserStatus>>(1202);
         builder.AddComponentParameter(1203, "Value", Model.EditPersonStatus);
         builder.AddComponentParameter(1204, "ValueChanged", EventCallback.Factory.Create<AccessControlUserStatus>(this, Model.SetEditPersonStatus));
-        builder.AddComponentParameter(1205, "Label", (string)L["Admin.AccessControl.Status"]);
-        // The cast makes the argument's type match the parameter type expected by SxSelect of
-        // AccessControlUserStatus.
-        builder.AddComponentParameter(1206, "Options", (IEnumerable<AccessControlUserStatus>)AdminAccessControlPageModel.UserStatusValues);
+        builder.AddComponentParameter(1205, "Label", L["Admin.AccessControl.Status"]);
+        builder.AddComponentParameter(1206, "Options", AdminAccessControlPageModel.UserStatusValues);
         // Options are labelled with their enum member names as written, without localization.
         builder.AddComponentParameter(1207, "LabelSelector", new Func<AccessControlUserStatus, string>(value => value.ToString()));
         builder.CloseComponent();
@@ -57,8 +52,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
 
         builder.OpenComponent<SxGrid>(1209);
         builder.AddComponentParameter(1210, "Columns", "2");
-        // The cast keeps the value typed as a nullable ControlSize.
-        builder.AddComponentParameter(1211, "Gap", (ControlSize?)ControlSize.Medium);
+        builder.AddComponentParameter(1211, "Gap", ControlSize.Medium);
         // The culture and time zone inputs are rendered inside this two-column grid.
         builder.AddAttribute(1212, "ChildContent", (RenderFragment)RenderEditPersonLocaleFields);
         builder.CloseComponent();
@@ -70,7 +64,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.AddComponentParameter(1214, "Value", Model.EditPersonPreferredCulture);
         builder.AddComponentParameter(1215, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetEditPersonPreferredCulture));
         builder.AddComponentParameter(1216, "Immediate", true);
-        builder.AddComponentParameter(1217, "Label", (string)L["Admin.AccessControl.Culture"]);
+        builder.AddComponentParameter(1217, "Label", L["Admin.AccessControl.Culture"]);
         // The placeholder is only a hint. An empty field stays empty and is not treated as this
         // value.
         builder.AddComponentParameter(1218, "Placeholder", "en-US");
@@ -81,7 +75,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.AddComponentParameter(1221, "Value", Model.EditPersonTimeZoneId);
         builder.AddComponentParameter(1222, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetEditPersonTimeZoneId));
         builder.AddComponentParameter(1223, "Immediate", true);
-        builder.AddComponentParameter(1224, "Label", (string)L["Admin.AccessControl.TimeZone"]);
+        builder.AddComponentParameter(1224, "Label", L["Admin.AccessControl.TimeZone"]);
         // The placeholder is only a hint. No time zone is filled in when the field is left blank.
         builder.AddComponentParameter(1225, "Placeholder", "UTC");
         builder.CloseComponent();
@@ -125,7 +119,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.AddComponentParameter(1249, "Value", Model.NewGroupName);
         builder.AddComponentParameter(1250, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetNewGroupName));
         builder.AddComponentParameter(1251, "Immediate", true);
-        builder.AddComponentParameter(1252, "Label", (string)L["Admin.AccessControl.GroupName"]);
+        builder.AddComponentParameter(1252, "Label", L["Admin.AccessControl.GroupName"]);
         // The placeholder is an example name and is not submitted when the field is left blank.
         builder.AddComponentParameter(1253, "Placeholder", "Operations");
         builder.CloseComponent();
@@ -135,7 +129,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.AddComponentParameter(1256, "Value", Model.NewGroupKind);
         builder.AddComponentParameter(1257, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetNewGroupKind));
         builder.AddComponentParameter(1258, "Immediate", true);
-        builder.AddComponentParameter(1259, "Label", (string)L["Admin.AccessControl.GroupKind"]);
+        builder.AddComponentParameter(1259, "Label", L["Admin.AccessControl.GroupKind"]);
         // The placeholder is only a hint. An empty kind is passed to the model as entered.
         builder.AddComponentParameter(1260, "Placeholder", "Local");
         builder.CloseComponent();
@@ -145,7 +139,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.AddComponentParameter(1263, "Value", Model.NewGroupExternalSourceId);
         builder.AddComponentParameter(1264, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetNewGroupExternalSourceId));
         builder.AddComponentParameter(1265, "Immediate", true);
-        builder.AddComponentParameter(1266, "Label", (string)L["Admin.AccessControl.ExternalSource"]);
+        builder.AddComponentParameter(1266, "Label", L["Admin.AccessControl.ExternalSource"]);
         builder.CloseComponent();
         builder.AddMarkupContent(1267, "\n                    ");
 
@@ -153,7 +147,7 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.AddComponentParameter(1269, "Value", Model.NewGroupExternalGroupKey);
         builder.AddComponentParameter(1270, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetNewGroupExternalGroupKey));
         builder.AddComponentParameter(1271, "Immediate", true);
-        builder.AddComponentParameter(1272, "Label", (string)L["Admin.AccessControl.ExternalGroupKey"]);
+        builder.AddComponentParameter(1272, "Label", L["Admin.AccessControl.ExternalGroupKey"]);
         builder.CloseComponent();
     }
 
@@ -191,9 +185,9 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.OpenComponent<SxSelect<string>>(1295);
         builder.AddComponentParameter(1296, "Value", Model.AddMemberGroupId);
         builder.AddComponentParameter(1297, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetAddMemberGroupId));
-        builder.AddComponentParameter(1298, "Label", (string)L["Admin.AccessControl.Group"]);
+        builder.AddComponentParameter(1298, "Label", L["Admin.AccessControl.Group"]);
         // The options are group ids. GetGroupLabel turns each id into the text shown to the user.
-        builder.AddComponentParameter(1299, "Options", (IEnumerable<string>)Model.GroupIdOptions);
+        builder.AddComponentParameter(1299, "Options", Model.GroupIdOptions);
         builder.AddComponentParameter(1300, "LabelSelector", new Func<string, string>(Model.GetGroupLabel));
         builder.CloseComponent();
         builder.AddMarkupContent(1301, "\n                    ");
@@ -201,9 +195,9 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.OpenComponent<SxSelect<string>>(1302);
         builder.AddComponentParameter(1303, "Value", Model.AddMemberUserId);
         builder.AddComponentParameter(1304, "ValueChanged", EventCallback.Factory.Create<string>(this, Model.SetAddMemberUserId));
-        builder.AddComponentParameter(1305, "Label", (string)L["Admin.AccessControl.Person"]);
+        builder.AddComponentParameter(1305, "Label", L["Admin.AccessControl.Person"]);
         // The options are user ids. GetUserLabel supplies the text shown for each one.
-        builder.AddComponentParameter(1306, "Options", (IEnumerable<string>)Model.UserIdOptions);
+        builder.AddComponentParameter(1306, "Options", Model.UserIdOptions);
         builder.AddComponentParameter(1307, "LabelSelector", new Func<string, string>(Model.GetUserLabel));
         builder.CloseComponent();
     }
@@ -232,12 +226,12 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
         builder.CloseComponent();
     }
 
-    private void RenderNextDialogBody(RenderTreeBuilder builder)
+    private void RenderCreateRoleBody(RenderTreeBuilder builder)
     {
         builder.OpenComponent<SxStack>(1326);
         builder.AddComponentParameter(1327, "Orientation", StackOrientation.Vertical);
         builder.AddComponentParameter(1328, "Gap", ControlSize.Medium);
-        builder.AddAttribute(1329, "ChildContent", (RenderFragment)RenderNextDialogFields);
+        builder.AddAttribute(1329, "ChildContent", (RenderFragment)RenderCreateRoleFields);
         builder.CloseComponent();
     }
 }
