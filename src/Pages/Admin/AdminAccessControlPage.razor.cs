@@ -48,21 +48,21 @@ public partial class AdminAccessControlPage : LocalizedComponentBase
             // Scoped-CSS attribute that ties this div to the page's isolated styles; without it
             // the view-nav class rules would not apply.
             __builder.AddAttribute(2, CssScope);
-            __builder.AddContent(3, ViewNavButton(model, "overview", "/admin/access-control", "chart-simple", L["Nav.Overview"]));
+            __builder.AddContent(3, ViewNavButton(model, AdminAccessControlPageModel.OverviewView, "/admin/access-control", "chart-simple", L["Nav.Overview"]));
             __builder.AddMarkupContent(4, "\n            ");
-            __builder.AddContent(5, ViewNavButton(model, "people", "/admin/access-control/people", "users", L["Admin.AccessControl.People"]));
+            __builder.AddContent(5, ViewNavButton(model, AdminAccessControlPageModel.PeopleView, "/admin/access-control/people", "users", L["Admin.AccessControl.People"]));
             __builder.AddMarkupContent(6, "\n            ");
-            __builder.AddContent(7, ViewNavButton(model, "groups", "/admin/access-control/groups", "users-rectangle", L["Admin.AccessControl.Groups"]));
+            __builder.AddContent(7, ViewNavButton(model, AdminAccessControlPageModel.GroupsView, "/admin/access-control/groups", "users-rectangle", L["Admin.AccessControl.Groups"]));
             __builder.AddMarkupContent(8, "\n            ");
-            __builder.AddContent(9, ViewNavButton(model, "roles", "/admin/access-control/roles", "user-shield", L["Admin.AccessControl.Roles"]));
+            __builder.AddContent(9, ViewNavButton(model, AdminAccessControlPageModel.RolesView, "/admin/access-control/roles", "user-shield", L["Admin.AccessControl.Roles"]));
             __builder.AddMarkupContent(10, "\n            ");
-            __builder.AddContent(11, ViewNavButton(model, "features", "/admin/access-control/features", "sitemap", L["Admin.AccessControl.FeatureAccess"]));
+            __builder.AddContent(11, ViewNavButton(model, AdminAccessControlPageModel.FeaturesView, "/admin/access-control/features", "sitemap", L["Admin.AccessControl.FeatureAccess"]));
             __builder.AddMarkupContent(12, "\n            ");
-            __builder.AddContent(13, ViewNavButton(model, "app-access", "/admin/access-control/app-access", "briefcase", L["Admin.AccessControl.AppAccess"]));
+            __builder.AddContent(13, ViewNavButton(model, AdminAccessControlPageModel.AppAccessView, "/admin/access-control/app-access", "briefcase", L["Admin.AccessControl.AppAccess"]));
             __builder.AddMarkupContent(14, "\n            ");
-            __builder.AddContent(15, ViewNavButton(model, "invitations", "/admin/access-control/invitations", "envelope-open-text", L["Admin.AccessControl.Invitations"]));
+            __builder.AddContent(15, ViewNavButton(model, AdminAccessControlPageModel.InvitationsView, "/admin/access-control/invitations", "envelope-open-text", L["Admin.AccessControl.Invitations"]));
             __builder.AddMarkupContent(16, "\n            ");
-            __builder.AddContent(17, ViewNavButton(model, "administration", "/admin/access-control/administration", "screwdriver-wrench", L["Admin.AccessControl.Administration"]));
+            __builder.AddContent(17, ViewNavButton(model, AdminAccessControlPageModel.AdministrationView, "/admin/access-control/administration", "screwdriver-wrench", L["Admin.AccessControl.Administration"]));
             __builder.CloseElement();
         };
 
