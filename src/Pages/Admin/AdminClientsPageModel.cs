@@ -1,6 +1,8 @@
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Presentation;
+using BrinoRex.Identity.Admin.Models;
+using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
 
 namespace BrinoRex.Admin.Pages.Admin;
@@ -13,7 +15,7 @@ namespace BrinoRex.Admin.Pages.Admin;
 public sealed class AdminClientsPageModel : SxPageModel
 {
     private readonly AdminContextService _context;
-    private readonly BrinoRex.Identity.Admin.Providers.IAdminProviderFactory _providerFactory;
+    private readonly IAdminProviderFactory _providerFactory;
     private int _loadCount;
 
     /// <summary>
@@ -24,7 +26,7 @@ public sealed class AdminClientsPageModel : SxPageModel
     /// <summary>
     /// Creates a new AdminClientsPageModel.
     /// </summary>
-    public AdminClientsPageModel(AdminContextService context, BrinoRex.Identity.Admin.Providers.IAdminProviderFactory providerFactory)
+    public AdminClientsPageModel(AdminContextService context, IAdminProviderFactory providerFactory)
     {
         _context = context ?? throw new ArgumentNullException(nameof(context));
         _providerFactory = providerFactory ?? throw new ArgumentNullException(nameof(providerFactory));
@@ -108,7 +110,7 @@ public sealed class AdminClientsPageModel : SxPageModel
         var load = ++_loadCount;
         // Only Keycloak servers are queried; with no server or another type all counts show zero
         // and loading ends without any call.
-        if (_context.CurrentServer == null || _context.CurrentServer.Type != BrinoRex.Identity.Admin.Models.ServerType.Keycloak)
+        if (_context.CurrentServer == null || _context.CurrentServer.Type != ServerType.Keycloak)
         {
             SetCounts(0, 0, 0, 0);
             StatsLoading = false;
@@ -124,7 +126,7 @@ public sealed class AdminClientsPageModel : SxPageModel
             var provider = _providerFactory.CreateProvider(_context.CurrentServer);
             // When the factory returns some other provider type, the counts are left as they were
             // and only the loading flag is cleared.
-            if (provider is BrinoRex.Identity.Admin.Providers.KeycloakAdminProvider kcProvider)
+            if (provider is KeycloakAdminProvider kcProvider)
             {
                 // With no realm selected the counts come from the "master" realm.
                 var realm = _context.CurrentRealm ?? "master";

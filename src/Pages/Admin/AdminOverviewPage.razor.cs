@@ -25,7 +25,7 @@ public class AdminOverviewPage : LocalizedComponentBase
     private const string PromptTextStyle = "text-align: center; max-width: 25rem;";
     private const string ButtonIconStyle = "margin-right: var(--sx-spacing-xs);";
 
-    [Microsoft.AspNetCore.Components.Inject]
+    [Inject]
     private ICurrentUser CurrentUser { get; set; } = default!;
 
     private bool IsDevelopment => false;

@@ -1,4 +1,6 @@
+using System.Linq.Expressions;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.Identity;
@@ -45,7 +47,7 @@ public class AdminProfilesPage : LocalizedComponentBase
     /// fragments. Reusing a number for a different element or branch inside one fragment makes the
     /// diff match the wrong nodes.
     /// </summary>
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         // Everything on the page sits inside the auth guard. The admin content, and the model host
         // with it, is built only for users the guard admits.
@@ -61,7 +63,7 @@ public class AdminProfilesPage : LocalizedComponentBase
                 __builder2.AddComponentParameter(1, "ModelKey", "admin-profiles");
                 // The host calls this factory to build the page model from the service provider.
                 // Lambdas below capture that model instance rather than a field on this component.
-                __builder2.AddComponentParameter(2, "ModelFactory", (Func<IServiceProvider, AdminProfilesPageModel>)CreateModel);
+                __builder2.AddComponentParameter(2, "ModelFactory", new Func<IServiceProvider, AdminProfilesPageModel>(CreateModel));
                 __builder2.AddAttribute(3, "ChildContent", (RenderFragment<AdminProfilesPageModel>)(model => __builder3 =>
                 {
                     __builder3.OpenComponent<SxPageHeader>(0);
@@ -439,13 +441,13 @@ public class AdminProfilesPage : LocalizedComponentBase
                                             __builder8.OpenComponent<SxPropertyColumn<SharedProfile, string>>(5);
                                             // The property expression gives the grid both the cell
                                             // value and the sort key for this column.
-                                            __builder8.AddComponentParameter(6, "Property", (System.Linq.Expressions.Expression<Func<SharedProfile, string>>)(p => p.UserId));
+                                            __builder8.AddComponentParameter(6, "Property", (Expression<Func<SharedProfile, string>>)(p => p.UserId));
                                             __builder8.AddComponentParameter(7, "Title", "User ID");
                                             __builder8.AddComponentParameter(8, "Sortable", true);
                                             __builder8.CloseComponent();
                                             __builder8.AddMarkupContent(9, "\n                                                ");
                                             __builder8.OpenComponent<SxPropertyColumn<SharedProfile, string>>(10);
-                                            __builder8.AddComponentParameter(11, "Property", (System.Linq.Expressions.Expression<Func<SharedProfile, string>>)(p => p.DisplayName));
+                                            __builder8.AddComponentParameter(11, "Property", (Expression<Func<SharedProfile, string>>)(p => p.DisplayName));
                                             __builder8.AddComponentParameter(12, "Title", "Display Name");
                                             __builder8.AddComponentParameter(13, "Sortable", true);
                                             __builder8.CloseComponent();

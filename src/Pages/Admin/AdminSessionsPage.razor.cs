@@ -1,5 +1,7 @@
+using System.Linq.Expressions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Components.Admin;
@@ -64,35 +66,35 @@ public class AdminSessionsPage : LocalizedComponentBase
     /// </summary>
     private RenderFragment RenderUnauthorized() => __builder =>
     {
-        __builder.OpenComponent<global::BrinoRex.Blazor.Components.SxPageHeader>(326);
-        __builder.AddComponentParameter(327, "Title", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(L["Admin.Sessions.Title"]));
-        __builder.AddComponentParameter(328, "Description", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(L["Admin.Sessions.Subtitle"]));
+        __builder.OpenComponent<SxPageHeader>(326);
+        __builder.AddComponentParameter(327, "Title", L["Admin.Sessions.Title"]);
+        __builder.AddComponentParameter(328, "Description", L["Admin.Sessions.Subtitle"]);
         __builder.AddComponentParameter(329, "Icon", "clock-rotate-left");
         __builder.CloseComponent();
-        __builder.OpenComponent<global::BrinoRex.Blazor.Components.SxSection>(330);
-        __builder.AddComponentParameter(331, "GutterSize", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.XXLarge));
-        __builder.AddComponentParameter(332, "Fill", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
+        __builder.OpenComponent<SxSection>(330);
+        __builder.AddComponentParameter(331, "GutterSize", ControlSize.XXLarge);
+        __builder.AddComponentParameter(332, "Fill", true);
         __builder.AddAttribute(333, "ChildContent", (RenderFragment)((__builder2) =>
         {
-            __builder2.OpenComponent<global::BrinoRex.Blazor.Components.SxPageBox>(334);
-            __builder2.AddComponentParameter(335, "Fill", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
-            __builder2.AddComponentParameter(336, "PaddingSize", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.XXLarge));
+            __builder2.OpenComponent<SxPageBox>(334);
+            __builder2.AddComponentParameter(335, "Fill", true);
+            __builder2.AddComponentParameter(336, "PaddingSize", ControlSize.XXLarge);
             __builder2.AddAttribute(337, "ChildContent", (RenderFragment)((__builder3) =>
             {
-                __builder3.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(338);
-                __builder3.AddComponentParameter(339, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                __builder3.AddComponentParameter(340, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.XXLarge));
-                __builder3.AddComponentParameter(341, "HorizontalAlignment", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.HorizontalAlignment>(global::BrinoRex.Blazor.Components.HorizontalAlignment.Center));
+                __builder3.OpenComponent<SxStack>(338);
+                __builder3.AddComponentParameter(339, "Orientation", StackOrientation.Vertical);
+                __builder3.AddComponentParameter(340, "Gap", ControlSize.XXLarge);
+                __builder3.AddComponentParameter(341, "HorizontalAlignment", HorizontalAlignment.Center);
                 __builder3.AddComponentParameter(342, "Style", "padding: var(--sx-spacing-xxl) 0;");
                 __builder3.AddAttribute(343, "ChildContent", (RenderFragment)((__builder4) =>
                 {
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(344);
+                    __builder4.OpenComponent<SxIcon>(344);
                     __builder4.AddComponentParameter(345, "Name", "clock-rotate-left");
                     __builder4.AddComponentParameter(346, "Style", "font-size: 4rem; color: var(--sx-colorNeutralForeground3);");
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(347, "\n                    ");
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(348);
-                    __builder4.AddComponentParameter(349, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.H6));
+                    __builder4.OpenComponent<SxTypography>(348);
+                    __builder4.AddComponentParameter(349, "Variant", TypographyVariant.H6);
                     __builder4.AddAttribute(350, "ChildContent", (RenderFragment)((__builder5) =>
                     {
                         __builder5.AddContent(351, "Access Denied");
@@ -100,8 +102,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                     ));
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(352, "\n                    ");
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(353);
-                    __builder4.AddComponentParameter(354, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body1));
+                    __builder4.OpenComponent<SxTypography>(353);
+                    __builder4.AddComponentParameter(354, "Variant", TypographyVariant.Body1);
                     __builder4.AddComponentParameter(355, "Style", "text-align: center; max-width: 400px;");
                     __builder4.AddAttribute(356, "ChildContent", (RenderFragment)((__builder5) =>
                     {
@@ -114,7 +116,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                     // not change their rights.
                     if (!CurrentUser.IsAuthenticated)
                     {
-                        __builder4.OpenComponent<global::BrinoRex.Blazor.Components.Identity.SxLoginButton>(358);
+                        __builder4.OpenComponent<SxLoginButton>(358);
                         __builder4.AddComponentParameter(359, "Text", "Login as Admin");
                         __builder4.CloseComponent();
                     }
@@ -138,61 +140,61 @@ public class AdminSessionsPage : LocalizedComponentBase
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
-        __builder.OpenComponent<global::BrinoRex.Blazor.Components.Identity.SxAuthGuard>(0);
+        __builder.OpenComponent<SxAuthGuard>(0);
         // With RedirectToLogin false, a visitor who fails the guard stays on this route and sees
         // UnauthorizedContent. The login button there is the only way forward.
         __builder.AddComponentParameter(1, "RedirectToLogin", false);
         __builder.AddAttribute(2, "ChildContent", (RenderFragment)((__builder2) =>
         {
-            __builder2.OpenComponent<global::BrinoRex.Blazor.Components.SxModelHost<global::BrinoRex.Admin.Pages.Admin.AdminSessionsPageModel>>(3);
+            __builder2.OpenComponent<SxModelHost<AdminSessionsPageModel>>(3);
             // The model is hosted under this fixed key. Any other page that hosts under the same
             // key may be handed the same model instance, depending on how the host caches by key.
             __builder2.AddComponentParameter(4, "ModelKey", "admin-sessions");
             // The factory resolves the model through the request's service provider, so its
             // constructor dependencies come from DI rather than from this page.
-            __builder2.AddComponentParameter(5, "ModelFactory", (global::System.Func<global::System.IServiceProvider, BrinoRex.Admin.Pages.Admin.AdminSessionsPageModel>)(CreateModel));
+            __builder2.AddComponentParameter(5, "ModelFactory", new Func<IServiceProvider, AdminSessionsPageModel>(CreateModel));
             // Everything below is rendered from the hosted model instance passed in as `model`.
             // Session data, loading flags, dialog state and actions are all read from it on each
             // render, so this page keeps no copy of them.
-            __builder2.AddAttribute(6, "ChildContent", (global::Microsoft.AspNetCore.Components.RenderFragment<global::BrinoRex.Admin.Pages.Admin.AdminSessionsPageModel>)((model) => (__builder3) =>
+            __builder2.AddAttribute(6, "ChildContent", (RenderFragment<AdminSessionsPageModel>)((model) => (__builder3) =>
             {
-                __builder3.OpenComponent<global::BrinoRex.Blazor.Components.SxPageHeader>(7);
-                __builder3.AddComponentParameter(8, "Title", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(L["Admin.Sessions.Title"]));
-                __builder3.AddComponentParameter(9, "Description", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(L["Admin.Sessions.Subtitle"]));
+                __builder3.OpenComponent<SxPageHeader>(7);
+                __builder3.AddComponentParameter(8, "Title", L["Admin.Sessions.Title"]);
+                __builder3.AddComponentParameter(9, "Description", L["Admin.Sessions.Subtitle"]);
                 __builder3.AddComponentParameter(10, "Icon", "clock-rotate-left");
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(11, "\n\n                ");
-                __builder3.OpenComponent<global::BrinoRex.Blazor.Components.SxSection>(12);
-                __builder3.AddComponentParameter(13, "GutterSize", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.None));
-                __builder3.AddComponentParameter(14, "Fill", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
+                __builder3.OpenComponent<SxSection>(12);
+                __builder3.AddComponentParameter(13, "GutterSize", ControlSize.None);
+                __builder3.AddComponentParameter(14, "Fill", true);
                 __builder3.AddAttribute(15, "ChildContent", (RenderFragment)((__builder4) =>
                 {
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxPageBox>(16);
-                    __builder4.AddComponentParameter(17, "Fill", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
-                    __builder4.AddComponentParameter(18, "PaddingSize", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.None));
+                    __builder4.OpenComponent<SxPageBox>(16);
+                    __builder4.AddComponentParameter(17, "Fill", true);
+                    __builder4.AddComponentParameter(18, "PaddingSize", ControlSize.None);
                     __builder4.AddAttribute(19, "ChildContent", (RenderFragment)((__builder5) =>
                     {
-                        __builder5.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(20);
-                        __builder5.AddComponentParameter(21, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                        __builder5.AddComponentParameter(22, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.XXLarge));
+                        __builder5.OpenComponent<SxStack>(20);
+                        __builder5.AddComponentParameter(21, "Orientation", StackOrientation.Vertical);
+                        __builder5.AddComponentParameter(22, "Gap", ControlSize.XXLarge);
                         __builder5.AddAttribute(23, "ChildContent", (RenderFragment)((__builder6) =>
                         {
-                            __builder6.OpenComponent<global::BrinoRex.Blazor.Components.SxCard>(24);
-                            __builder6.AddComponentParameter(25, "Flat", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
+                            __builder6.OpenComponent<SxCard>(24);
+                            __builder6.AddComponentParameter(25, "Flat", true);
                             __builder6.AddAttribute(26, "ChildContent", (RenderFragment)((__builder7) =>
                             {
-                                __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(27);
-                                __builder7.AddComponentParameter(28, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Horizontal));
-                                __builder7.AddComponentParameter(29, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Large));
-                                __builder7.AddComponentParameter(30, "VerticalAlignment", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.VerticalAlignment>(global::BrinoRex.Blazor.Components.VerticalAlignment.Center));
+                                __builder7.OpenComponent<SxStack>(27);
+                                __builder7.AddComponentParameter(28, "Orientation", StackOrientation.Horizontal);
+                                __builder7.AddComponentParameter(29, "Gap", ControlSize.Large);
+                                __builder7.AddComponentParameter(30, "VerticalAlignment", VerticalAlignment.Center);
                                 __builder7.AddAttribute(31, "ChildContent", (RenderFragment)((__builder8) =>
                                 {
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(32);
+                                    __builder8.OpenComponent<SxIcon>(32);
                                     __builder8.AddComponentParameter(33, "Name", "server");
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(34, "\n                                        ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(35);
-                                    __builder8.AddComponentParameter(36, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body1Strong));
+                                    __builder8.OpenComponent<SxTypography>(35);
+                                    __builder8.AddComponentParameter(36, "Variant", TypographyVariant.Body1Strong);
                                     __builder8.AddAttribute(37, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
                                         __builder9.AddContent(38, "Identity Server:");
@@ -200,16 +202,16 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     ));
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(39, "\n                                        ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.Admin.SxAdminServerSelector>(40);
+                                    __builder8.OpenComponent<SxAdminServerSelector>(40);
                                     __builder8.AddComponentParameter(41, "Width", "300px");
                                     // Two-way binding. The selector reads _selectedServer and
                                     // writes the new choice back into the same field through
                                     // ValueChanged. Both parameters must refer to the same field,
                                     // or the selector and the page drift apart.
-                                    __builder8.AddComponentParameter(42, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Identity.Admin.Models.AdminServer?>(_selectedServer));
+                                    __builder8.AddComponentParameter(42, "Value", _selectedServer);
                                     // The callback is created with `this` as receiver, so a change
                                     // re-renders this page after the field is updated.
-                                    __builder8.AddComponentParameter(43, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::BrinoRex.Identity.Admin.Models.AdminServer?>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => _selectedServer = __value, _selectedServer)));
+                                    __builder8.AddComponentParameter(43, "ValueChanged", EventCallback.Factory.Create<AdminServer?>(this, value => _selectedServer = value));
                                     __builder8.CloseComponent();
                                 }
                                 ));
@@ -221,18 +223,18 @@ public class AdminSessionsPage : LocalizedComponentBase
                             __builder6.OpenElement(45, "div");
                             __builder6.AddAttribute(46, "class", "stats-grid");
                             __builder6.AddAttribute(47, "b-ib2y6hascf");
-                            __builder6.OpenComponent<global::BrinoRex.Blazor.Components.SxCard>(48);
-                            __builder6.AddComponentParameter(49, "Flat", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
+                            __builder6.OpenComponent<SxCard>(48);
+                            __builder6.AddComponentParameter(49, "Flat", true);
                             __builder6.AddAttribute(50, "ChildContent", (RenderFragment)((__builder7) =>
                             {
-                                __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(51);
-                                __builder7.AddComponentParameter(52, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                                __builder7.AddComponentParameter(53, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
+                                __builder7.OpenComponent<SxStack>(51);
+                                __builder7.AddComponentParameter(52, "Orientation", StackOrientation.Vertical);
+                                __builder7.AddComponentParameter(53, "Gap", ControlSize.Small);
                                 __builder7.AddAttribute(54, "ChildContent", (RenderFragment)((__builder8) =>
                                 {
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(55);
+                                    __builder8.OpenComponent<SxIcon>(55);
                                     __builder8.AddComponentParameter(56, "Name", "users");
-                                    __builder8.AddComponentParameter(57, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size24));
+                                    __builder8.AddComponentParameter(57, "Size", IconSize.Size24);
                                     __builder8.AddComponentParameter(58, "Style", "color: var(--sx-colorBrandForeground1);");
                                     __builder8.CloseComponent();
                                     // While the statistics load, a spinner takes the place of the
@@ -240,14 +242,14 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     // the card keeps its label during loading.
                                     if (model.StatsLoading)
                                     {
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(59);
+                                        __builder8.OpenComponent<SxProgressRing>(59);
                                         __builder8.AddComponentParameter(60, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                     }
                                     else
                                     {
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(61);
-                                        __builder8.AddComponentParameter(62, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.H4));
+                                        __builder8.OpenComponent<SxTypography>(61);
+                                        __builder8.AddComponentParameter(62, "Variant", TypographyVariant.H4);
                                         __builder8.AddAttribute(63, "ChildContent", (RenderFragment)((__builder9) =>
                                         {
                                             // The total is whatever the model computed. Zero is
@@ -257,8 +259,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                                         ));
                                         __builder8.CloseComponent();
                                     }
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(65);
-                                    __builder8.AddComponentParameter(66, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Subtitle2));
+                                    __builder8.OpenComponent<SxTypography>(65);
+                                    __builder8.AddComponentParameter(66, "Variant", TypographyVariant.Subtitle2);
                                     __builder8.AddAttribute(67, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
                                         __builder9.AddContent(68, "Active Sessions");
@@ -272,18 +274,18 @@ public class AdminSessionsPage : LocalizedComponentBase
                             ));
                             __builder6.CloseComponent();
                             __builder6.AddMarkupContent(69, "\n                                ");
-                            __builder6.OpenComponent<global::BrinoRex.Blazor.Components.SxCard>(70);
-                            __builder6.AddComponentParameter(71, "Flat", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
+                            __builder6.OpenComponent<SxCard>(70);
+                            __builder6.AddComponentParameter(71, "Flat", true);
                             __builder6.AddAttribute(72, "ChildContent", (RenderFragment)((__builder7) =>
                             {
-                                __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(73);
-                                __builder7.AddComponentParameter(74, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                                __builder7.AddComponentParameter(75, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
+                                __builder7.OpenComponent<SxStack>(73);
+                                __builder7.AddComponentParameter(74, "Orientation", StackOrientation.Vertical);
+                                __builder7.AddComponentParameter(75, "Gap", ControlSize.Small);
                                 __builder7.AddAttribute(76, "ChildContent", (RenderFragment)((__builder8) =>
                                 {
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(77);
+                                    __builder8.OpenComponent<SxIcon>(77);
                                     __builder8.AddComponentParameter(78, "Name", "user-check");
-                                    __builder8.AddComponentParameter(79, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size24));
+                                    __builder8.AddComponentParameter(79, "Size", IconSize.Size24);
                                     __builder8.AddComponentParameter(80, "Style", "color: var(--sx-colorBrandForeground1);");
                                     __builder8.CloseComponent();
                                     // Same loading pattern as the sessions card, driven by the
@@ -291,14 +293,14 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     // together.
                                     if (model.StatsLoading)
                                     {
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(81);
+                                        __builder8.OpenComponent<SxProgressRing>(81);
                                         __builder8.AddComponentParameter(82, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                     }
                                     else
                                     {
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(83);
-                                        __builder8.AddComponentParameter(84, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.H4));
+                                        __builder8.OpenComponent<SxTypography>(83);
+                                        __builder8.AddComponentParameter(84, "Variant", TypographyVariant.H4);
                                         __builder8.AddAttribute(85, "ChildContent", (RenderFragment)((__builder9) =>
                                         {
                                             __builder9.AddContent(86, model.UniqueUsers);
@@ -306,8 +308,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                                         ));
                                         __builder8.CloseComponent();
                                     }
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(87);
-                                    __builder8.AddComponentParameter(88, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Subtitle2));
+                                    __builder8.OpenComponent<SxTypography>(87);
+                                    __builder8.AddComponentParameter(88, "Variant", TypographyVariant.Subtitle2);
                                     __builder8.AddAttribute(89, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
                                         __builder9.AddContent(90, "Unique Users");
@@ -321,18 +323,18 @@ public class AdminSessionsPage : LocalizedComponentBase
                             ));
                             __builder6.CloseComponent();
                             __builder6.AddMarkupContent(91, "\n                                ");
-                            __builder6.OpenComponent<global::BrinoRex.Blazor.Components.SxCard>(92);
-                            __builder6.AddComponentParameter(93, "Flat", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
+                            __builder6.OpenComponent<SxCard>(92);
+                            __builder6.AddComponentParameter(93, "Flat", true);
                             __builder6.AddAttribute(94, "ChildContent", (RenderFragment)((__builder7) =>
                             {
-                                __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(95);
-                                __builder7.AddComponentParameter(96, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                                __builder7.AddComponentParameter(97, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Small));
+                                __builder7.OpenComponent<SxStack>(95);
+                                __builder7.AddComponentParameter(96, "Orientation", StackOrientation.Vertical);
+                                __builder7.AddComponentParameter(97, "Gap", ControlSize.Small);
                                 __builder7.AddAttribute(98, "ChildContent", (RenderFragment)((__builder8) =>
                                 {
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(99);
+                                    __builder8.OpenComponent<SxIcon>(99);
                                     __builder8.AddComponentParameter(100, "Name", "window-restore");
-                                    __builder8.AddComponentParameter(101, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size24));
+                                    __builder8.AddComponentParameter(101, "Size", IconSize.Size24);
                                     __builder8.AddComponentParameter(102, "Style", "color: var(--sx-colorBrandForeground1);");
                                     __builder8.CloseComponent();
                                     // Same pattern again. All three stat cards switch on
@@ -340,14 +342,14 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     // load while a newer load is still running.
                                     if (model.StatsLoading)
                                     {
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(103);
+                                        __builder8.OpenComponent<SxProgressRing>(103);
                                         __builder8.AddComponentParameter(104, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                     }
                                     else
                                     {
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(105);
-                                        __builder8.AddComponentParameter(106, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.H4));
+                                        __builder8.OpenComponent<SxTypography>(105);
+                                        __builder8.AddComponentParameter(106, "Variant", TypographyVariant.H4);
                                         __builder8.AddAttribute(107, "ChildContent", (RenderFragment)((__builder9) =>
                                         {
                                             __builder9.AddContent(108, model.ClientsWithSessions);
@@ -355,8 +357,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                                         ));
                                         __builder8.CloseComponent();
                                     }
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(109);
-                                    __builder8.AddComponentParameter(110, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Subtitle2));
+                                    __builder8.OpenComponent<SxTypography>(109);
+                                    __builder8.AddComponentParameter(110, "Variant", TypographyVariant.Subtitle2);
                                     __builder8.AddAttribute(111, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
                                         __builder9.AddContent(112, "Clients with Sessions");
@@ -371,20 +373,20 @@ public class AdminSessionsPage : LocalizedComponentBase
                             __builder6.CloseComponent();
                             __builder6.CloseElement();
                             __builder6.AddMarkupContent(113, "\n\n                            ");
-                            __builder6.OpenComponent<global::BrinoRex.Blazor.Components.SxCard>(114);
-                            __builder6.AddComponentParameter(115, "Flat", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
+                            __builder6.OpenComponent<SxCard>(114);
+                            __builder6.AddComponentParameter(115, "Flat", true);
                             __builder6.AddComponentParameter(116, "Class", "session-list-card");
                             __builder6.AddAttribute(117, "Header", (RenderFragment)((__builder7) =>
                             {
-                                __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(118);
-                                __builder7.AddComponentParameter(119, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Horizontal));
-                                __builder7.AddComponentParameter(120, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Large));
-                                __builder7.AddComponentParameter(121, "VerticalAlignment", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.VerticalAlignment>(global::BrinoRex.Blazor.Components.VerticalAlignment.Center));
+                                __builder7.OpenComponent<SxStack>(118);
+                                __builder7.AddComponentParameter(119, "Orientation", StackOrientation.Horizontal);
+                                __builder7.AddComponentParameter(120, "Gap", ControlSize.Large);
+                                __builder7.AddComponentParameter(121, "VerticalAlignment", VerticalAlignment.Center);
                                 __builder7.AddComponentParameter(122, "Style", "width: 100%;");
                                 __builder7.AddAttribute(123, "ChildContent", (RenderFragment)((__builder8) =>
                                 {
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(124);
-                                    __builder8.AddComponentParameter(125, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.H6));
+                                    __builder8.OpenComponent<SxTypography>(124);
+                                    __builder8.AddComponentParameter(125, "Variant", TypographyVariant.H6);
                                     __builder8.AddAttribute(126, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
                                         __builder9.AddContent(127, "Active Sessions");
@@ -392,28 +394,28 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     ));
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(128, "\n                                        ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxSpacer>(129);
+                                    __builder8.OpenComponent<SxSpacer>(129);
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(130, "\n                                        ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxSearch>(131);
+                                    __builder8.OpenComponent<SxSearch>(131);
                                     __builder8.AddComponentParameter(132, "Value", model.SearchText);
                                     // Search input changes go through the model's SetSearchText.
                                     // Filtering is the model's job, and the grid reads
                                     // FilteredSessions.
-                                    __builder8.AddComponentParameter(133, "ValueChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.String>(this, model.SetSearchText));
+                                    __builder8.AddComponentParameter(133, "ValueChanged", EventCallback.Factory.Create<string>(this, model.SetSearchText));
                                     __builder8.AddComponentParameter(134, "Placeholder", "Search by user or IP...");
                                     __builder8.AddComponentParameter(135, "Style", "width: 250px;");
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(136, "\n                                        ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxButton>(137);
-                                    __builder8.AddComponentParameter(138, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Subtle));
-                                    __builder8.AddComponentParameter(139, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Medium));
+                                    __builder8.OpenComponent<SxButton>(137);
+                                    __builder8.AddComponentParameter(138, "Appearance", ButtonAppearance.Subtle);
+                                    __builder8.AddComponentParameter(139, "Size", ControlSize.Medium);
                                     // Refresh reloads through the model. The grid shows the
                                     // loading state only while model.Loading is set.
-                                    __builder8.AddComponentParameter(140, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, model.RefreshSessions));
+                                    __builder8.AddComponentParameter(140, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, model.RefreshSessions));
                                     __builder8.AddAttribute(141, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(142);
+                                        __builder9.OpenComponent<SxIcon>(142);
                                         __builder9.AddComponentParameter(143, "Name", "arrows-rotate");
                                         __builder9.CloseComponent();
                                         __builder9.AddMarkupContent(144, "\n                                            Refresh\n                                        ");
@@ -421,15 +423,15 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     ));
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(145, "\n                                        ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxButton>(146);
-                                    __builder8.AddComponentParameter(147, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Danger));
-                                    __builder8.AddComponentParameter(148, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Medium));
+                                    __builder8.OpenComponent<SxButton>(146);
+                                    __builder8.AddComponentParameter(147, "Appearance", ButtonAppearance.Danger);
+                                    __builder8.AddComponentParameter(148, "Size", ControlSize.Medium);
                                     // This button only opens the confirmation dialog. Sessions are
                                     // ended only from the dialog's own Terminate All button.
-                                    __builder8.AddComponentParameter(149, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => model.SetTerminateAllDialogOpen(true)));
+                                    __builder8.AddComponentParameter(149, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.SetTerminateAllDialogOpen(true)));
                                     __builder8.AddAttribute(150, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(151);
+                                        __builder9.OpenComponent<SxIcon>(151);
                                         __builder9.AddComponentParameter(152, "Name", "right-from-bracket");
                                         __builder9.CloseComponent();
                                         __builder9.AddMarkupContent(153, "\n                                            Terminate All\n                                        ");
@@ -448,8 +450,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                                 // appear beside an error message.
                                 if (model.Error != null)
                                 {
-                                    __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxMessageBar>(155);
-                                    __builder7.AddComponentParameter(156, "Intent", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MessageIntent>(global::BrinoRex.Blazor.Components.MessageIntent.Error));
+                                    __builder7.OpenComponent<SxMessageBar>(155);
+                                    __builder7.AddComponentParameter(156, "Intent", MessageIntent.Error);
                                     __builder7.AddAttribute(157, "ChildContent", (RenderFragment)((__builder8) =>
                                     {
                                         __builder8.AddContent(158, model.Error);
@@ -463,17 +465,17 @@ public class AdminSessionsPage : LocalizedComponentBase
                                 // ready.
                                 if (model.Loading)
                                 {
-                                    __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(159);
-                                    __builder7.AddComponentParameter(160, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Horizontal));
-                                    __builder7.AddComponentParameter(161, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Medium));
-                                    __builder7.AddComponentParameter(162, "VerticalAlignment", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.VerticalAlignment>(global::BrinoRex.Blazor.Components.VerticalAlignment.Center));
+                                    __builder7.OpenComponent<SxStack>(159);
+                                    __builder7.AddComponentParameter(160, "Orientation", StackOrientation.Horizontal);
+                                    __builder7.AddComponentParameter(161, "Gap", ControlSize.Medium);
+                                    __builder7.AddComponentParameter(162, "VerticalAlignment", VerticalAlignment.Center);
                                     __builder7.AddAttribute(163, "ChildContent", (RenderFragment)((__builder8) =>
                                     {
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxProgressRing>(164);
+                                        __builder8.OpenComponent<SxProgressRing>(164);
                                         __builder8.AddComponentParameter(165, "Size", ControlSize.Small);
                                         __builder8.CloseComponent();
                                         __builder8.AddMarkupContent(166, "\n                                            ");
-                                        __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(167);
+                                        __builder8.OpenComponent<SxTypography>(167);
                                         __builder8.AddAttribute(168, "ChildContent", (RenderFragment)((__builder9) =>
                                         {
                                             __builder9.AddContent(169, "Loading sessions...");
@@ -485,33 +487,33 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     __builder7.CloseComponent();
                                     return;
                                 }
-                                __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxDataGrid<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>>(170);
+                                __builder7.OpenComponent<SxDataGrid<UserSessionRepresentation>>(170);
                                 // The grid takes an IQueryable, so the filtered list is wrapped in
                                 // an in-memory queryable. The grid then works on the rows already
                                 // loaded and sends no query to the identity server.
-                                __builder7.AddComponentParameter(171, "Items", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Linq.IQueryable<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>>(global::System.Linq.Queryable.AsQueryable(model.FilteredSessions)));
-                                __builder7.AddComponentParameter(172, "ShowHover", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
-                                __builder7.AddComponentParameter(173, "RowSize", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.DataGridRowSize>(global::BrinoRex.Blazor.Components.DataGridRowSize.Medium));
+                                __builder7.AddComponentParameter(171, "Items", Queryable.AsQueryable(model.FilteredSessions));
+                                __builder7.AddComponentParameter(172, "ShowHover", true);
+                                __builder7.AddComponentParameter(173, "RowSize", DataGridRowSize.Medium);
                                 __builder7.AddComponentParameter(174, "Sizing", DataGridSizing.FillContainer);
                                 // Shown when FilteredSessions is empty, whether there are no
                                 // sessions at all or the search matched none.
                                 __builder7.AddAttribute(175, "EmptyContent", (RenderFragment)((__builder8) =>
                                 {
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(176);
-                                    __builder8.AddComponentParameter(177, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                                    __builder8.AddComponentParameter(178, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Medium));
-                                    __builder8.AddComponentParameter(179, "HorizontalAlignment", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.HorizontalAlignment>(global::BrinoRex.Blazor.Components.HorizontalAlignment.Center));
+                                    __builder8.OpenComponent<SxStack>(176);
+                                    __builder8.AddComponentParameter(177, "Orientation", StackOrientation.Vertical);
+                                    __builder8.AddComponentParameter(178, "Gap", ControlSize.Medium);
+                                    __builder8.AddComponentParameter(179, "HorizontalAlignment", HorizontalAlignment.Center);
                                     __builder8.AddComponentParameter(180, "Style", "padding: var(--sx-spacingVerticalXXL) var(--sx-spacingHorizontalL);");
                                     __builder8.AddAttribute(181, "ChildContent", (RenderFragment)((__builder9) =>
                                     {
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(182);
+                                        __builder9.OpenComponent<SxIcon>(182);
                                         __builder9.AddComponentParameter(183, "Name", "clock-rotate-left");
-                                        __builder9.AddComponentParameter(184, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.IconSize>(global::BrinoRex.Blazor.Components.IconSize.Size48));
+                                        __builder9.AddComponentParameter(184, "Size", IconSize.Size48);
                                         __builder9.AddComponentParameter(185, "Style", "color: var(--sx-colorNeutralForeground3);");
                                         __builder9.CloseComponent();
                                         __builder9.AddMarkupContent(186, "\n                                                    ");
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(187);
-                                        __builder9.AddComponentParameter(188, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body1));
+                                        __builder9.OpenComponent<SxTypography>(187);
+                                        __builder9.AddComponentParameter(188, "Variant", TypographyVariant.Body1);
                                         __builder9.AddAttribute(189, "ChildContent", (RenderFragment)((__builder10) =>
                                         {
                                             __builder10.AddContent(190, "No active sessions found.");
@@ -525,28 +527,28 @@ public class AdminSessionsPage : LocalizedComponentBase
                                 ));
                                 __builder7.AddAttribute(191, "ChildContent", (RenderFragment)((__builder8) =>
                                 {
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxPropertyColumn<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation, global::System.String>>(192);
+                                    __builder8.OpenComponent<SxPropertyColumn<UserSessionRepresentation, string>>(192);
                                     // Columns given as property expressions bind to the field
                                     // itself, so the grid can use the member for the column
                                     // without a template.
-                                    __builder8.AddComponentParameter(193, "Property", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Linq.Expressions.Expression<global::System.Func<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation, global::System.String>>>((global::System.Linq.Expressions.Expression<global::System.Func<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation,global::System.String>>)(s => s.Username)));
+                                    __builder8.AddComponentParameter(193, "Property", (Expression<Func<UserSessionRepresentation, string>>)(s => s.Username));
                                     __builder8.AddComponentParameter(194, "Title", "User");
                                     __builder8.AddComponentParameter(195, "Width", "200px");
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(196, "\n                                                ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxPropertyColumn<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation, global::System.String>>(197);
-                                    __builder8.AddComponentParameter(198, "Property", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Linq.Expressions.Expression<global::System.Func<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation, global::System.String>>>((global::System.Linq.Expressions.Expression<global::System.Func<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation,global::System.String>>)(s => s.IpAddress)));
+                                    __builder8.OpenComponent<SxPropertyColumn<UserSessionRepresentation, string>>(197);
+                                    __builder8.AddComponentParameter(198, "Property", (Expression<Func<UserSessionRepresentation, string>>)(s => s.IpAddress));
                                     __builder8.AddComponentParameter(199, "Title", "IP Address");
                                     __builder8.AddComponentParameter(200, "Width", "140px");
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(201, "\n                                                ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTemplateColumn<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>>(202);
+                                    __builder8.OpenComponent<SxTemplateColumn<UserSessionRepresentation>>(202);
                                     __builder8.AddComponentParameter(203, "Title", "Clients");
                                     __builder8.AddComponentParameter(204, "Width", "200px");
-                                    __builder8.AddAttribute(205, "ChildContent", (RenderFragment<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>)((context) => (__builder9) =>
+                                    __builder8.AddAttribute(205, "ChildContent", (RenderFragment<UserSessionRepresentation>)((context) => (__builder9) =>
                                     {
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(206);
-                                        __builder9.AddComponentParameter(207, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Subtitle2));
+                                        __builder9.OpenComponent<SxTypography>(206);
+                                        __builder9.AddComponentParameter(207, "Variant", TypographyVariant.Subtitle2);
                                         __builder9.AddAttribute(208, "ChildContent", (RenderFragment)((__builder10) =>
                                         {
                                             // A null Clients map shows "-". Otherwise only the
@@ -560,13 +562,13 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     ));
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(210, "\n                                                ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTemplateColumn<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>>(211);
+                                    __builder8.OpenComponent<SxTemplateColumn<UserSessionRepresentation>>(211);
                                     __builder8.AddComponentParameter(212, "Title", "Started");
                                     __builder8.AddComponentParameter(213, "Width", "150px");
-                                    __builder8.AddAttribute(214, "ChildContent", (RenderFragment<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>)((context) => (__builder9) =>
+                                    __builder8.AddAttribute(214, "ChildContent", (RenderFragment<UserSessionRepresentation>)((context) => (__builder9) =>
                                     {
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(215);
-                                        __builder9.AddComponentParameter(216, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Subtitle2));
+                                        __builder9.OpenComponent<SxTypography>(215);
+                                        __builder9.AddComponentParameter(216, "Variant", TypographyVariant.Subtitle2);
                                         __builder9.AddAttribute(217, "ChildContent", (RenderFragment)((__builder10) =>
                                         {
                                             // Start is taken as Unix epoch milliseconds. Zero or a
@@ -574,7 +576,7 @@ public class AdminSessionsPage : LocalizedComponentBase
                                             // "-". Otherwise it is converted to local time and
                                             // formatted with the short "g" pattern of the current
                                             // culture.
-                                            __builder10.AddContent(218, context.Start > 0 ? global::System.DateTimeOffset.FromUnixTimeMilliseconds(context.Start).LocalDateTime.ToString("g") : "-");
+                                            __builder10.AddContent(218, context.Start > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(context.Start).LocalDateTime.ToString("g") : "-");
                                         }
                                         ));
                                         __builder9.CloseComponent();
@@ -582,20 +584,20 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     ));
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(219, "\n                                                ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTemplateColumn<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>>(220);
+                                    __builder8.OpenComponent<SxTemplateColumn<UserSessionRepresentation>>(220);
                                     __builder8.AddComponentParameter(221, "Title", "Last Access");
                                     __builder8.AddComponentParameter(222, "Width", "150px");
-                                    __builder8.AddAttribute(223, "ChildContent", (RenderFragment<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>)((context) => (__builder9) =>
+                                    __builder8.AddAttribute(223, "ChildContent", (RenderFragment<UserSessionRepresentation>)((context) => (__builder9) =>
                                     {
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(224);
-                                        __builder9.AddComponentParameter(225, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Subtitle2));
+                                        __builder9.OpenComponent<SxTypography>(224);
+                                        __builder9.AddComponentParameter(225, "Variant", TypographyVariant.Subtitle2);
                                         __builder9.AddAttribute(226, "ChildContent", (RenderFragment)((__builder10) =>
                                         {
                                             // LastAccess uses the same millisecond epoch and the
                                             // same absent rule as Start. It is converted to local
                                             // time before GetTimeAgo, which measures against
                                             // DateTime.Now.
-                                            __builder10.AddContent(227, context.LastAccess > 0 ? GetTimeAgo(global::System.DateTimeOffset.FromUnixTimeMilliseconds(context.LastAccess).LocalDateTime) : "-");
+                                            __builder10.AddContent(227, context.LastAccess > 0 ? GetTimeAgo(DateTimeOffset.FromUnixTimeMilliseconds(context.LastAccess).LocalDateTime) : "-");
                                         }
                                         ));
                                         __builder9.CloseComponent();
@@ -603,25 +605,25 @@ public class AdminSessionsPage : LocalizedComponentBase
                                     ));
                                     __builder8.CloseComponent();
                                     __builder8.AddMarkupContent(228, "\n                                                ");
-                                    __builder8.OpenComponent<global::BrinoRex.Blazor.Components.SxTemplateColumn<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>>(229);
+                                    __builder8.OpenComponent<SxTemplateColumn<UserSessionRepresentation>>(229);
                                     __builder8.AddComponentParameter(230, "Title", "");
                                     __builder8.AddComponentParameter(231, "Width", "80px");
-                                    __builder8.AddAttribute(232, "ChildContent", (RenderFragment<global::BrinoRex.Identity.Admin.Keycloak.Models.UserSessionRepresentation>)((context) => (__builder9) =>
+                                    __builder8.AddAttribute(232, "ChildContent", (RenderFragment<UserSessionRepresentation>)((context) => (__builder9) =>
                                     {
-                                        __builder9.OpenComponent<global::BrinoRex.Blazor.Components.SxTooltip>(233);
+                                        __builder9.OpenComponent<SxTooltip>(233);
                                         __builder9.AddComponentParameter(234, "Text", "Terminate Session");
                                         __builder9.AddAttribute(235, "ChildContent", (RenderFragment)((__builder10) =>
                                         {
-                                            __builder10.OpenComponent<global::BrinoRex.Blazor.Components.SxButton>(236);
-                                            __builder10.AddComponentParameter(237, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Transparent));
-                                            __builder10.AddComponentParameter(238, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Medium));
+                                            __builder10.OpenComponent<SxButton>(236);
+                                            __builder10.AddComponentParameter(237, "Appearance", ButtonAppearance.Transparent);
+                                            __builder10.AddComponentParameter(238, "Size", ControlSize.Medium);
                                             // Clicking the row button hands this row's session to
                                             // the model to confirm. Nothing is ended until the
                                             // dialog's Terminate button is pressed.
-                                            __builder10.AddComponentParameter(239, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => model.ConfirmTerminate(context)));
+                                            __builder10.AddComponentParameter(239, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.ConfirmTerminate(context)));
                                             __builder10.AddAttribute(240, "ChildContent", (RenderFragment)((__builder11) =>
                                             {
-                                                __builder11.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(241);
+                                                __builder11.OpenComponent<SxIcon>(241);
                                                 __builder11.AddComponentParameter(242, "Name", "right-from-bracket");
                                                 __builder11.CloseComponent();
                                             }
@@ -636,8 +638,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                                 }
                                 ));
                                 __builder7.CloseComponent();
-                                __builder7.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(243);
-                                __builder7.AddComponentParameter(244, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Subtitle2));
+                                __builder7.OpenComponent<SxTypography>(243);
+                                __builder7.AddComponentParameter(244, "Variant", TypographyVariant.Subtitle2);
                                 __builder7.AddComponentParameter(245, "Style", "margin-top: var(--sx-spacing-md);");
                                 __builder7.AddAttribute(246, "ChildContent", (RenderFragment)((__builder8) =>
                                 {
@@ -665,22 +667,22 @@ public class AdminSessionsPage : LocalizedComponentBase
                 ));
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(252, "\n\n                ");
-                __builder3.OpenComponent<global::BrinoRex.Blazor.Components.SxDialog>(253);
+                __builder3.OpenComponent<SxDialog>(253);
                 // Visibility is owned by the model. The dialog reports close requests through
                 // VisibleChanged into SetTerminateDialogOpen, so closing by any route updates the
                 // same flag.
-                __builder3.AddComponentParameter(254, "Visible", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(model.TerminateDialogOpen));
-                __builder3.AddComponentParameter(255, "VisibleChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.Boolean>(this, model.SetTerminateDialogOpen));
+                __builder3.AddComponentParameter(254, "Visible", model.TerminateDialogOpen);
+                __builder3.AddComponentParameter(255, "VisibleChanged", EventCallback.Factory.Create<bool>(this, model.SetTerminateDialogOpen));
                 __builder3.AddComponentParameter(256, "Title", "Terminate Session");
                 __builder3.AddAttribute(257, "ChildContent", (RenderFragment)((__builder4) =>
                 {
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(258);
-                    __builder4.AddComponentParameter(259, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                    __builder4.AddComponentParameter(260, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Large));
+                    __builder4.OpenComponent<SxStack>(258);
+                    __builder4.AddComponentParameter(259, "Orientation", StackOrientation.Vertical);
+                    __builder4.AddComponentParameter(260, "Gap", ControlSize.Large);
                     __builder4.AddAttribute(261, "ChildContent", (RenderFragment)((__builder5) =>
                     {
-                        __builder5.OpenComponent<global::BrinoRex.Blazor.Components.SxMessageBar>(262);
-                        __builder5.AddComponentParameter(263, "Intent", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MessageIntent>(global::BrinoRex.Blazor.Components.MessageIntent.Warning));
+                        __builder5.OpenComponent<SxMessageBar>(262);
+                        __builder5.AddComponentParameter(263, "Intent", MessageIntent.Warning);
                         __builder5.AddAttribute(264, "ChildContent", (RenderFragment)((__builder6) =>
                         {
                             __builder6.AddMarkupContent(265, "\n                                The user will be logged out from this session immediately.\n                            ");
@@ -688,8 +690,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                         ));
                         __builder5.CloseComponent();
                         __builder5.AddMarkupContent(266, "\n                            ");
-                        __builder5.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(267);
-                        __builder5.AddComponentParameter(268, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body1));
+                        __builder5.OpenComponent<SxTypography>(267);
+                        __builder5.AddComponentParameter(268, "Variant", TypographyVariant.Body1);
                         __builder5.AddAttribute(269, "ChildContent", (RenderFragment)((__builder6) =>
                         {
                             __builder6.AddMarkupContent(270, "\n                                Terminate session for ");
@@ -715,11 +717,11 @@ public class AdminSessionsPage : LocalizedComponentBase
                 ));
                 __builder3.AddAttribute(277, "Footer", (RenderFragment)((__builder4) =>
                 {
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxButton>(278);
-                    __builder4.AddComponentParameter(279, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Subtle));
+                    __builder4.OpenComponent<SxButton>(278);
+                    __builder4.AddComponentParameter(279, "Appearance", ButtonAppearance.Subtle);
                     // Cancel only closes the dialog. The chosen session stays in the model until
                     // the next confirmation replaces it.
-                    __builder4.AddComponentParameter(280, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => model.SetTerminateDialogOpen(false)));
+                    __builder4.AddComponentParameter(280, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.SetTerminateDialogOpen(false)));
                     __builder4.AddAttribute(281, "ChildContent", (RenderFragment)((__builder5) =>
                     {
                         __builder5.AddContent(282, "Cancel");
@@ -727,11 +729,11 @@ public class AdminSessionsPage : LocalizedComponentBase
                     ));
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(283, "\n                        ");
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxButton>(284);
-                    __builder4.AddComponentParameter(285, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Danger));
+                    __builder4.OpenComponent<SxButton>(284);
+                    __builder4.AddComponentParameter(285, "Appearance", ButtonAppearance.Danger);
                     // Ends the session held in the model. It does not take the row from the click,
                     // so it relies on ConfirmTerminate having run first.
-                    __builder4.AddComponentParameter(286, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, model.TerminateSession));
+                    __builder4.AddComponentParameter(286, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, model.TerminateSession));
                     __builder4.AddAttribute(287, "ChildContent", (RenderFragment)((__builder5) =>
                     {
                         __builder5.AddContent(288, "Terminate");
@@ -742,23 +744,23 @@ public class AdminSessionsPage : LocalizedComponentBase
                 ));
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(289, "\n\n                ");
-                __builder3.OpenComponent<global::BrinoRex.Blazor.Components.SxDialog>(290);
+                __builder3.OpenComponent<SxDialog>(290);
                 // Same ownership as the single-session dialog, through SetTerminateAllDialogOpen.
-                __builder3.AddComponentParameter(291, "Visible", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(model.TerminateAllDialogOpen));
-                __builder3.AddComponentParameter(292, "VisibleChanged", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.Boolean>(this, model.SetTerminateAllDialogOpen));
+                __builder3.AddComponentParameter(291, "Visible", model.TerminateAllDialogOpen);
+                __builder3.AddComponentParameter(292, "VisibleChanged", EventCallback.Factory.Create<bool>(this, model.SetTerminateAllDialogOpen));
                 __builder3.AddComponentParameter(293, "Title", "Terminate All Sessions");
                 __builder3.AddAttribute(294, "ChildContent", (RenderFragment)((__builder4) =>
                 {
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxStack>(295);
-                    __builder4.AddComponentParameter(296, "Orientation", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.StackOrientation>(global::BrinoRex.Blazor.Components.StackOrientation.Vertical));
-                    __builder4.AddComponentParameter(297, "Gap", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ControlSize>(global::BrinoRex.Blazor.Components.ControlSize.Large));
+                    __builder4.OpenComponent<SxStack>(295);
+                    __builder4.AddComponentParameter(296, "Orientation", StackOrientation.Vertical);
+                    __builder4.AddComponentParameter(297, "Gap", ControlSize.Large);
                     __builder4.AddAttribute(298, "ChildContent", (RenderFragment)((__builder5) =>
                     {
-                        __builder5.OpenComponent<global::BrinoRex.Blazor.Components.SxMessageBar>(299);
-                        __builder5.AddComponentParameter(300, "Intent", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.MessageIntent>(global::BrinoRex.Blazor.Components.MessageIntent.Error));
+                        __builder5.OpenComponent<SxMessageBar>(299);
+                        __builder5.AddComponentParameter(300, "Intent", MessageIntent.Error);
                         __builder5.AddAttribute(301, "ChildContent", (RenderFragment)((__builder6) =>
                         {
-                            __builder6.OpenComponent<global::BrinoRex.Blazor.Components.SxIcon>(302);
+                            __builder6.OpenComponent<SxIcon>(302);
                             __builder6.AddComponentParameter(303, "Name", "triangle-exclamation");
                             __builder6.CloseComponent();
                             __builder6.AddMarkupContent(304, "\n                                This will log out ALL users from ALL sessions immediately.\n                            ");
@@ -766,8 +768,8 @@ public class AdminSessionsPage : LocalizedComponentBase
                         ));
                         __builder5.CloseComponent();
                         __builder5.AddMarkupContent(305, "\n                            ");
-                        __builder5.OpenComponent<global::BrinoRex.Blazor.Components.SxTypography>(306);
-                        __builder5.AddComponentParameter(307, "Variant", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.TypographyVariant>(global::BrinoRex.Blazor.Components.TypographyVariant.Body1));
+                        __builder5.OpenComponent<SxTypography>(306);
+                        __builder5.AddComponentParameter(307, "Variant", TypographyVariant.Body1);
                         __builder5.AddAttribute(308, "ChildContent", (RenderFragment)((__builder6) =>
                         {
                             __builder6.AddMarkupContent(309, "\n                                Are you sure you want to terminate all ");
@@ -785,9 +787,9 @@ public class AdminSessionsPage : LocalizedComponentBase
                 ));
                 __builder3.AddAttribute(312, "Footer", (RenderFragment)((__builder4) =>
                 {
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxButton>(313);
-                    __builder4.AddComponentParameter(314, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Subtle));
-                    __builder4.AddComponentParameter(315, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => model.SetTerminateAllDialogOpen(false)));
+                    __builder4.OpenComponent<SxButton>(313);
+                    __builder4.AddComponentParameter(314, "Appearance", ButtonAppearance.Subtle);
+                    __builder4.AddComponentParameter(315, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => model.SetTerminateAllDialogOpen(false)));
                     __builder4.AddAttribute(316, "ChildContent", (RenderFragment)((__builder5) =>
                     {
                         __builder5.AddContent(317, "Cancel");
@@ -795,11 +797,11 @@ public class AdminSessionsPage : LocalizedComponentBase
                     ));
                     __builder4.CloseComponent();
                     __builder4.AddMarkupContent(318, "\n                        ");
-                    __builder4.OpenComponent<global::BrinoRex.Blazor.Components.SxButton>(319);
-                    __builder4.AddComponentParameter(320, "Appearance", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::BrinoRex.Blazor.Components.ButtonAppearance>(global::BrinoRex.Blazor.Components.ButtonAppearance.Danger));
+                    __builder4.OpenComponent<SxButton>(319);
+                    __builder4.AddComponentParameter(320, "Appearance", ButtonAppearance.Danger);
                     // Runs the bulk termination in the model. The confirmation above is the only
                     // guard against a mistaken click.
-                    __builder4.AddComponentParameter(321, "OnClick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, model.TerminateAllSessions));
+                    __builder4.AddComponentParameter(321, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, model.TerminateAllSessions));
                     __builder4.AddAttribute(322, "ChildContent", (RenderFragment)((__builder5) =>
                     {
                         __builder5.AddContent(323, "Terminate All");

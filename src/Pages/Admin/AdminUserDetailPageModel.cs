@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
+using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Presentation;
 using BrinoRex.Core.Identity;
@@ -270,7 +271,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
         => SetDeleteDialogOpen(true);
 
     [SxAgentAction("Save the current user's profile edits (display name / email / avatar)",
-        Name = "save-profile", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.None)]
+        Name = "save-profile", Domain = "admin", Risk = BrinoRexToolRiskLevel.None)]
     public void SaveProfile()
     {
         // With no loaded user, only the dialog closes. An empty avatar is stored as "", not null.
@@ -285,7 +286,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
     }
 
     [SxAgentAction("Apply the selected roles to the current user (sensitive: can grant/revoke roles including admin, affecting permissions)",
-        Name = "save-roles", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Sensitive)]
+        Name = "save-roles", Domain = "admin", Risk = BrinoRexToolRiskLevel.Sensitive)]
     public void SaveRoles()
     {
         if (User != null)
@@ -299,7 +300,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
     }
 
     [SxAgentAction("Reset the current user's password (destructive, forces credentials to expire)",
-        Name = "reset-password", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Sensitive)]
+        Name = "reset-password", Domain = "admin", Risk = BrinoRexToolRiskLevel.Sensitive)]
     public void ResetPassword()
     {
         ResetPasswordDialogOpen = false;
@@ -307,7 +308,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
     }
 
     [SxAgentAction("Disable the current user (destructive, blocks them from logging in)",
-        Name = "disable-user", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Sensitive)]
+        Name = "disable-user", Domain = "admin", Risk = BrinoRexToolRiskLevel.Sensitive)]
     public void DisableUser()
     {
         if (User != null)
@@ -320,7 +321,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
     }
 
     [SxAgentAction("Enable the current user (restore their ability to log in)",
-        Name = "enable-user", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.None)]
+        Name = "enable-user", Domain = "admin", Risk = BrinoRexToolRiskLevel.None)]
     public void EnableUser()
     {
         if (User != null)
@@ -331,7 +332,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
     }
 
     [SxAgentAction("Delete the current user (destructive, irreversible)",
-        Name = "delete-user", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Sensitive)]
+        Name = "delete-user", Domain = "admin", Risk = BrinoRexToolRiskLevel.Sensitive)]
     public async Task DeleteUser()
     {
         // The dialog is closed and announced before navigating, so it is not left open if the page
@@ -358,7 +359,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
     }
 
     [SxAgentAction("Terminate a single active session of the current user by index (destructive)",
-        Name = "terminate-session", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Sensitive)]
+        Name = "terminate-session", Domain = "admin", Risk = BrinoRexToolRiskLevel.Sensitive)]
     public Task<bool> TerminateSessionAtAsync(int index)
     {
         // An out-of-range index returns false instead of throwing. Indexes shift after each
@@ -372,7 +373,7 @@ public sealed class AdminUserDetailPageModel : SxPageModel
     }
 
     [SxAgentAction("Terminate all active sessions of the current user (destructive, forces them to log out everywhere)",
-        Name = "terminate-all-sessions", Domain = "admin", Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Sensitive)]
+        Name = "terminate-all-sessions", Domain = "admin", Risk = BrinoRexToolRiskLevel.Sensitive)]
     public void TerminateAllSessions()
     {
         Sessions.Clear();

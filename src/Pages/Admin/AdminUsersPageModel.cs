@@ -6,6 +6,7 @@ using BrinoRex.Blazor.Presentation;
 using System.Threading;
 using System.Threading.Tasks;
 using BrinoRex.Blazor.Components;
+using BrinoRex.Identity.Admin.Models;
 using BrinoRex.Identity.Admin.Providers;
 using BrinoRex.Identity.Admin.Services;
 
@@ -135,7 +136,7 @@ public sealed class AdminUsersPageModel : SxPageModel
     /// Reads every user of the provider, page by page, with the total it reports; the overview
     /// counts from the same read.
     /// </summary>
-    internal static async Task<(List<BrinoRex.Identity.Admin.Models.AdminUser> Users, int TotalCount)> ReadAllUsersAsync(IAdminProvider provider)
+    internal static async Task<(List<AdminUser> Users, int TotalCount)> ReadAllUsersAsync(IAdminProvider provider)
     {
         var query = new UserQuery { PageSize = 1000 };  // Get all users to count
         var result = await provider.GetUsersAsync(query);

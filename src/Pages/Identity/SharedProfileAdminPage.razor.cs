@@ -96,8 +96,8 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<SxPageHeader>(0);
-        builder.AddComponentParameter(1, "Title", (string)L["Admin.SharedProfileAdmin.Title"]);
-        builder.AddComponentParameter(2, "Description", (string)L["Admin.SharedProfileAdmin.Subtitle"]);
+        builder.AddComponentParameter(1, "Title", L["Admin.SharedProfileAdmin.Title"]);
+        builder.AddComponentParameter(2, "Description", L["Admin.SharedProfileAdmin.Subtitle"]);
         builder.CloseComponent();
 
         builder.OpenComponent<SxSection>(4);
@@ -517,7 +517,7 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
 
                 form.OpenComponent<SxGrid>(254);
                 form.AddComponentParameter(255, "Columns", "2");
-                form.AddComponentParameter(256, "Gap", (ControlSize?)ControlSize.Medium);
+                form.AddComponentParameter(256, "Gap", ControlSize.Medium);
                 form.AddAttribute(257, "ChildContent", (RenderFragment)(grid =>
                 {
                     grid.OpenComponent<SxInput>(258);
@@ -538,7 +538,7 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
                     grid.AddComponentParameter(271, "Label", "Preferred Language");
                     // The options come from SxIdentityOptionSets, so a stored value outside that
                     // set may match no option in the select.
-                    grid.AddComponentParameter(272, "Options", (IEnumerable<string>)SxIdentityOptionSets.LanguageValues);
+                    grid.AddComponentParameter(272, "Options", SxIdentityOptionSets.LanguageValues);
                     grid.AddComponentParameter(273, "LabelSelector", (Func<string, string>)SxIdentityOptionSets.GetLanguageLabel);
                     grid.AddComponentParameter(274, "Value", _editPreferredLanguage);
                     grid.AddComponentParameter(275, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { _editPreferredLanguage = value; }));
@@ -546,7 +546,7 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
 
                     grid.OpenComponent<SxSelect<string>>(277);
                     grid.AddComponentParameter(278, "Label", "Theme Preference");
-                    grid.AddComponentParameter(279, "Options", (IEnumerable<string>)SxIdentityOptionSets.ThemeValues);
+                    grid.AddComponentParameter(279, "Options", SxIdentityOptionSets.ThemeValues);
                     grid.AddComponentParameter(280, "LabelSelector", (Func<string, string>)SxIdentityOptionSets.GetThemeLabel);
                     grid.AddComponentParameter(281, "Value", _editThemePreference);
                     grid.AddComponentParameter(282, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { _editThemePreference = value; }));
@@ -554,7 +554,7 @@ public class SharedProfileAdminPage : LocalizedComponentBase, IDisposable
 
                     grid.OpenComponent<SxSelect<string>>(284);
                     grid.AddComponentParameter(285, "Label", "Timezone");
-                    grid.AddComponentParameter(286, "Options", (IEnumerable<string>)SxIdentityOptionSets.TimezoneValues);
+                    grid.AddComponentParameter(286, "Options", SxIdentityOptionSets.TimezoneValues);
                     grid.AddComponentParameter(287, "LabelSelector", (Func<string, string>)SxIdentityOptionSets.GetTimezoneLabel);
                     grid.AddComponentParameter(288, "Value", _editTimezone);
                     grid.AddComponentParameter(289, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { _editTimezone = value; }));

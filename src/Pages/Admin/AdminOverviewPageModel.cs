@@ -1,5 +1,6 @@
 using System.Linq;
 using Microsoft.AspNetCore.Components;
+using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Components.Identity.Setup;
 using BrinoRex.Blazor.Components.Identity.Setup.Models;
@@ -48,14 +49,14 @@ namespace BrinoRex.Admin.Pages.Admin
             NavigationManager navigation,
             HttpClient http)
         {
-            _currentUser = currentUser ?? throw new System.ArgumentNullException(nameof(currentUser));
-            _identityService = identityService ?? throw new System.ArgumentNullException(nameof(identityService));
-            _setupService = setupService ?? throw new System.ArgumentNullException(nameof(setupService));
-            _context = context ?? throw new System.ArgumentNullException(nameof(context));
-            _providerFactory = providerFactory ?? throw new System.ArgumentNullException(nameof(providerFactory));
-            _serverRegistry = serverRegistry ?? throw new System.ArgumentNullException(nameof(serverRegistry));
-            _navigation = navigation ?? throw new System.ArgumentNullException(nameof(navigation));
-            _http = http ?? throw new System.ArgumentNullException(nameof(http));
+            _currentUser = currentUser ?? throw new ArgumentNullException(nameof(currentUser));
+            _identityService = identityService ?? throw new ArgumentNullException(nameof(identityService));
+            _setupService = setupService ?? throw new ArgumentNullException(nameof(setupService));
+            _context = context ?? throw new ArgumentNullException(nameof(context));
+            _providerFactory = providerFactory ?? throw new ArgumentNullException(nameof(providerFactory));
+            _serverRegistry = serverRegistry ?? throw new ArgumentNullException(nameof(serverRegistry));
+            _navigation = navigation ?? throw new ArgumentNullException(nameof(navigation));
+            _http = http ?? throw new ArgumentNullException(nameof(http));
         }
 
         [SxAgentState("Number of registered Identity Servers", Name = "server-count", Domain = "admin")]
@@ -87,7 +88,7 @@ namespace BrinoRex.Admin.Pages.Admin
 
         public bool IsGuestUser =>
             _currentUser.IsAuthenticated &&
-            string.Equals(_currentUser.UserId, GuestUserId, System.StringComparison.OrdinalIgnoreCase);
+            string.Equals(_currentUser.UserId, GuestUserId, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// True only while nothing is configured and the visitor is anonymous or the guest user.
@@ -98,7 +99,7 @@ namespace BrinoRex.Admin.Pages.Admin
         public bool ShouldShowDemoAdminLoginPrompt =>
             IdentityMode == IdentityMode.Demo && (!_currentUser.IsAuthenticated || IsGuestUser);
 
-        protected override System.Threading.Tasks.ValueTask OnInitializeAsync(SxPresentationModelContext context, System.Threading.CancellationToken cancellationToken)
+        protected override ValueTask OnInitializeAsync(SxPresentationModelContext context, CancellationToken cancellationToken)
         {
             _currentUser.Changed += OnUserChanged;
             _context.ContextChanged += OnContextChanged;
@@ -108,10 +109,10 @@ namespace BrinoRex.Admin.Pages.Admin
             // Fire-and-forget so initialization returns at once; StatsLoading starts true, so the
             // page shows a loading state until this finishes.
             _ = InitializeAndLoadAsync();
-            return System.Threading.Tasks.ValueTask.CompletedTask;
+            return ValueTask.CompletedTask;
         }
 
-        private async System.Threading.Tasks.Task InitializeAndLoadAsync()
+        private async Task InitializeAndLoadAsync()
         {
             // Detection runs first because the no-admin branch below reads IdentityMode to decide
             // whether to open the wizard.
@@ -124,10 +125,10 @@ namespace BrinoRex.Admin.Pages.Admin
                     await _context.InitializeAsync();
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Without the saved servers there is no current server; the stats still load.
-                System.Console.WriteLine($"Failed to initialize the admin context: {ex.Message}");
+                Console.WriteLine($"Failed to initialize the admin context: {ex.Message}");
             }
 
             // Stats are loaded only for authenticated users holding the "admin" role; everyone
@@ -149,7 +150,7 @@ namespace BrinoRex.Admin.Pages.Admin
             }
         }
 
-        private async System.Threading.Tasks.Task DetectIdentityModeAsync()
+        private async Task DetectIdentityModeAsync()
         {
             try
             {
@@ -184,7 +185,7 @@ namespace BrinoRex.Admin.Pages.Admin
             _ = HandleUserChangedAsync();
         }
 
-        private async System.Threading.Tasks.Task HandleUserChangedAsync()
+        private async Task HandleUserChangedAsync()
         {
             if (_currentUser.IsAuthenticated && _currentUser.Roles.Contains("admin"))
             {
@@ -212,7 +213,7 @@ namespace BrinoRex.Admin.Pages.Admin
             Name = "refresh-stats",
             Domain = "admin",
             ReadOnly = true)]
-        public async System.Threading.Tasks.Task LoadStatsAsync()
+        public async Task LoadStatsAsync()
         {
             StatsLoading = true;
             NotifyChanged();
@@ -222,9 +223,9 @@ namespace BrinoRex.Admin.Pages.Admin
                 var servers = await _serverRegistry.GetAllServersAsync();
                 ServerCount = servers.Count;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                System.Console.WriteLine($"Failed to load server count: {ex.Message}");
+                Console.WriteLine($"Failed to load server count: {ex.Message}");
                 ServerCount = 0;
             }
 
@@ -245,9 +246,9 @@ namespace BrinoRex.Admin.Pages.Admin
                     ActiveUsers = 0;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                System.Console.WriteLine($"Failed to load user stats: {ex.Message}");
+                Console.WriteLine($"Failed to load user stats: {ex.Message}");
                 TotalUsers = 0;
                 ActiveUsers = 0;
             }
@@ -288,12 +289,12 @@ namespace BrinoRex.Admin.Pages.Admin
             _navigation.NavigateTo("/settings", replace: false, forceLoad: false);
         }
 
-        public async System.Threading.Tasks.Task HandleLogout()
+        public async Task HandleLogout()
         {
             await _identityService.LogoutAsync(null);
         }
 
-        public void HandleSetupComplete(BrinoRex.Blazor.Components.Identity.Setup.IdentityConfiguration config)
+        public void HandleSetupComplete(IdentityConfiguration config)
         {
             // A full reload rebuilds the identity provider with the new configuration; the config
             // argument itself is not used.
@@ -304,8 +305,8 @@ namespace BrinoRex.Admin.Pages.Admin
             "Switch identity mode: true = Demo/Mock mode, false = OIDC (switches directly if already configured, otherwise opens the setup wizard). The page fully reloads afterward to rebuild the identity provider.",
             Name = "set-demo-mode",
             Domain = "admin",
-            Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Low)]
-        public async System.Threading.Tasks.Task HandleDemoModeToggle(bool useDemoMode)
+            Risk = BrinoRexToolRiskLevel.Low)]
+        public async Task HandleDemoModeToggle(bool useDemoMode)
         {
             // Guards against a second toggle while a switch is in flight; IsSwitchingMode stays
             // true on success because the page reloads.
@@ -346,16 +347,16 @@ namespace BrinoRex.Admin.Pages.Admin
 
                 _navigation.NavigateTo(_navigation.Uri, forceLoad: true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                System.Console.WriteLine($"Failed to switch mode: {ex.Message}");
+                Console.WriteLine($"Failed to switch mode: {ex.Message}");
                 UseDemoMode = !useDemoMode;
                 IsSwitchingMode = false;
                 NotifyChanged();
             }
         }
 
-        public async System.Threading.Tasks.Task LoginAsDemoAdminAsync()
+        public async Task LoginAsDemoAdminAsync()
         {
             // Only the builtin identity service supports signing in as a demo user; with any other
             // service this does nothing.
@@ -373,8 +374,8 @@ namespace BrinoRex.Admin.Pages.Admin
             "Start local identity infrastructure (dev only: spins up a local Keycloak); on success the page fully reloads so the auth guard re-evaluates.",
             Name = "start-local-identity",
             Domain = "admin",
-            Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Low)]
-        public async System.Threading.Tasks.Task StartLocalIdentityAsync()
+            Risk = BrinoRexToolRiskLevel.Low)]
+        public async Task StartLocalIdentityAsync()
         {
             StartingIdentity = true;
             IdentityStartError = null;
@@ -395,7 +396,7 @@ namespace BrinoRex.Admin.Pages.Admin
                 var error = await response.Content.ReadAsStringAsync();
                 IdentityStartError = $"Failed to start infrastructure: {response.StatusCode} {error}";
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 IdentityStartError = $"Error: {ex.Message}";
             }
