@@ -121,7 +121,7 @@ public class AdminUsersPage : LocalizedComponentBase
                 // assignment, so the selector gets the new Value back. The choice lives only in
                 // _selectedServer and is not written back to ContextService.
                 row.AddComponentParameter(8, "ValueChanged",
-                    EventCallback.Factory.Create<AdminServer>(this, (Action<AdminServer>)(value => _selectedServer = value)));
+                    EventCallback.Factory.Create<AdminServer>(this, value => _selectedServer = value));
                 row.CloseComponent();
             }));
             card.CloseComponent();
