@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
@@ -129,7 +130,7 @@ public sealed class AppDeviceAuthorizationAdminClient : IAppDeviceAuthorizationA
         using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         // Checked before EnsureSuccessAsync, which would throw on 404. An unknown device yields
         // null instead. A JSON null body also yields null.
-        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+        if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
         }

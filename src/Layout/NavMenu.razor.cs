@@ -19,7 +19,7 @@ public class NavMenu : ComponentBase, IDisposable
     [Inject] private IBrinoRexLocalizer L { get; set; } = default!;
     [Inject] private IThemeState Theme { get; set; } = default!;
 
-    [Inject] private Microsoft.JSInterop.IJSRuntime JSRuntime { get; set; } = default!;
+    [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
 
     private const string NavStateKey = "sx-nav-menu-state";
 

@@ -1,14 +1,16 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using BrinoRex.Blazor.Components.App;
 
 namespace BrinoRex.Admin.Layout;
 
 public class StandaloneLayout : LayoutComponentBase
 {
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         // Page content renders inside SxAppRoot, which becomes the outermost element of every page
         // using this layout.
-        __builder.OpenComponent<BrinoRex.Blazor.Components.App.SxAppRoot>(0);
+        __builder.OpenComponent<SxAppRoot>(0);
         __builder.AddAttribute(1, "ChildContent", (RenderFragment)(__builder2 =>
         {
             __builder2.OpenElement(2, "div");

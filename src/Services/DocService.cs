@@ -1,4 +1,5 @@
 using System.Reflection;
+using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Models;
 
 namespace BrinoRex.Admin.Services;
@@ -8,7 +9,7 @@ namespace BrinoRex.Admin.Services;
 /// </summary>
 public class DocService : ISxDocService
 {
-    private readonly Assembly _blazorAssembly = typeof(BrinoRex.Blazor.Components.SxButton).Assembly;
+    private readonly Assembly _blazorAssembly = typeof(SxButton).Assembly;
 
     /// <inheritdoc />
     public string GetDoc(string componentName)

@@ -1,5 +1,6 @@
 using System.Threading;
 using BrinoRex.Admin.DeviceAuthorization;
+using BrinoRex.AI.Abstractions;
 using BrinoRex.AI.Abstractions.Capabilities;
 using BrinoRex.Blazor.Components;
 using BrinoRex.Blazor.Presentation;
@@ -265,7 +266,7 @@ public sealed class AdminDeviceAuthorizationsPageModel : SxPageModel
       "Update the selected app's device authorization policy",
       Name = "update-device-authorization-policy",
       Domain = "admin",
-      Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.Medium)]
+      Risk = BrinoRexToolRiskLevel.Medium)]
   public async Task SavePolicyAsync()
   {
     // Nothing is saved while no app is selected; the call simply returns without touching Error.
@@ -315,7 +316,7 @@ public sealed class AdminDeviceAuthorizationsPageModel : SxPageModel
       "Revoke a device binding by id",
       Name = "revoke-device-authorization",
       Domain = "admin",
-      Risk = BrinoRex.AI.Abstractions.BrinoRexToolRiskLevel.High)]
+      Risk = BrinoRexToolRiskLevel.High)]
   public async Task RevokeDeviceAsync(string deviceId, string? reason = null)
   {
     if (string.IsNullOrWhiteSpace(deviceId))

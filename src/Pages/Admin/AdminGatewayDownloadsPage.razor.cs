@@ -11,8 +11,8 @@ namespace BrinoRex.Admin.Pages.Admin;
 /// <summary>
 /// Gateway Downloads page component.
 /// </summary>
-[Microsoft.AspNetCore.Components.Route("/admin/gateway-downloads")]
-public class AdminGatewayDownloadsPage : BrinoRex.Blazor.Components.LocalizedComponentBase
+[Route("/admin/gateway-downloads")]
+public class AdminGatewayDownloadsPage : LocalizedComponentBase
 {
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -28,8 +28,8 @@ namespace BrinoRex.Admin.Pages.Admin
         {
             _plugins = plugins;
             Loading = true;
-            Plugins = System.Array.Empty<AdminPluginSummary>();
-            Diagnostics = System.Array.Empty<string>();
+            Plugins = Array.Empty<AdminPluginSummary>();
+            Diagnostics = Array.Empty<string>();
             // Empty rather than null so the install path check and bindings never see null.
             InstallDirectoryPath = "";
             // By default an installed plugin is loaded immediately.
@@ -44,7 +44,7 @@ namespace BrinoRex.Admin.Pages.Admin
 
         [SxAgentState("Number of plugin manifests with invalid catalog status", Name = "invalid-plugin-count", Domain = "admin")]
         public int InvalidPluginCount => Plugins.Count(plugin =>
-            plugin.Status.Equals("Invalid", System.StringComparison.OrdinalIgnoreCase));
+            plugin.Status.Equals("Invalid", StringComparison.OrdinalIgnoreCase));
 
         [SxAgentState("Number of plugins whose latest load result requires the admin client to reload", Name = "client-reload-required-plugin-count", Domain = "admin")]
         public int ClientReloadRequiredPluginCount => Plugins.Count(plugin => plugin.ClientReloadRequired);
@@ -74,26 +74,26 @@ namespace BrinoRex.Admin.Pages.Admin
         /// Null when nothing is selected or the selected id is no longer in the list.
         /// </summary>
         public AdminPluginSummary? SelectedPlugin => Plugins.FirstOrDefault(plugin =>
-            plugin.Id.Equals(SelectedPluginId, System.StringComparison.Ordinal));
+            plugin.Id.Equals(SelectedPluginId, StringComparison.Ordinal));
 
-        protected override async System.Threading.Tasks.ValueTask OnInitializeAsync(SxPresentationModelContext context, System.Threading.CancellationToken cancellationToken)
+        protected override async ValueTask OnInitializeAsync(SxPresentationModelContext context, CancellationToken cancellationToken)
         {
             await LoadAsync(cancellationToken).ConfigureAwait(false);
         }
 
         [SxAgentAction("Reload installed admin plugins and refresh the manifest/runtime catalog", Name = "reload-admin-plugins", Domain = "admin")]
-        public System.Threading.Tasks.Task ReloadPluginsAsync()
+        public Task ReloadPluginsAsync()
         {
-            return ReloadAsync(System.Threading.CancellationToken.None);
+            return ReloadAsync(CancellationToken.None);
         }
 
         [SxAgentAction("Install a trusted local admin plugin from a server-side expanded plugin directory", Name = "install-admin-plugin-directory", Domain = "admin")]
-        public System.Threading.Tasks.Task InstallDirectoryAsync()
+        public Task InstallDirectoryAsync()
         {
-            return InstallDirectoryAsync(System.Threading.CancellationToken.None);
+            return InstallDirectoryAsync(CancellationToken.None);
         }
 
-        public async System.Threading.Tasks.Task LoadAsync(System.Threading.CancellationToken cancellationToken = default)
+        public async Task LoadAsync(CancellationToken cancellationToken = default)
         {
             Loading = true;
             Error = null;
@@ -105,13 +105,13 @@ namespace BrinoRex.Admin.Pages.Admin
                 ApplySnapshot(snapshot);
                 StatusMessage = null;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // On failure the catalog and selection are cleared so stale plugins are not shown
                 // next to the error.
                 Error = "Plugin catalog is unavailable: " + ex.Message;
-                Plugins = System.Array.Empty<AdminPluginSummary>();
-                Diagnostics = System.Array.Empty<string>();
+                Plugins = Array.Empty<AdminPluginSummary>();
+                Diagnostics = Array.Empty<string>();
                 PluginDirectory = null;
                 SelectedPluginId = null;
             }
@@ -122,7 +122,7 @@ namespace BrinoRex.Admin.Pages.Admin
             }
         }
 
-        public async System.Threading.Tasks.Task InstallDirectoryAsync(System.Threading.CancellationToken cancellationToken = default)
+        public async Task InstallDirectoryAsync(CancellationToken cancellationToken = default)
         {
             // Whitespace-only paths are rejected locally without calling the API.
             if (string.IsNullOrWhiteSpace(InstallDirectoryPath))
@@ -137,14 +137,14 @@ namespace BrinoRex.Admin.Pages.Admin
                 "directory").ConfigureAwait(false);
         }
 
-        public async System.Threading.Tasks.Task InstallPackageAsync(System.IO.Stream packageStream, string fileName, System.Threading.CancellationToken cancellationToken = default)
+        public async Task InstallPackageAsync(Stream packageStream, string fileName, CancellationToken cancellationToken = default)
         {
             await InstallAsync(
                 () => _plugins.InstallPackageAsync(packageStream, fileName, CreateInstallOptions(), cancellationToken),
                 fileName).ConfigureAwait(false);
         }
 
-        public async System.Threading.Tasks.Task ReloadAsync(System.Threading.CancellationToken cancellationToken = default)
+        public async Task ReloadAsync(CancellationToken cancellationToken = default)
         {
             Reloading = true;
             Error = null;
@@ -166,7 +166,7 @@ namespace BrinoRex.Admin.Pages.Admin
                         ? "Plugins reloaded. Refresh the Admin UI to pick up client-side pages or navigation."
                         : "Plugins reloaded without requiring a server restart.";
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Error = "Plugin reload failed: " + ex.Message;
             }
@@ -182,7 +182,7 @@ namespace BrinoRex.Admin.Pages.Admin
         /// </summary>
         public void SelectPlugin(string pluginId)
         {
-            if (Plugins.Any(plugin => plugin.Id.Equals(pluginId, System.StringComparison.Ordinal)))
+            if (Plugins.Any(plugin => plugin.Id.Equals(pluginId, StringComparison.Ordinal)))
             {
                 SelectedPluginId = pluginId;
                 NotifyChanged();
@@ -229,7 +229,7 @@ namespace BrinoRex.Admin.Pages.Admin
             NotifyChanged();
         }
 
-        public System.IO.Stream OpenPluginPackageReadStream(IBrowserFile file)
+        public Stream OpenPluginPackageReadStream(IBrowserFile file)
         {
             // OpenReadStream enforces the size limit; a larger file fails when read.
             return file.OpenReadStream(MaxPluginPackageBytes);
@@ -250,14 +250,14 @@ namespace BrinoRex.Admin.Pages.Admin
 
             // A selection that still exists survives a refresh; otherwise the first plugin is
             // selected.
-            if (SelectedPluginId == null || Plugins.All(plugin => !plugin.Id.Equals(SelectedPluginId, System.StringComparison.Ordinal)))
+            if (SelectedPluginId == null || Plugins.All(plugin => !plugin.Id.Equals(SelectedPluginId, StringComparison.Ordinal)))
             {
                 SelectedPluginId = Plugins[0].Id;
             }
         }
 
-        private async System.Threading.Tasks.Task InstallAsync(
-            System.Func<System.Threading.Tasks.Task<AdminPluginInstallResult>> install,
+        private async Task InstallAsync(
+            Func<Task<AdminPluginInstallResult>> install,
             string sourceLabel)
         {
             Installing = true;
@@ -301,7 +301,7 @@ namespace BrinoRex.Admin.Pages.Admin
                     Error = "Plugin installation did not complete: " + diagnostic;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Error = "Plugin installation failed: " + ex.Message;
             }
