@@ -81,7 +81,7 @@ public class AdminUserDataSummaryPage : LocalizedComponentBase
                     box.AddAttribute(19, "ChildContent", (RenderFragment)(stack =>
                     {
                         stack.OpenComponent<SxBreadcrumb>(20);
-                        stack.AddComponentParameter(21, "Items", (IEnumerable<BreadcrumbItem>)BreadcrumbItems);
+                        stack.AddComponentParameter(21, "Items", BreadcrumbItems);
                         stack.CloseComponent();
 
                         // An authorization error from the data service swaps the summary out for a
